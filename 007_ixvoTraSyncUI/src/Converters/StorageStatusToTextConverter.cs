@@ -1,0 +1,49 @@
+using System;
+using System.Globalization;
+using Avalonia.Data.Converters;
+using ixvoTra.Sync.Shared.Storages;
+
+namespace ixvoTra.Sync.UI.Converters;
+
+internal class StorageStatusToTextConverter : IValueConverter
+{
+	/// <summary>
+	/// Unlike the colour converter, a null or non-status value gives null, not the offline text.
+	/// </summary>
+	public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+	{
+		if (value is not StorageStatus status)
+		{
+			return null;
+		}
+
+		if (parameter is not string texts)
+		{
+			return null;
+		}
+
+		// Parameter holds three labels, online;online-dialog;offline; empty entries are removed,
+		// so an empty label shifts the rest and fails the count.
+		var colorParams = texts.Split(';', StringSplitOptions.RemoveEmptyEntries);
+		if (colorParams.Length != 3)
+		{
+			return null;
+		}
+
+		var onlineText = colorParams[0];
+		var onlineDialogText = colorParams[1];
+		var offlineText = colorParams[2];
+
+		return status switch
+		{
+			StorageStatus.Online => onlineText,
+			StorageStatus.OnlineDialog => onlineDialogText,
+			_ => offlineText
+		};
+	}
+
+	public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+	{
+		throw new NotSupportedException();
+	}
+}

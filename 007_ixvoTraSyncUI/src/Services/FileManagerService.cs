@@ -1,0 +1,34 @@
+using System.Diagnostics;
+using ixvoTra.Sync.Application.Services;
+
+namespace ixvoTra.Sync.UI.Services;
+
+internal class FileManagerService : IFileManagerService
+{
+    /// <summary>
+    /// Starts the system file manager and waits until that process exits.
+    /// </summary>
+    public async Task Open(string location)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            using Process fileOpener = new();
+            fileOpener.StartInfo.FileName = "explorer";
+            // ArgumentList quotes the path, so spaces in it stay within one argument; a null
+            // location opens Explorer at its default view.
+            fileOpener.StartInfo.ArgumentList.Add(location ?? string.Empty);
+            fileOpener.Start();
+            await fileOpener.WaitForExitAsync();
+        }
+        else
+        {
+            using Process fileOpener = new();
+            // Outside Windows the parent directory is opened through the shell, so the location's
+            // own folder is not shown; a root or null location makes GetDirectoryName return null.
+            fileOpener.StartInfo.FileName = Path.GetDirectoryName(location)!;
+            fileOpener.StartInfo.UseShellExecute = true;
+            fileOpener.Start();
+            await fileOpener.WaitForExitAsync();
+        }
+    }
+}

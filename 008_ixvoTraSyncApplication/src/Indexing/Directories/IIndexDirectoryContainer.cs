@@ -1,0 +1,11 @@
+using Lucene.Net.Store;
+
+namespace ixvoTra.Sync.Application.Indexing.Directories;
+
+/// <summary>
+/// Supplies the Lucene directory the indexes live in.
+/// </summary>
+public interface IIndexDirectoryContainer
+{
+    Directory GetDirectory();
+}

@@ -1,0 +1,15 @@
+using ixvoTra.Sync.Domain.Indexing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ixvoTra.Sync.Application.Indexing.FileParsers;
+
+public class FileParserFactory(IServiceProvider serviceProvider) : IFileParserFactory<MessageIndex>
+{
+    public IFileParser<MessageIndex> GetParser(string filePath)
+    {
+        var extension = Path.GetExtension(filePath);
+        // Extension keeps its leading dot and case, so parsers must be registered under keys like
+        // ".eml"; unknown extensions throw.
+        return serviceProvider.GetRequiredKeyedService<IFileParser<MessageIndex>>(extension);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace ixvoTra.Sync.Domain.HttpClients.Models;
+
+public class ListResultDto<T>
+{
+    [JsonPropertyName("items")]
+    public ICollection<T>? Items { get; set; }
+}

@@ -1,0 +1,14 @@
+namespace ixvoTra.Sync.Domain.Indexing;
+
+public class MessageDto
+{
+    /// <summary>
+    /// Only the body is carried, and it can be replaced after construction.
+    /// </summary>
+    public MessageDto(string body)
+    {
+        Body = body;
+    }
+
+    public string Body { get; set; }
+}
