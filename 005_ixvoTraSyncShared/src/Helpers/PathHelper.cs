@@ -73,7 +73,7 @@ public static class PathHelper
     /// Only segment counts are compared, not names. Segments of oldPath past the new base's count
     /// are appended with Path.Combine. For example, ("/x/y/f", "/z/w") keeps "f".
     /// </summary>
-    public static string ReplaceBasePath(string oldPath, string newBasePath)
+    public static string ReplaceBasePath(this string oldPath, string newBasePath)
     {
         var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
         var oldSegments = oldPath.Split(separators, System.StringSplitOptions.RemoveEmptyEntries);

@@ -13,7 +13,7 @@ public static class SyncIdentityHelper
     /// <summary>
     /// An unassigned storage (null) is available to every instance.
     /// </summary>
-    public static bool IsAvailableToInstance(Guid? syncInstanceId, Guid currentInstanceId)
+    public static bool IsAvailableToInstance(this Guid? syncInstanceId, Guid currentInstanceId)
     {
         return syncInstanceId is null || currentInstanceId == syncInstanceId;
     }

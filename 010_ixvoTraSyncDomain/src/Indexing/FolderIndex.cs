@@ -20,7 +20,7 @@ public class FolderIndex : BaseIndex
     public const string IsReadOnlyFieldName = "read_only";
     public const string ReferenceNumberFieldName = "reference_number";
 
-    public FolderIndex(string path, Guid storageId, string name, string itemId, string webUrl, IReadOnlyList<string> acl, bool isReadOnly, string? referenceNumber)
+    public FolderIndex(string path, Guid storageId, string name, string itemId, string webUrl, IReadOnlyList<string> acl, bool isReadOnly = false, string? referenceNumber = null)
         : base(path, storageId, itemId, acl)
     {
         Name = name;

@@ -5,6 +5,10 @@ public class MessageDto
     /// <summary>
     /// Only the body is carried, and it can be replaced after construction.
     /// </summary>
+    public MessageDto() : this(string.Empty)
+    {
+    }
+
     public MessageDto(string body)
     {
         Body = body;

@@ -62,6 +62,11 @@ public class MessageIndex : BaseIndex
     {
     }
 
+    public MessageIndex(string path, Guid storageId)
+        : base(path, storageId, string.Empty, [])
+    {
+    }
+
     /// <summary>
     /// String and list fields default to empty, not null, unless null is assigned explicitly. The
     /// three typed recipient lists default to null.

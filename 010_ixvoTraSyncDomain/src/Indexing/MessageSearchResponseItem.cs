@@ -14,6 +14,19 @@ public class MessageSearchResponseItem : SearchResponseItem
     {
     }
 
+    public MessageSearchResponseItem(Guid storageId, string path, string? messageId, string? messageSubject, EmailAddress? sender, DateTime sentOn, List<EmailAddress>? recipients, List<string>? attachments, int attachmentsCount, string itemId, int score, IReadOnlyList<string> acl)
+        : base(storageId, path, itemId, string.Empty, acl)
+    {
+        MessageId = messageId;
+        MessageSubject = messageSubject;
+        Sender = sender;
+        SentOn = sentOn;
+        Recipients = recipients;
+        Attachments = attachments;
+        AttachmentsCount = attachmentsCount;
+        Score = score;
+    }
+
     public string? MessageId { get; set; }
     public string? MessageSubject { get; set; }
     public EmailAddress? Sender { get; set; }

@@ -4,6 +4,16 @@ namespace ixvoTra.Sync.Domain.HttpClients.Models;
 
 public class ResultDto<T>
 {
+    public ResultDto()
+    {
+    }
+
+    public ResultDto(T? value)
+    {
+        Value = value;
+    }
+
+
     public List<string>? Errors { get; set; }
     public T? Value { get; set; }
     /// <summary>

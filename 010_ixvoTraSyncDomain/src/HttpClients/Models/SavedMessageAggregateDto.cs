@@ -1,4 +1,3 @@
-using ixvoTra.Sync.Shared.Licenses;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 

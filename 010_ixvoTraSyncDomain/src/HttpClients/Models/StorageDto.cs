@@ -75,12 +75,12 @@ public class StorageDto
     public int FolderDepthToConsider { get; set; }
 
     /// <summary>
-    /// Only Outlook storages yield a root folder path; every other type returns null even when a
+    /// Only file-system storages yield a root folder path; every other type returns null even when a
     /// root folder is set.
     /// </summary>
     public string? GetRootFolderPath()
     {
-        return Type != StorageType.Outlook
+        return Type != StorageType.FileSystem
             ? null
             : RootFolder?.GetRootFolderPath();
     }
