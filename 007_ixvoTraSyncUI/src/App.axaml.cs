@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace ixvoTra.Sync.UI;
 
-public class App : Application
+public class App : Avalonia.Application
 {
     public IServiceProvider? Services { get; set; }
 

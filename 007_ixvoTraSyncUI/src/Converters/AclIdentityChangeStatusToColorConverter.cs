@@ -44,7 +44,7 @@ internal class AclIdentityChangeStatusToColorConverter : IValueConverter
         return changeStatus switch
         {
             AclIdentityChangeStatus.Added => GetBrush(addColor),
-            AclIdentityChangeStatus.Removed => GetBrush(removeColor),
+            AclIdentityChangeStatus.Deleted => GetBrush(removeColor),
             _ => GetBrush(fallbackColor)
         };
     }

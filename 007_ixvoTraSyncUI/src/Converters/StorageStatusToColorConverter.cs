@@ -10,8 +10,8 @@ internal class StorageStatusToColorConverter : IValueConverter
 {
 	public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
 	{
-		// Parameter must hold three colours, online;online-dialog;offline, each a string
-		// Color.Parse accepts.
+		// Parameter must hold three colours, online;offline;undefined, each a string Color.Parse
+		// accepts.
 		if (parameter is not string colors)
 		{
 			return null;
@@ -24,22 +24,22 @@ internal class StorageStatusToColorConverter : IValueConverter
 		}
 
 		var onlineColor = colorParams[0];
-		var onlineDialogColor = colorParams[1];
-		var offlineColor = colorParams[2];
+		var offlineColor = colorParams[1];
+		var undefinedColor = colorParams[2];
 
-		// A value that is not a StorageStatus, including null, shows the offline colour.
+		// A value that is not a StorageStatus, including null, shows the undefined colour.
 		if (value is not StorageStatus storageStatus)
 		{
 			// Color.Parse throws on an unparseable colour string, so a bad parameter fails here
 			// rather than returning null.
-			return new SolidColorBrush(Color.Parse(offlineColor));
+			return new SolidColorBrush(Color.Parse(undefinedColor));
 		}
 
 		return storageStatus switch
 		{
 			StorageStatus.Online => new SolidColorBrush(Color.Parse(onlineColor)),
-			StorageStatus.OnlineDialog => new SolidColorBrush(Color.Parse(onlineDialogColor)),
-			_ => new SolidColorBrush(Color.Parse(offlineColor))
+			StorageStatus.Offline => new SolidColorBrush(Color.Parse(offlineColor)),
+			_ => new SolidColorBrush(Color.Parse(undefinedColor))
 		};
 	}
 

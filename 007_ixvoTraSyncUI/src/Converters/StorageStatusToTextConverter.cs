@@ -22,8 +22,8 @@ internal class StorageStatusToTextConverter : IValueConverter
 			return null;
 		}
 
-		// Parameter holds three labels, online;online-dialog;offline; empty entries are removed,
-		// so an empty label shifts the rest and fails the count.
+		// Parameter holds three labels, online;offline;undefined; empty entries are removed, so an
+		// empty label shifts the rest and fails the count.
 		var colorParams = texts.Split(';', StringSplitOptions.RemoveEmptyEntries);
 		if (colorParams.Length != 3)
 		{
@@ -31,14 +31,14 @@ internal class StorageStatusToTextConverter : IValueConverter
 		}
 
 		var onlineText = colorParams[0];
-		var onlineDialogText = colorParams[1];
-		var offlineText = colorParams[2];
+		var offlineText = colorParams[1];
+		var undefinedText = colorParams[2];
 
 		return status switch
 		{
 			StorageStatus.Online => onlineText,
-			StorageStatus.OnlineDialog => onlineDialogText,
-			_ => offlineText
+			StorageStatus.Offline => offlineText,
+			_ => undefinedText
 		};
 	}
 

@@ -11,8 +11,7 @@ internal class StorageTypeToIconConverter : IValueConverter
 	public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
 	{
 		// Anything that is not a StorageType is shown with the Unknown icon.
-		var storageType = value is StorageType t ? t : StorageType.Unknown;
-		return GetStorageIcon(storageType);
+		return GetStorageIcon(value is StorageType storageType ? Enum.GetName(storageType) : "Unknown");
 	}
 
 	public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
@@ -20,14 +19,14 @@ internal class StorageTypeToIconConverter : IValueConverter
 		throw new NotSupportedException();
 	}
 
-	private object? GetStorageIcon(StorageType storageType)
+	private object? GetStorageIcon(string? storageTypeName)
 	{
 		// Resource key is the enum member name plus "Icon", e.g. Unknown becomes "UnknownIcon";
 		// renaming a member needs a matching resource.
-		var iconResourceKey = $"{Enum.GetName(storageType)}Icon";
+		var iconResourceKey = $"{storageTypeName}Icon";
 		// Null is returned when no application is running or no resource has the key.
-		if (Application.Current is not null &&
-		    Application.Current.TryGetResource(iconResourceKey, null, out var icon))
+		if (Avalonia.Application.Current is not null &&
+		    Avalonia.Application.Current.TryGetResource(iconResourceKey, null, out var icon))
 		{
 			return icon;
 		}

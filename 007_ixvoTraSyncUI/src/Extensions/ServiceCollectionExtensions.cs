@@ -15,7 +15,7 @@ using ixvoTra.Sync.Application.Storages;
 using ixvoTra.Sync.Application.SyncIdentities;
 using ixvoTra.Sync.Application.UIRefresher;
 using ixvoTra.Sync.Application.Versioning;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Domain.Indexing;
 using ixvoTra.Sync.UI.Config;
 using ixvoTra.Sync.UI.Services;

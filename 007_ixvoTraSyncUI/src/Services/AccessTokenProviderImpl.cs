@@ -1,5 +1,5 @@
 using ixvoTra.Sync.Application.OAuth.Providers;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Shared.AccountIntegrations;
 using ixvoTra.Sync.Shared.OAuth.Providers;
 using Google.Protobuf.WellKnownTypes;

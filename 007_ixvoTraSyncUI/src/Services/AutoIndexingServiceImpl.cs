@@ -1,5 +1,5 @@
 using ixvoTra.Sync.Application.Indexing;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using ixvoTra.Sync.Domain.HttpClients.Models;
 using Google.Protobuf.WellKnownTypes;

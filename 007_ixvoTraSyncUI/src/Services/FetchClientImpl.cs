@@ -1,7 +1,7 @@
 using ixvoTra.Sync.Application.HttpClients;
 using ixvoTra.Sync.Application.HttpClients.Models;
 using ixvoTra.Sync.Contracts;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using ixvoTra.Sync.Domain.HttpClients.Models;
 using ixvoTra.Sync.Shared.AccountIntegrations;

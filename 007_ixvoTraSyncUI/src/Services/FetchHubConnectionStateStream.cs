@@ -1,5 +1,5 @@
 using ixvoTra.Sync.Contracts;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using ixvoTra.Sync.Domain.Hubs;
 using Google.Protobuf.WellKnownTypes;
@@ -36,11 +36,11 @@ internal class FetchHubConnectionStateStream(
 
     /// <summary>
     /// Losing the stream usually means the background service is unreachable, so subscribers see
-    /// NotConnected rather than a stale state.
+    /// Disconnected rather than a stale state.
     /// </summary>
     protected override void OnSubscriptionFailed(Exception exception)
     {
         // Disconnected
-        Publish(ConnectionState.NotConnected);
+        Publish(ConnectionState.Disconnected);
     }
 }

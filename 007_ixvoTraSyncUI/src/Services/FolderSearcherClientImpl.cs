@@ -1,5 +1,5 @@
 using ixvoTra.Sync.Contracts;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using ixvoTra.Sync.Domain.Indexing;
 
@@ -44,7 +44,7 @@ internal class FolderSearcherClientImpl : IFolderSearcher
     {
         FolderSearchQueryInputProto input = query.ToProto();
 
-        FolderSearchResultProto result = await _grpcClient.SearchFoldersByQueryAsync(
+        FolderSearchResponseProto result = await _grpcClient.SearchFoldersByQueryAsync(
             input,
             deadline: GrpcClientDefaults.Deadline);
 

@@ -1,6 +1,6 @@
 using ixvoTra.Sync.Application.Settings;
 using ixvoTra.Sync.Contracts;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using ixvoTra.Sync.Domain.OAuth;
 using Google.Protobuf.WellKnownTypes;

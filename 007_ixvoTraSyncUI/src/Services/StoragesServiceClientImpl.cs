@@ -1,7 +1,7 @@
 using ixvoTra.Sync.Application.Storages;
 using ixvoTra.Sync.Domain.HttpClients.Models;
 using ixvoTra.Sync.Contracts;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using ixvoTra.Sync.Contracts.Extensions;
 using Google.Protobuf.WellKnownTypes;
 

@@ -1,5 +1,5 @@
 using ixvoTra.Sync.Application.SyncIdentities;
-using ixvoTra.Sync.Contracts.ConfigurationDistributor;
+using static ixvoTra.Sync.Contracts.ConfigurationDistributor;
 using Google.Protobuf.WellKnownTypes;
 
 namespace ixvoTra.Sync.UI.Services;

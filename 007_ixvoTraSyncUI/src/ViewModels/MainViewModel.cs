@@ -63,7 +63,7 @@ namespace ixvoTra.Sync.UI.ViewModels
             {
                 ConnectionState.Connected => Brushes.Green,
                 ConnectionState.Disconnected => Brushes.Red,
-                ConnectionState.Connecting => Brushes.Yellow,
+                ConnectionState.Reconnecting => Brushes.Yellow,
                 _ => Brushes.Red
             };
         }

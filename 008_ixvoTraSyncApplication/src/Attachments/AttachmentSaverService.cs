@@ -6,6 +6,7 @@ using ixvoTra.Sync.Domain.Indexing;
 using ixvoTra.Sync.Shared;
 using ixvoTra.Sync.Shared.Extensions;
 using ixvoTra.Sync.Shared.OAuth;
+using ixvoTra.Sync.Shared.Storages;
 using Microsoft.Extensions.Logging;
 using MimeKit;
 using System.Runtime.InteropServices;
@@ -44,7 +45,7 @@ internal class AttachmentSaverService(
         CancellationToken cancellationToken)
         where TSaveAttachmentsContext: BaseSaveMessageAttachmentsContext
     {
-        if (!features.Contains(LicenseFeature.SaveEmailAttachment))
+        if (!features.Contains(LicenseFeature.AutoSaveAttachments))
         {
             return;
         }

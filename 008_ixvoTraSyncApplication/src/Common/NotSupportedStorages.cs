@@ -7,5 +7,5 @@ public static class NotSupportedStorages
     /// <summary>
     /// Storage types listed here are not supported by this agent.
     /// </summary>
-    public static readonly IReadOnlyList<StorageType> Types = [StorageType.GoogleDrive];
+    public static readonly IReadOnlyList<StorageType> Types = [StorageType.Google];
 }

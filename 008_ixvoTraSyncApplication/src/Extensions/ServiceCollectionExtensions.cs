@@ -146,12 +146,12 @@ public static class ServiceCollectionExtensions
         services.AddKeyedTransient<ICloudStorageProvider, SharePointStorageProvider>(StorageType.SharePoint);
 
         //odfb
-        services.AddKeyedTransient<ICloudStorageProvider, OneDriveForBusinessStorageProvider>(StorageType.OneDrive);
+        services.AddKeyedTransient<ICloudStorageProvider, OneDriveForBusinessStorageProvider>(StorageType.OneDriveForBusiness);
         // Resolves the same transient instance registered as ICloudStorageProvider under the
         // OneDrive key, so both keyed lookups construct OneDriveForBusinessStorageProvider; the
         // cast throws InvalidCastException if that class stops implementing
         // ISharePointStorageProvider.
-        services.AddKeyedTransient<ISharePointStorageProvider>(StorageType.OneDrive, (s, _) => (ISharePointStorageProvider)s.GetRequiredKeyedService<ICloudStorageProvider>(StorageType.OneDrive));
+        services.AddKeyedTransient<ISharePointStorageProvider>(StorageType.OneDriveForBusiness, (s, _) => (ISharePointStorageProvider)s.GetRequiredKeyedService<ICloudStorageProvider>(StorageType.OneDriveForBusiness));
 
         services.AddKeyedTransient<ICloudStorageProvider, EgnyteStorageProvider>(StorageType.Egnyte);
 
@@ -169,10 +169,11 @@ public static class ServiceCollectionExtensions
         services.AddTransient<ExternalAuthHeaderHandler>();
         services.AddTransient<InstanceIdHeaderHandler>();
 
-        // Refit's default options include a string enum converter; removing it makes enums
-        // serialize as their numeric values for every client built with this serializer.
+        // Refit's default options include a string enum converter (its own type, internal to
+        // Refit, which converts any enum); removing it makes enums serialize as their numeric
+        // values for every client built with this serializer.
         var serializerOptions = Refit.SystemTextJsonContentSerializer.GetDefaultJsonSerializerOptions();
-        var jsonConverter = serializerOptions.Converters.FirstOrDefault(x => x is JsonStringEnumConverter);
+        var jsonConverter = serializerOptions.Converters.FirstOrDefault(x => x.CanConvert(typeof(StorageType)));
 
         if (jsonConverter != null)
         {
@@ -306,6 +307,8 @@ public static class ServiceCollectionExtensions
 
         services.AddSingleton<ISearcher<FolderIndex, FolderSearchResponseItem, FolderSearchQueryInput>>(s => s.GetRequiredService<FolderSearcher>());
         services.AddSingleton<ISearcher<MessageIndex, MessageSearchResponseItem, MessageSearchQueryInput>>(s => s.GetRequiredService<MessageSearcher>());
+        services.AddSingleton<IFolderSearcher>(s => s.GetRequiredService<FolderSearcher>());
+        services.AddSingleton<IMessageSearcher>(s => s.GetRequiredService<MessageSearcher>());
 
         services.AddSingleton<IMailService, MailService>();
         services.AddSingleton<IAttachmentSaverService, AttachmentSaverService>();
@@ -319,16 +322,16 @@ public static class ServiceCollectionExtensions
         // platforms use the portable one.
         if (OperatingSystem.IsWindows())
         {
-            services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, WindowsFSEntriesEnumerator>(StorageType.NetworkFolder);
+            services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, WindowsFSEntriesEnumerator>(StorageType.FileSystem);
         }
         else
         {
-            services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, CrossplatformFSEntriesEnumerator>(StorageType.NetworkFolder);
+            services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, CrossplatformFSEntriesEnumerator>(StorageType.FileSystem);
         }
 
         services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, AutodeskEntriesEnumerator>(StorageType.Autodesk);
         services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, SharePointEntriesEnumerator>(StorageType.SharePoint);
-        services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, OneDriveForBusinessEntriesEnumerator>(StorageType.OneDrive);
+        services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, OneDriveForBusinessEntriesEnumerator>(StorageType.OneDriveForBusiness);
         services.AddKeyedTransient<IEntriesEnumerator<BaseIndex>, EgnyteEntriesEnumerator>(StorageType.Egnyte);
 
         // All strategies are registered under one interface; consumers that take

@@ -45,7 +45,7 @@ internal class FetchHub : IHostedService, IFetchHub
     private IReadOnlyList<IDisposable>? _subscriptions;
     private IDisposable? _storageScanningSubscription;
     private readonly Subject<ConnectionState> _connectionStateSubject = new();
-    private ConnectionState _connectionState = ConnectionState.Closed;
+    private ConnectionState _connectionState = ConnectionState.Disconnected;
 
     public FetchHub(IOptions<ServerConfig> serverOptions,
         IOAuthSettingsService ioAuthSettingsService,
@@ -87,7 +87,7 @@ internal class FetchHub : IHostedService, IFetchHub
         }
 
         var version = _versionService.GetCommonInfo();
-        await _connection.SendAsync(HubMethods.SyncHeartbeat.ToString(), version, Environment.MachineName,
+        await _connection.SendAsync(HubOperations.SyncHeartbeatOperation, version, Environment.MachineName,
             cancellationToken);
     }
 
@@ -119,7 +119,7 @@ internal class FetchHub : IHostedService, IFetchHub
                         {
                             options.AccessTokenProvider = OnAccessTokenRequested;
                             // Automatic reconnect raises Reconnecting and Reconnected, which are
-                            // reported as Connecting and Connected. Closed is raised only after
+                            // reported as Reconnecting and Connected. Closed is raised only after
                             // reconnection gives up or the connection is stopped.
                             options.Headers["X-ixvoTra-Instance-Id"] = instanceId.ToString();
                         })
@@ -129,56 +129,56 @@ internal class FetchHub : IHostedService, IFetchHub
                 _subscriptions =
                 [
                     // Actions
-                    hubConnection.On(HubMethods.GetFolders.ToString(),
+                    hubConnection.On(HubOperations.GetFoldersOperation,
                         (HubQuery<GetFolderQueryDto> data) => _hubHandlers.GetFolders(data)),
-                    hubConnection.On(HubMethods.UploadedMessagesFS.ToString(), _hubHandlers.UploadedMessages),
-                    hubConnection.On(HubMethods.UploadedAttachments.ToString(), _hubHandlers.UploadedAttachments),
-                    hubConnection.On(HubMethods.OpenFolder.ToString(), (string folderId) =>
+                    hubConnection.On(HubOperations.UploadedMessagesFSOperation, _hubHandlers.UploadedMessages),
+                    hubConnection.On(HubOperations.UploadedAttachmentsOperation, _hubHandlers.UploadedAttachments),
+                    hubConnection.On(HubOperations.OpenFolderOperation, (string folderId) =>
                         _hubHandlers.OpenFolder(folderId)),
-                    hubConnection.On(HubMethods.SearchDestinations.ToString(),
+                    hubConnection.On(HubOperations.SearchDestinationsOperation,
                         (HubQuery<SearchResultQuery> data) => _hubHandlers.SearchDestinations(data)),
-                    hubConnection.On(HubMethods.SearchMessages.ToString(),
+                    hubConnection.On(HubOperations.SearchMessagesOperation,
                         (HubQuery<SearchMessagesQueryDto> data) => _hubHandlers.SearchMessages(data)),
-                    hubConnection.On(HubMethods.GetMessage.ToString(), (MessageBaseQuery query) =>
+                    hubConnection.On(HubOperations.GetMessageOperation, (MessageBaseQuery query) =>
                         _hubHandlers.GetMessage(query)),
-                    hubConnection.On(HubMethods.GetAttachmentFile.ToString(),
+                    hubConnection.On(HubOperations.GetAttachmentFileOperation,
                         (MessageAttachmentQuery query) => _hubHandlers.GetAttachmentFile(query)),
-                    hubConnection.On(HubMethods.PrepareMessageAttachment.ToString(),
+                    hubConnection.On(HubOperations.PrepareMessageAttachmentOperation,
                         (MessageAttachmentQuery query) => _hubHandlers.PrepareMessageAttachment(query)),
-                    hubConnection.On(HubMethods.GetMessageAttachments.ToString(),
+                    hubConnection.On(HubOperations.GetMessageAttachmentsOperation,
                         (MessageBaseQuery query) => _hubHandlers.GetMessageAttachments(query)),
-                    hubConnection.On(HubMethods.GetMessageAttachmentChunk.ToString(),
+                    hubConnection.On(HubOperations.GetMessageAttachmentChunkOperation,
                         (MessageAttachmentChunkQuery query) => _hubHandlers.GetMessageAttachmentChunk(query)),
-                    hubConnection.On(HubMethods.ReleaseMessageAttachments.ToString(), (Guid messageId) => _hubHandlers.ReleaseMessageAttachments(messageId)),
-                    hubConnection.On(HubMethods.CreateDraftMessage.ToString(),
+                    hubConnection.On(HubOperations.ReleaseMessageAttachmentsOperation, (Guid messageId) => _hubHandlers.ReleaseMessageAttachments(messageId)),
+                    hubConnection.On(HubOperations.CreateDraftMessageOperation,
                         (CreateDraftMessageQuery query) => _hubHandlers.CreateDraftMessage(query)),
-                    hubConnection.On(HubMethods.DownloadMessageContent.ToString(),
+                    hubConnection.On(HubOperations.DownloadMessageContentOperation,
                         (MessageBaseQuery query) => _hubHandlers.DownloadMessageContent(query)),
-                    hubConnection.On(HubMethods.GetLogFileName.ToString(), _hubHandlers.GetLogFileName),
-                    hubConnection.On(HubMethods.DownloadLog.ToString(), _hubHandlers.DownloadLog),
-                    hubConnection.On(HubMethods.GetMessageDownloadUrl.ToString(),
+                    hubConnection.On(HubOperations.GetLogFileNameOperation, _hubHandlers.GetLogFileName),
+                    hubConnection.On(HubOperations.DownloadLogOperation, _hubHandlers.DownloadLog),
+                    hubConnection.On(HubOperations.GetMessageDownloadUrlOperation,
                         (MessageBaseQuery query) => _hubHandlers.GetMessageDownloadUrl(query)),
-                    hubConnection.On(HubMethods.GetMessageForPrint.ToString(),
+                    hubConnection.On(HubOperations.GetMessageForPrintOperation,
                         (MessageBaseQuery query) => _hubHandlers.GetMessageForPrint(query)),
-                    hubConnection.On(HubMethods.HandleStorageSubscriptionEvents.ToString(),
+                    hubConnection.On(HubOperations.HandleStorageSubscriptionEventsOperation,
                         ((List<StorageSubscriptionEventDto> parameter) =>
                             _hubHandlers.HandleStorageSubscriptionEvents(parameter))),
-                    hubConnection.On(HubMethods.RefreshStorages.ToString(), _hubHandlers.RefreshStorages),
-                    hubConnection.On(HubMethods.OnIntegrationLocked.ToString(),
+                    hubConnection.On(HubOperations.RefreshStoragesOperation, _hubHandlers.RefreshStorages),
+                    hubConnection.On(HubOperations.OnIntegrationLockedOperation,
                         (IntegrationLockedEvent arg) => _hubHandlers.OnIntegrationLocked(arg)),
-                    hubConnection.On(HubMethods.GetWindowsUserSid.ToString(),
+                    hubConnection.On(HubOperations.GetWindowsUserSidOperation,
                         (WindowsUserSidQuery query) => _hubHandlers.GetWindowsUserSid(query)),
                     
-                    hubConnection.On(HubMethods.GetSyncMessageEvents.ToString(),
+                    hubConnection.On(HubOperations.GetSyncMessageEventsOperation,
                         (GetRecentEventsDto args) => _syncMessageEventRepository.GetAllAsync(args, cancellationToken)),
-                    hubConnection.On(HubMethods.GetSyncMessageEventsPage.ToString(),
+                    hubConnection.On(HubOperations.GetSyncMessageEventsPageOperation,
                         (GetRecentEventsPageDto args) => _syncMessageEventRepository.GetPageAsync(args, cancellationToken)),
-                    hubConnection.On(HubMethods.GetStatisticsForEvents.ToString(), 
+                    hubConnection.On(HubOperations.GetStatisticsForEventsOperation, 
                         (GetStatisticEventsDto args) => _syncMessageEventRepository.GetStatisticAsync(
                             args.UserIds, args.Today, cancellationToken)),
-                    hubConnection.On(HubMethods.ReindexPath.ToString(),
+                    hubConnection.On(HubOperations.ReindexPathOperation,
                         (ReindexPathRequest request) => _hubHandlers.ReindexPath(request)),
-                    hubConnection.On(HubMethods.GetStorageScanningState.ToString(),
+                    hubConnection.On(HubOperations.GetStorageScanningStateOperation,
                         (Guid storageOrIntegrationId) => _hubHandlers.GetStorageScanningState(storageOrIntegrationId))
                 ];
 
@@ -219,7 +219,7 @@ internal class FetchHub : IHostedService, IFetchHub
                 // If the start fails, the scanning subscription created above is disposed so it
                 // does not keep running for a connection that never opened.
                 UnsubscribeFromStorageScanning();
-                SetConnectionStateAndNotify(ConnectionState.Closed);
+                SetConnectionStateAndNotify(ConnectionState.Disconnected);
             }
         }
     }
@@ -238,7 +238,7 @@ internal class FetchHub : IHostedService, IFetchHub
             }
 
             // The event handlers are detached before StopAsync, so the intentional stop does not
-            // also raise Closed and publish Closed twice. The state is published once below, and
+            // also raise Closed and publish Disconnected twice. The state is published once below, and
             // only if stopping succeeds.
             _connection.Closed -= ConnectionOnClosed;
             _connection.Reconnected -= ConnectionOnReconnected;
@@ -255,7 +255,7 @@ internal class FetchHub : IHostedService, IFetchHub
                 }
 
                 await _connection.StopAsync(cancellationToken).ConfigureAwait(false);
-                SetConnectionStateAndNotify(ConnectionState.Closed);
+                SetConnectionStateAndNotify(ConnectionState.Disconnected);
             }
             catch (Exception exception)
             {
@@ -310,7 +310,7 @@ internal class FetchHub : IHostedService, IFetchHub
                 ? "Connection with server lost: " + arg.Message
                 : "Connection with server lost without any error",
             nameof(ConnectionOnReconnecting));
-        SetConnectionStateAndNotify(ConnectionState.Connecting);
+        SetConnectionStateAndNotify(ConnectionState.Reconnecting);
         return Task.CompletedTask;
     }
 
@@ -328,7 +328,7 @@ internal class FetchHub : IHostedService, IFetchHub
                 ? "Hub connection was closed: " + arg.Message
                 : "Hub connection was closed without any error",
             nameof(ConnectionOnClosed));
-        SetConnectionStateAndNotify(ConnectionState.Closed);
+        SetConnectionStateAndNotify(ConnectionState.Disconnected);
         return Task.CompletedTask;
     }
 
@@ -368,12 +368,12 @@ internal class FetchHub : IHostedService, IFetchHub
         {
             UserId = userProfile.Id,
             StorageId = state.StorageId,
-            EventType = state.IsScanning ? StorageScanEventType.ScanStarted : StorageScanEventType.ScanEnded
+            EventType = state.IsScanning ? StorageScanEventType.Started : StorageScanEventType.Stopped
         };
         
         // The event type in the payload and the hub method name are both chosen from IsScanning,
         // so they always agree.
-        var method  = state.IsScanning ? HubMethods.OnStorageScanStarted.ToString() : HubMethods.OnStorageScanStopped.ToString();
+        var method  = state.IsScanning ? HubOperations.OnStorageScanStartedOperation : HubOperations.OnStorageScanStoppedOperation;
         await connection.SendAsync(method, scan, cancellationToken);
     }
 }

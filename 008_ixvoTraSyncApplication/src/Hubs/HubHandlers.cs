@@ -142,14 +142,14 @@ internal class HubHandlers : IHubHandlers
     {
         _logger.Info($"Received UploadedMessagesFS", nameof(UploadedMessages));
 
-        _ = _mailSaverService.ScheduleSaveEmailsAsync();
+        _mailSaverService.ScheduleSaveEmailsAsync();
     }
 
     public void UploadedAttachments()
     {
         _logger.Info($"Received UploadedAttachments", nameof(UploadedAttachments));
 
-        _ = _mailSaverService.ScheduleSaveAttachmentsAsync();
+        _mailSaverService.ScheduleSaveAttachmentsAsync();
     }
 
     public void OpenFolder(string path)
@@ -435,7 +435,7 @@ internal class HubHandlers : IHubHandlers
     {
         _logger.Info($"Received HandleStorageSubscriptionEvents", nameof(HandleStorageSubscriptionEvents));
 
-        _ = _storageSubscriptionService.HandleEvents(events);
+        _storageSubscriptionService.HandleEvents(events);
     }
 
     public Task RefreshStorages()

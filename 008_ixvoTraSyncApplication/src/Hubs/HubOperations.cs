@@ -67,4 +67,8 @@ internal static class HubOperations
     public const string ReindexPathOperation = "ReindexPath";
 
     public const string GetStorageScanningStateOperation = "GetStorageScanningState";
+
+    public const string OnStorageScanStartedOperation = "OnStorageScanStarted";
+
+    public const string OnStorageScanStoppedOperation = "OnStorageScanStopped";
 }

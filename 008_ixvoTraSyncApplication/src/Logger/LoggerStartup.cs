@@ -22,7 +22,7 @@ namespace ixvoTra.Sync.Application.Logger
                 .Enrich.WithThreadId()
                 .Enrich.With<LogLevelEnricher>()
                 .WriteTo.Async(c => c.File(
-                        outputTemplate: new LogTemplate(),
+                        formatter: new LogTemplate(),
                         path: logFilePath,
                         shared: false,
                         rollingInterval: rollingInterval,

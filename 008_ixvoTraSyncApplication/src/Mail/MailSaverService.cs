@@ -308,7 +308,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
         {
             switch (saveMessageDto.TypeUploader)
             {
-                case TypeUploader.BravoVia:
+                case TypeUploader.Auto:
                     List<RoutingOutput> routingOutputs = await GetRoutingOutputs(saveMessageDto, rules, features);
                     if (!ValidateRoutingOutputs(routingOutputs))
                         return BuildResult(filed, path, filingRuleMatches);
@@ -419,7 +419,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
                                     folder.StorageId,
                                     saveMessageDto.MessageId,
                                     saveMessageDto.MessageSubject,
-                                    TypeUploader.BravoVia, filed, path);
+                                    TypeUploader.Auto, filed, path);
                             }
                         }
                     }
@@ -487,7 +487,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
                                     saveMessageDto.StorageId.Value,
                                     saveMessageDto.MessageId,
                                     saveMessageDto.MessageSubject,
-                                    TypeUploader.Zaltevik, filed,
+                                    TypeUploader.Manual, filed,
                                     messageFolderPath);
                             }
                         }
@@ -507,7 +507,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
         catch (Exception e)
         {
             _logger.Error(e);
-            if (saveMessageDto.TypeUploader == TypeUploader.Zaltevik)
+            if (saveMessageDto.TypeUploader == TypeUploader.Manual)
                 return BuildResult(filed, path, filingRuleMatches, UploadResultStatus.Error);
         }
 

@@ -40,7 +40,7 @@ internal class MailService : IMailService
             var signatureOptions = new SignatureBuilderOptions { InsertSubjectTitle = false, InsertInput = true, InsertLogo = false, InsertDividingLine = true };
             var parser = _fileParserFactory.GetParser(query.Path);
 
-            if (query.StorageType == StorageType.LocalStorage)
+            if (query.StorageType == StorageType.FileSystem)
             {
                 var draftMessage = await parser.CreateDraftMessage(query.Path, query.RespondType, signatureOptions, cancellationToken);
                 return await _graphClient.CreateDraftMessage(draftMessage, query.OutlookToken);
@@ -74,7 +74,7 @@ internal class MailService : IMailService
         try
         {
             var parser = _fileParserFactory.GetParser(query.Path);
-            if (query.StorageType == StorageType.LocalStorage)
+            if (query.StorageType == StorageType.FileSystem)
             {
                 return await parser.GetAttachmentAsync(query.Path, query.FileName, cancellationToken);
             }
@@ -106,7 +106,7 @@ internal class MailService : IMailService
         try
         {
             var parser = _fileParserFactory.GetParser(query.Path);
-            if (query.StorageType == StorageType.LocalStorage)
+            if (query.StorageType == StorageType.FileSystem)
             {
                 return await parser.GetAttachmentsAsync(query.Path, cancellationToken);
             }
@@ -137,7 +137,7 @@ internal class MailService : IMailService
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        if (query.StorageType == StorageType.LocalStorage)
+        if (query.StorageType == StorageType.FileSystem)
         {
             return new FileStream(
                 query.Path,
@@ -183,7 +183,7 @@ internal class MailService : IMailService
             var signatureOptions = new SignatureBuilderOptions { InsertSubjectTitle = true, InsertInput = false, InsertLogo = true, InsertDividingLine = true };
             var parser = _fileParserFactory.GetParser(query.Path);
 
-            if (query.StorageType == StorageType.LocalStorage)
+            if (query.StorageType == StorageType.FileSystem)
             {
                 var draftMessage = await parser.CreateDraftMessage(query.Path, RespondType.None, signatureOptions, cancellationToken);
                 return draftMessage.Body?.Content != null ? new MessageDto(draftMessage.Body.Content) : null;
@@ -238,7 +238,7 @@ internal class MailService : IMailService
 
     public async Task<FileInfoDto?> GetMessageDownloadUrl(MessageBaseQuery query)
     {
-        if (query.StorageType == StorageType.LocalStorage)
+        if (query.StorageType == StorageType.FileSystem)
         {
             _logger.Warning($"Failed to get message download url. StorageType: \"{query.StorageType}\" is not supported. MessagePath: \"{query.Path}\"");
             return null;

@@ -621,6 +621,29 @@ internal sealed partial class WindowsDirectoryAclResolver(
         return principal;
     }
 
+    /// <summary>
+    /// Null when the SID is not found in the context or the context cannot be reached (e.g. no
+    /// domain).
+    /// </summary>
+    private TPrincipal? TryFindPrincipalBySid<TPrincipal>(ContextType contextType, string sid)
+        where TPrincipal : Principal
+    {
+        try
+        {
+            return _windowsAccountManagement.FindPrincipalBySid(contextType, sid) as TPrincipal;
+        }
+        catch (Exception exception) when (exception is
+            PrincipalServerDownException or PrincipalOperationException or System.Runtime.InteropServices.COMException)
+        {
+            _logger.Error(
+                exception,
+                $"Failed to find principal. ContextType: \"{contextType}\", Sid: \"{sid}\"",
+                nameof(TryFindPrincipalBySid));
+
+            return null;
+        }
+    }
+
     private bool IsEveryoneAccessSidTypes(SecurityIdentifier sid)
     {
         // Only the World SID is treated as everyone; authenticated users and similar groups are

@@ -20,7 +20,7 @@ internal class AdvancedStrategy : BaseRuleRoutingStrategy
 		_searcherFactory = searcherFactory;
 	}
 
-	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.Pattern;
+	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.PatternRule;
 
 	public override RoutingOutput Execute(SaveMessageDto saveMessageDto, PathRuleDto rule)
 	{

@@ -22,7 +22,7 @@ internal class BasicWordMatchStrategy : BaseRuleRoutingStrategy
 		_searcherFactory = searcherFactory;
 	}
 
-	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.StorageFolderKeyword;
+	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.BasicWordMatchRule;
 
 	public override RoutingOutput Execute(SaveMessageDto saveMessageDto, PathRuleDto rule)
 	{

@@ -24,7 +24,7 @@ internal partial class BracketsContentStrategy : BaseRuleRoutingStrategy
 	[GeneratedRegex("(?<=\\[).+?(?=\\])", RegexOptions.IgnoreCase, "ru-RU")]
 	private static partial Regex BracketsRegex();
 
-	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.TextWithinBrackets;
+	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.BracketRule;
 
 	/// <summary>
 	/// Handles bracket rules: each bracketed piece of the subject is searched separately as a
@@ -48,7 +48,7 @@ internal partial class BracketsContentStrategy : BaseRuleRoutingStrategy
 			string bracketText = matches.Value;
 
 			// Search for the folder that matches the bracketed text
-			foreach (var folder in folderSearcher.SearchByName(new(bracketText, rule.StorageId), RulesHelpers.IsExactMatch(rule.MatchType)))
+			foreach (var folder in folderSearcher.SearchByName(new Domain.Indexing.FilterRequestOptions(bracketText, rule.StorageId), RulesHelpers.IsExactMatch(rule.MatchType)))
 			{
 				output.DestinationFolders.Add(folder);
 				output.FileMatches.Add(folder.Name);

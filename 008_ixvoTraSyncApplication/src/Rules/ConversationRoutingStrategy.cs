@@ -25,7 +25,7 @@ internal class ConversationRoutingStrategy : IConversationRoutingStrategy
 
 		// Without the Conversation license feature, an empty output is returned and no index is
 		// searched.
-		if (!features.Contains(LicenseFeature.Conversation))
+		if (!features.Contains(LicenseFeature.ConversationFiling))
 		{
 			return Task.FromResult(output);
 		}

@@ -20,7 +20,7 @@ internal class EmailAddressMatchStrategy : BaseRuleRoutingStrategy
 		_searcherFactory = searcherFactory;
 	}
 
-	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.EmailAddress;
+	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.EmailAddressMatchRule;
 
 	public override RoutingOutput Execute(SaveMessageDto saveMessageDto, PathRuleDto rule)
 	{

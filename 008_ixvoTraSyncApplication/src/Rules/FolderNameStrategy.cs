@@ -20,7 +20,7 @@ internal class FolderNameStrategy : BaseRuleRoutingStrategy
 		_searcherFactory = searcherFactory;
 	}
 
-	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.FolderName;
+	public override bool IsApplicable(PathRuleDto rule) => rule.Type == PathRuleUserOptionType.FolderNameRule;
 
 	public override RoutingOutput Execute(SaveMessageDto saveMessageDto, PathRuleDto rule)
 	{
@@ -38,7 +38,7 @@ internal class FolderNameStrategy : BaseRuleRoutingStrategy
 			var folderSearcher = _searcherFactory.GetFolderSearcher();
 
 			// Exact matching is forced here, whatever match type the rule sets.
-			foreach (var folder in folderSearcher.SearchByName(new(saveMessageDto.SourceFolderName, rule.StorageId), true))
+			foreach (var folder in folderSearcher.SearchByName(new Domain.Indexing.FilterRequestOptions(saveMessageDto.SourceFolderName, rule.StorageId), true))
 			{
 				output.DestinationFolders.Add(folder);
 				output.FileMatches.Add(folder.Name);

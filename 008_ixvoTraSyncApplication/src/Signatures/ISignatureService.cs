@@ -1,5 +1,5 @@
 using MimeKit;
-using MsgReader.Outlook.Storage;
+using static MsgReader.Outlook.Storage;
 
 using ixvoTra.Sync.Application.HttpClients.Models.Graph;
 

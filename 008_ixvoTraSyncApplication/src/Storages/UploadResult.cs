@@ -15,6 +15,12 @@ public partial class UploadResult<T>
     {
     }
 
+    public UploadResult(T value, UploadResultStatus status)
+    {
+        Value = value;
+        Status = status;
+    }
+
     public T? Value { get; set; }
 
     public UploadResultStatus Status { get; set; }

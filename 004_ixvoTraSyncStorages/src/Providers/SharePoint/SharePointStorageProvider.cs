@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using ixvoTra.Sync.Domain.Acl;
-using ixvoTra.Sync.Domain.FileStorage;
 using ixvoTra.Sync.Storages.HttpClients;
 using ixvoTra.Sync.Shared.HttpClients;
 

@@ -45,7 +45,7 @@ public class AclIdentityModel
     {
         get
         {
-            if (storageType is StorageType.OneDrive && !string.IsNullOrWhiteSpace(Name))
+            if (storageType is StorageType.OneDriveForBusiness && !string.IsNullOrWhiteSpace(Name))
             {
                 return Name;
             }

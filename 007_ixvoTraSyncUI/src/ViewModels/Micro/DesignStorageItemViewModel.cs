@@ -23,6 +23,6 @@ public class DesignStorageItemViewModel : StorageItemViewModel
         IsOwnStorage = true;
         OwnerUser = "testuser";
         WebUrl = string.Empty;
-        StorageType = StorageType.WindowsFileSystem;
+        StorageType = StorageType.FileSystem;
     }
 }

@@ -121,7 +121,7 @@ internal partial class LocationItemViewModel : ViewModelBase
             AclItems.Add(new AclIdentityModel(null, null)
             {
                 Id = user,
-                Status = AclIdentityChangeStatus.KeepAccess
+                Status = AclIdentityChangeStatus.Unchanged
             });
         }
     }
@@ -157,16 +157,15 @@ internal partial class LocationItemViewModel : ViewModelBase
                 }
 
                 var storageDescriptor = new StorageDescriptor(
-                    id: storageId,
+                    storageId: storageId,
                     storageType: storage.Type,
                     itemId: LocationItemModel.ItemId,
-                    driveId: null,
                     serviceEndpoint: storage.ServiceEndpoint);
 
                 AclResult result;
                 // Local folders are read from the file system ACL of Path; every other storage
                 // type goes to the cloud provider.
-                if (storage.Type == StorageType.WindowsFileSystem)
+                if (storage.Type == StorageType.FileSystem)
                 {
                     result = directoryAclResolver.ReadAcl(Path);
                 }
@@ -183,7 +182,7 @@ internal partial class LocationItemViewModel : ViewModelBase
 
                 // Owner identity: the Windows user SID for local storage, otherwise the
                 // integration profile id.
-                var ownerIdentityId = storage.Type == StorageType.WindowsFileSystem
+                var ownerIdentityId = storage.Type == StorageType.FileSystem
                     ? storage.WindowsUserSid
                     : storage.IntegrationProfileId;
 
@@ -207,8 +206,8 @@ internal partial class LocationItemViewModel : ViewModelBase
                         Email = identity.Email,
                         Name = identity.Name,
                         Status = isInFolderAcl
-                            ? AclIdentityChangeStatus.KeepAccess
-                            : AclIdentityChangeStatus.GiveAccess,
+                            ? AclIdentityChangeStatus.Unchanged
+                            : AclIdentityChangeStatus.Added,
                         PermissionLevels = identity.PermissionLevels.ToHashSet(),
                     });
                 }
@@ -217,7 +216,7 @@ internal partial class LocationItemViewModel : ViewModelBase
                 // record {a,b}, current {b,c} gives b kept, c added, a removed.
                 updatedItems.AddRange(folderAclSet
                     .Except(resultIdentityIds, StringComparer.OrdinalIgnoreCase)
-                    .Select(id => new AclIdentityModel(ownerIdentityId, storage.Type) { Id = id, Email = null, Status = AclIdentityChangeStatus.RemovedAccess }));
+                    .Select(id => new AclIdentityModel(ownerIdentityId, storage.Type) { Id = id, Email = null, Status = AclIdentityChangeStatus.Deleted }));
 
                 // Replaced only after the whole list is built, so a failed fetch leaves the
                 // previous items in place.

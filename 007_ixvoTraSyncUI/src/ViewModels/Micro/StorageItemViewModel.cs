@@ -28,10 +28,10 @@ public partial class StorageItemViewModel : ViewModelBase
 {
     public Guid Id { get; }
     [ObservableProperty]
-    public partial IndexingMode IndexingMode { get; set; } = IndexingMode.Short;
+    public partial IndexingMode IndexingMode { get; set; } = IndexingMode.Partial;
     public IReadOnlyList<IndexingModeOption> IndexingModeOptions { get; } =
     [
-        new IndexingModeOption("Partial scan", IndexingMode.Short),
+        new IndexingModeOption("Partial scan", IndexingMode.Partial),
         new IndexingModeOption("Full scan", IndexingMode.Full)
     ];
     [ObservableProperty] public partial string Name { get; set; }

@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using ixvoTra.Sync.Application.Indexing.Searchers;
 using ixvoTra.Sync.Domain.Indexing;
@@ -76,7 +77,9 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
             this.QuerySubject
                 .Select(query => new FolderSearchQueryInput { Query = query })
                 .SwitchSelect(query => Observable.FromAsync(() => searcherFactory.GetFolderSearcher().SearchByQuery(query)))
-                .Subscribe(result =>
+                // Results arrive on a pool thread; Folders is bound to the view, so it is changed on
+                // the UI thread.
+                .Subscribe(result => Dispatcher.UIThread.Post(() =>
                 {
                     // Cleared again because the setter's clear may have run before an earlier
                     // result arrived.
@@ -87,7 +90,7 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
                     {
                         this.Folders.Add(folder);
                     }
-                });
+                }));
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using ixvoTra.Sync.Application.Indexing.Searchers;
 using ixvoTra.Sync.Domain.Indexing;
@@ -68,11 +69,13 @@ internal partial class MessageSearchViewModel : PageViewModel
                             {
                                  Text       = query,
                                  SortField  = "score",
-                                 SortOrder  = SortOrder.Descending
+                                 SortOrder  = SortOrder.Desc
                             })
            .SwitchSelect(query => Observable.FromAsync(() => searcherFactory.GetMessageSearcher().SearchByQuery(query)))
            .Select(result => result.Items.OfType<MessageSearchResponseItem>())
-           .Subscribe(result =>
+           // Results arrive on a pool thread; Messages is bound to the view, so it is changed on the
+           // UI thread.
+           .Subscribe(result => Dispatcher.UIThread.Post(() =>
                       {
                           // Each result batch replaces the list instead of being appended to it.
                           Messages.Clear();
@@ -84,9 +87,10 @@ internal partial class MessageSearchViewModel : PageViewModel
                           {
                               Messages.Add(item);
                           }
-                      });
+                      }));
 
-        // Selecting another message drops the pending load for the previous one.
+        // Selecting another message drops the pending load for the previous one. A failed load is
+        // caught inside its own inner observable, so later selections still load.
         MessageBodySubject.SwitchSelect(vm =>
                                  {
                                      return Observable.FromAsync(()=>
@@ -95,14 +99,14 @@ internal partial class MessageSearchViewModel : PageViewModel
                                                                      // handler below clears it on the current selection.
                                                                      vm.IsLoading = true;
                                                                      return searcherFactory.GetMessageSearcher().GetMessage(vm.StorageId, vm.Path, null);
-                                                                 });
+                                                                 })
+                                                      .Catch<MessageDto, Exception>(ex =>
+                                                                                    {
+                                                                                        logger.Error(ex);
+                                                                                        return Observable.Empty<MessageDto>();
+                                                                                    });
                                  })
-                          .Catch<MessageDto, Exception>(ex =>
-                                                        {
-                                                            logger.Error(ex);
-                                                            return Observable.Empty<MessageDto>();
-                                                        })
-                          .Subscribe(dto =>
+                          .Subscribe(dto => Dispatcher.UIThread.Post(() =>
                                      {
                                          if (_selectedMessage is null)
                                          {
@@ -115,7 +119,7 @@ internal partial class MessageSearchViewModel : PageViewModel
                                              _selectedMessage.Body = dto.Body;
                                          }
                                          _selectedMessage.IsLoading = false;
-                                     });
+                                     }));
     }
 
     private string _query = string.Empty;

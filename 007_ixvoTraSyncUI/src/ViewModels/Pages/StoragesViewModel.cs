@@ -201,7 +201,7 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
                 }
 
                 UserProfile userProfile =
-                    await profileService.GetUserProfileAsync(refreshCache: false, cancellationToken);
+                    await profileService.GetUserProfileAsync(refresh: false, cancellationToken);
 
                 if (userProfile == null)
                 {
@@ -381,7 +381,7 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
                 }
 
                 UserProfile userProfile =
-                    await profileService.GetUserProfileAsync(refreshCache: false, cancellationToken)
+                    await profileService.GetUserProfileAsync(refresh: false, cancellationToken)
                     ?? throw new Exception("User profile was null");
 
                 // The new storage is tied to this installation's instance id and created for the
@@ -423,14 +423,14 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
                 // then folders.
                 await scanningService.Scan(
                             new StorageScanKey(createdStorage.Id, ScanMode.Messages),
-                            ScanType.AutomaticScan,
-                            IndexingMode.Intelligent,
+                            ScanType.Auto,
+                            IndexingMode.Partial,
                             CancellationToken.None);
 
                 await scanningService.Scan(
                             new StorageScanKey(createdStorage.Id, ScanMode.Folders),
-                            ScanType.AutomaticScan,
-                            IndexingMode.Intelligent,
+                            ScanType.Auto,
+                            IndexingMode.Partial,
                             CancellationToken.None);
 
                 // Closing the dialog also clears the path, and it only happens on success. On any

@@ -8,26 +8,18 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Markup.Xaml;
-using ixvoTra.Sync.UI.Infrastructure;
-using ixvoTra.Sync.UI.Infrastructure.Storages;
 using ixvoTra.Sync.UI.ViewModels.Pages;
-using ixvoTra.Sync.UI.ViewModels.Storages;
 
 namespace ixvoTra.Sync.UI.Views.Pages;
 
 public partial class LocationItemInfoView : UserControl
 {
     /// <summary>
-    /// Converter parameter for the ChangeStatus background binding: three semicolon-separated
+    /// Converter parameter for the Status background binding: three semicolon-separated
     /// entries, two color brushes and "Unset". The converter chooses among them, so the count and
     /// order must match what it expects.
     /// </summary>
     private const string AclRowBackgroundColors = "#99223F2A;#994A2323;Unset";
-
-    public LocationItemInfoView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     /// <summary>
     /// Builds one ACL row as a three-column grid. The SharedSizeGroup names align the Auto columns
@@ -81,9 +73,9 @@ public partial class LocationItemInfoView : UserControl
             Width = 4,
             Background = Brush.Parse("#993B82F6")
         };
-        // The marker sits in the Auto column, so when IsHighlighted is false it collapses to zero
+        // The marker sits in the Auto column, so when IsCurrentUser is false it collapses to zero
         // width and the content shifts left by 4 pixels.
-        marker.Bind(Visual.IsVisibleProperty, new Binding("IsHighlighted"));
+        marker.Bind(Visual.IsVisibleProperty, new Binding("IsCurrentUser"));
         layout.Children.Add(marker);
 
         var content = new Grid
@@ -103,10 +95,10 @@ public partial class LocationItemInfoView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 400
         };
-        value.Bind(TextBlock.TextProperty, new Binding("ProfileId"));
+        value.Bind(TextBlock.TextProperty, new Binding("DisplayId"));
         value.Classes.Add("tableValue");
         content.Children.Add(value);
-        content.Children.Add(CreateCopyButton("ProfileId"));
+        content.Children.Add(CreateCopyButton("Id"));
 
         layout.Children.Add(content);
         cell.Child = layout;
@@ -157,12 +149,12 @@ public partial class LocationItemInfoView : UserControl
             MaxWidth = 320,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel?>(BuildAclLevelsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAclLevelItem())
+            ItemsPanel = AclLevelsPanelTemplate,
+            ItemTemplate = AclLevelBadgeTemplate
         };
         levels.Classes.Add("aclLevelsList");
-        levels.Bind(ItemsControl.ItemsSourceProperty, new Binding("Levels"));
-        levels.Bind(Visual.IsVisibleProperty, new Binding("HasLevels"));
+        levels.Bind(ItemsControl.ItemsSourceProperty, new Binding("PermissionLevels"));
+        levels.Bind(Visual.IsVisibleProperty, new Binding("HasPermissionLevels"));
         content.Children.Add(levels);
 
         var noLevels = new TextBlock
@@ -171,9 +163,9 @@ public partial class LocationItemInfoView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         noLevels.Classes.Add("tableValue");
-        // The "!" prefix negates HasLevels, so exactly one of the list and the dash is visible for
-        // a given row.
-        noLevels.Bind(Visual.IsVisibleProperty, new Binding("!HasLevels"));
+        // The "!" prefix negates HasPermissionLevels, so exactly one of the list and the dash is
+        // visible for a given row.
+        noLevels.Bind(Visual.IsVisibleProperty, new Binding("!HasPermissionLevels"));
         content.Children.Add(noLevels);
 
         cell.Child = content;
@@ -181,7 +173,7 @@ public partial class LocationItemInfoView : UserControl
     }
 
     /// <summary>
-    /// Every cell binds its own background to ChangeStatus, so the three cells of a row are always
+    /// Every cell binds its own background to Status, so the three cells of a row are always
     /// colored by the same status.
     /// </summary>
     private Border CreateAclCell(int column, string cellClass, Thickness borderThickness)
@@ -195,7 +187,7 @@ public partial class LocationItemInfoView : UserControl
         cell.Classes.Add("aclRow");
         // The converter is looked up once, at the moment the cell is built. If the resource is
         // missing, the cast yields null and the binding runs without a converter.
-        cell.Bind(Border.BackgroundProperty, new Binding("ChangeStatus")
+        cell.Bind(Border.BackgroundProperty, new Binding("Status")
         {
             Converter = (IValueConverter?)this.FindResource("AclIdentityChangeStatusToColorConverter"),
             ConverterParameter = AclRowBackgroundColors

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using CommunityToolkit.Mvvm.Input;
 using ixvoTra.Sync.UI.ViewModels.Pages;
-using ixvoTra.Sync.UI.ViewModels.Pages.Search;
 using Microsoft.Extensions.DependencyInjection;
 using TheArtOfDev.HtmlRenderer.Avalonia;
 

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using ixvoTra.Sync.UI.ViewLocators;
 using ixvoTra.Sync.UI.ViewModels;
 using ixvoTra.Sync.UI.Views.Pages;
 

@@ -52,7 +52,7 @@ internal class AutodeskEntriesEnumerator(
 
         AutodeskItemType? rootType = rootId?.Type;
 
-        if (rootType == AutodeskItemType.Hub)
+        if (rootType == AutodeskItemType.Hubs)
         {
             await foreach (StorageItemEntry project in _autodeskStorageProvider.EnumerateProjects(descriptor, cancellationToken))
             {

@@ -25,7 +25,7 @@ internal class EntriesEnumeratorFactory(IServiceScopeFactory serviceScopeFactory
 
         // Configured e-mail folder paths are fetched only for unscoped cloud scans; local drives
         // and path-scoped scans get an empty list.
-        if (!scanOptions.IsPathScoped && scanOptions.StorageType is not StorageType.LocalDrive)
+        if (!scanOptions.IsPathScoped && scanOptions.StorageType is not StorageType.FileSystem)
         {
             var fetchClient = scope.ServiceProvider.GetRequiredService<Application.HttpClients.IFetchClient>();
             emailFolderPaths = await fetchClient.GetCloudStorageFolderPathsOptionByStorageId(scanOptions.StorageId);

@@ -1,5 +1,3 @@
-using ixvoTra.Sync.Shared.Abstractions;
-
 namespace ixvoTra.Sync.Application.Indexing.Enumerators;
 
 public class StorageFileEntry : BaseStorageEntry

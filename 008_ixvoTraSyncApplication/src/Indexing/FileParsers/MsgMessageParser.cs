@@ -60,7 +60,7 @@ public class MsgMessageParser(
 			stream.Seek(0, SeekOrigin.Begin);
 
 			// The Message does not own the stream, so the finally block below is what releases it.
-			using var msgMessage = new Message(stream, FileAccess.Read, ownStream: false);
+			using var msgMessage = new Message(stream, FileAccess.Read, leaveStreamOpen: true);
 			return await GetHtmlBodyWithEmbeddedAttachmentsImpl(msgMessage, regex, htmlBody);
 		}
 		finally
@@ -96,7 +96,7 @@ public class MsgMessageParser(
 		// seekable stream.
 		stream.Seek(0, SeekOrigin.Begin);
 
-		using var msg = new Message(stream, FileAccess.Read, ownStream: false);
+		using var msg = new Message(stream, FileAccess.Read, leaveStreamOpen: true);
 
 		return Parse(msg, urlPath, storageId, createdAt, itemId, acl);
 	}
@@ -118,7 +118,7 @@ public class MsgMessageParser(
 	{
 		stream.Seek(0, SeekOrigin.Begin);
 
-		using var msg = new Message(stream, FileAccess.Read, ownStream: false);
+		using var msg = new Message(stream, FileAccess.Read, leaveStreamOpen: true);
 
 		return GetAttachmentAsync(msg, fileName);
 	}
@@ -138,7 +138,7 @@ public class MsgMessageParser(
 	{
 		stream.Seek(0, SeekOrigin.Begin);
 
-		using var msg = new Message(stream, FileAccess.Read, ownStream: false);
+		using var msg = new Message(stream, FileAccess.Read, leaveStreamOpen: true);
 
 		return GetAttachmentsAsync(msg, cancellationToken);
 	}
@@ -150,8 +150,8 @@ public class MsgMessageParser(
 	{
 		source.Position = 0;
 
-		// ownStream is false, so the caller's stream stays open after the Message is disposed.
-		using var msg = new Message(source, FileAccess.Read, ownStream: false);
+		// leaveStreamOpen is true, so the caller's stream stays open after the Message is disposed.
+		using var msg = new Message(source, FileAccess.Read, leaveStreamOpen: true);
 
 		foreach (var messageAttachment in msg.Attachments)
 		{
@@ -259,7 +259,7 @@ public class MsgMessageParser(
 		SignatureBuilderOptions options,
 		CancellationToken cancellationToken = default)
 	{
-		var msg = new Message(stream, FileAccess.Read, false);
+		var msg = new Message(stream, FileAccess.Read, leaveStreamOpen: true);
 
 		try
 		{
@@ -470,16 +470,16 @@ public class MsgMessageParser(
 				.Select(x => x.DisplayName)
 				.ToList(),
 			ToRecipients =msg.Recipients
-				.Where(x => x.Type is not (RecipientType.CC or RecipientType.BCC ) && !string.IsNullOrWhiteSpace(x.Email))
+				.Where(x => x.Type is not (RecipientType.Cc or RecipientType.Bcc ) && !string.IsNullOrWhiteSpace(x.Email))
 				.Select(x =>new Domain.Indexing.EmailAddress(x.Email ?? string.Empty, x.DisplayName))
 				.ToList(),
 			CcRecipients= msg.Recipients
-				.Where(x => x.Type is RecipientType.CC
+				.Where(x => x.Type is RecipientType.Cc
 					       && !string.IsNullOrWhiteSpace(x.Email))
 				.Select(x =>new Domain.Indexing.EmailAddress(x.Email ?? string.Empty, x.DisplayName))
 				.ToList(),
 			BccRecipients= msg.Recipients
-				.Where(x => x.Type is RecipientType.BCC
+				.Where(x => x.Type is RecipientType.Bcc
 					       && !string.IsNullOrWhiteSpace(x.Email))
 				.Select(x => new Domain.Indexing.EmailAddress(x.Email ?? string.Empty, x.DisplayName))
 				.ToList(),

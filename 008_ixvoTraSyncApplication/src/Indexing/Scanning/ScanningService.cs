@@ -130,7 +130,7 @@ internal class ScanningService : IScanningService
         }
 
         // Only file-system storages need a path that parses as a URI.
-        if (storage.Type == StorageType.FS && !Uri.TryCreate(storagePath, UriKind.RelativeOrAbsolute, out _))
+        if (storage.Type == StorageType.FileSystem && !Uri.TryCreate(storagePath, UriKind.RelativeOrAbsolute, out _))
         {
             logger.Info($"Storage's uri \"{storagePath}\" ({storage.Id}) can't be parsed", nameof(Scan));
             return;
@@ -186,14 +186,14 @@ internal class ScanningService : IScanningService
 
         // Non-file-system paths are normalized to backslashes with no trailing separator, e.g.
         // "a/b/" becomes "a\b".
-        var path = storage.Type == StorageType.FS
+        var path = storage.Type == StorageType.FileSystem
             ? TryGetCanonicalPath(request.Path)
             : request.Path.Replace('/', '\\').TrimEnd('\\');
 
         if (string.IsNullOrWhiteSpace(path))
             return new ReindexPathResult { Status = "InvalidPath" };
 
-        if (storage.Type == StorageType.FS)
+        if (storage.Type == StorageType.FileSystem)
         {
             // The requested path must be the root itself or lie under it, and every folder from
             // the root down to it must pass IsSafeFileSystemPath.
@@ -240,7 +240,7 @@ internal class ScanningService : IScanningService
                     storage.FolderDepthToConsider)
                 {
                     IsPathScoped = true,
-                    IsStorageRoot = storage.Type != StorageType.FS
+                    IsStorageRoot = storage.Type != StorageType.FileSystem
                         && string.Equals(request.ItemId, storage.RootFolder?.Id, StringComparison.Ordinal)
                 };
                 options.Add(storageScanOptions);
@@ -349,7 +349,7 @@ internal class ScanningService : IScanningService
         Stopwatch? sw = null;
         try
         {
-            if (storageScanOptions.StorageType == StorageType.FS)
+            if (storageScanOptions.StorageType == StorageType.FileSystem)
             {
                 var pathAttributes = await fileSystemHelper.GetAttributesWithTimeoutAsync(storageScanOptions.Path, cancellationToken: cancellationToken);
 

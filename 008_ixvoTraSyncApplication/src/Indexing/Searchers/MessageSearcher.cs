@@ -196,7 +196,12 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
             ToRecipients = ReadRecipientList(document, "to_recipients"),
             CcRecipients = ReadRecipientList(document, "cc_recipients"),
             BccRecipients = ReadRecipientList(document, "bcc_recipients"),
-            ConversationId = conversationId
+            ConversationId = conversationId,
+            // A partial scan writes the read entry back, so what the writer took from these is
+            // read back too.
+            MessageConversationId = conversationId ?? string.Empty,
+            InReplyToIds = document.GetValues("in_reply_to_id").ToList(),
+            ReferenceIds = document.GetValues("reference_id").ToList()
         };
     }
 
@@ -219,9 +224,9 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
         }
 
         BooleanQuery boolQuery;
-        // Exchange messages are looked up by path alone, without the storage_id clause used for
+        // File-system messages are looked up by path alone, without the storage_id clause used for
         // other storage types.
-        if (storage.Type == Shared.Storages.StorageType.Exchange)
+        if (storage.Type == Shared.Storages.StorageType.FileSystem)
         {
             boolQuery = new BooleanQuery
             {
@@ -305,7 +310,7 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
 
             var fileParser = fileParserFactory.GetParser(path);
             string htmlBodyWithEmbeddedAttachments;
-            if (storage.Type != Shared.Storages.StorageType.Exchange)
+            if (storage.Type != Shared.Storages.StorageType.FileSystem)
             {
                 htmlBodyWithEmbeddedAttachments = await fileParser.GetHtmlBodyWithEmbeddedAttachments(storage, path, htmlBody, integrationToken);
             }
@@ -509,12 +514,19 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
         return queries;
     }
 
-    private static PrefixQuery CreatePathQuery(string path)
+    private static Query CreatePathQuery(string path)
     {
-        // `parent_folder` is matched as a lowercased, backslash-separated prefix,
-        // so the path is normalized the same way.
-        var normalizedPath = path.ToLowerInvariant().Replace("/", "\\").TrimEnd('\\') + "\\";
-        return new PrefixQuery(new Term("parent_folder", normalizedPath));
+        // `parent_folder` is matched as a lowercased prefix ending in a backslash, so the path is
+        // normalized the same way. A '/'-rooted (file-system) path keeps its own separators in
+        // the index, with the backslash only at the end.
+        var trimmedPath = path.ToLowerInvariant().TrimEnd('\\', '/');
+        var normalizedPath = trimmedPath.Replace("/", "\\") + "\\";
+        return new BooleanQuery
+        {
+            { new PrefixQuery(new Term("parent_folder", normalizedPath)), Occur.SHOULD },
+            { new PrefixQuery(new Term("parent_folder", trimmedPath + "\\")), Occur.SHOULD },
+            { new PrefixQuery(new Term("parent_folder", trimmedPath + "/")), Occur.SHOULD }
+        };
     }
 
     /// <summary>
@@ -640,6 +652,8 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
         "created_at",
         "message_id",
         "conversation_id",
+        "in_reply_to_id",
+        "reference_id",
     };
 
     /// <summary>

@@ -91,7 +91,7 @@ internal class StorageSubscriptionService : BackgroundService, IStorageSubscript
     {
         switch (eventDto.IndexOperationType)
         {
-            case IndexOperationType.Upsert:
+            case IndexOperationType.Insert:
                 await InsertFolderItem(eventDto.FolderIndexDto, eventDto.IntegrationProfileId, eventDto.AccessToken, eventDto.OutlookAccessToken,
                     scanTimestamp, eventDto.ServiceEndpoint);
                 break;

@@ -34,7 +34,7 @@ internal class StorageWatcher
         ILogger<StorageWatcher> logger,
         Action<object, FileSystemEventArgs, Guid> change,
         NotifyFilters notifyFilters,
-        string[] filters
+        params string[] filters
     )
     {
         __storageDto = storageDto;

@@ -23,7 +23,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Constants = ixvoTra.Sync.Domain.ApplicationConstants;
+using Constants = ixvoTra.Sync.Application.ApplicationConstants;
 
 namespace ixvoTra.Sync.Application.Indexing.Watchers
 {
@@ -123,7 +123,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
             try
             {
                 var fsStorages = (await _storagesService.GetScannableStorages(false, cancellationToken).ConfigureAwait(false))
-                    .Where(x => x.Type is StorageType.LocalFolder)
+                    .Where(x => x.Type is StorageType.FileSystem)
                     .ToList();
                 var actualStorageIds = fsStorages.Select(s => s.Id).ToList();
                 var watchersToSet = new List<StorageWatcher>();
@@ -190,7 +190,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
         {
             string path = string.Empty;
             IReadOnlyList<StorageDto> fsStorages = await _storagesService.GetScannableStorages(false, cancellationToken).ConfigureAwait(false);
-            foreach (StorageDto storage in fsStorages.Where(x => x.Type is StorageType.LocalFolder))
+            foreach (StorageDto storage in fsStorages.Where(x => x.Type is StorageType.FileSystem))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 path = storage.GetRootFolderPath();
@@ -211,7 +211,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                     // An unreachable path would make a watcher fail or hang, so its storage is
                     // checked with a 10 second limit first and all of its watchers are released if
                     // it does not respond.
-                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(path, timeoutInMilliseconds: 10000, cancellationToken);
+                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(path, millisecondsTimeout: 10000, cancellationToken);
                     if (wrapper is null || wrapper.InnerException != null)
                     {
                         _logger.Warning($"(FSW) Storage path \"{path}\" ({storage.Id}) is not available. Missing watcher won't be recovered.");
@@ -493,7 +493,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 // change types; a timeout (null) or an error drops the event without retry.
                 if (processingItem.ChangeType is not WatcherChangeTypes.Deleted)
                 {
-                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(processingItem.FullPath, timeoutInMilliseconds: 10000, cancellationToken);
+                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(processingItem.FullPath, millisecondsTimeout: 10000, cancellationToken);
                     if (wrapper == null)
                     {
                         _logger.Warning($"Check item \"{processingItem.FullPath}\" took more than predefined timeout.");

@@ -38,34 +38,34 @@ internal class MessageWriter : BaseWriter<MessageIndex>
         // Users are joined with '|', so "a|b" is one TextField value; a null Acl gives an empty
         // string and the field is still added.
         string accessibleForUsers = string.Join('|', index.Acl ?? []);
-        // Each searchable text is indexed three times: the plain field is not stored, while the
-        // _ngram and _whitespace copies are stored and tokenized by whatever analyzer the writer
-        // maps to those names.
+        // Each searchable text is indexed three times: the plain field is stored for MessageSearcher
+        // to read back, and the _ngram and _whitespace copies are tokenized by whatever analyzer
+        // the writer maps to those names.
         List<IIndexableField> fields = new()
         {
-            new StringField("path", index.Path, Field.Store.NO),
-            new Int64Field("scan_time", index.ScanTime, Field.Store.NO),
-            new StringField("storage_id", index.StorageId.ToString(), Field.Store.NO),
-            new StringField("item_id_as_json", decodedMessageId, Field.Store.NO),
-            new StringField("conversation_id", index.MessageConversationId, Field.Store.NO),
-            new TextField("parent_folder", parentFolder, Field.Store.NO),
-            new TextField("body", index.MessageBody, Field.Store.NO),
+            new StringField("path", index.Path, Field.Store.YES),
+            new Int64Field("scan_time", index.ScanTime, Field.Store.YES),
+            new StringField("storage_id", index.StorageId.ToString(), Field.Store.YES),
+            new StringField("item_id_as_json", decodedMessageId, Field.Store.YES),
+            new StringField("conversation_id", index.MessageConversationId, Field.Store.YES),
+            new TextField("parent_folder", parentFolder, Field.Store.YES),
+            new TextField("body", index.MessageBody, Field.Store.YES),
             new TextField("body_ngram", index.MessageBody, Field.Store.YES),
             new TextField("body_whitespace", index.MessageBody, Field.Store.YES),
-            new TextField("sender", index.MessageSender, Field.Store.NO),
+            new TextField("sender", index.MessageSender, Field.Store.YES),
             new TextField("sender_ngram", index.MessageSender, Field.Store.YES),
             new TextField("sender_whitespace", index.MessageSender, Field.Store.YES),
-            new TextField("sender_name", index.MessageSenderName, Field.Store.NO),
+            new TextField("sender_name", index.MessageSenderName, Field.Store.YES),
             new TextField("sender_name_ngram", index.MessageSenderName, Field.Store.YES),
             new TextField("sender_name_whitespace", index.MessageSenderName, Field.Store.YES),
-            new TextField("subject", index.MessageSubject, Field.Store.NO),
+            new TextField("subject", index.MessageSubject, Field.Store.YES),
             new TextField("subject_ngram", index.MessageSubject, Field.Store.YES),
             new TextField("subject_whitespace", index.MessageSubject, Field.Store.YES),
-            new Int64Field("sent_on", index.MessageSentOn, Field.Store.NO),
-            new TextField("recipients", messageRecipients, Field.Store.NO),
+            new Int64Field("sent_on", index.MessageSentOn, Field.Store.YES),
+            new TextField("recipients", messageRecipients, Field.Store.YES),
             new TextField("recipients_ngram", messageRecipients, Field.Store.YES),
             new TextField("recipients_whitespace", messageRecipients, Field.Store.YES),
-            new TextField("recipients_names", messageRecipientsNames, Field.Store.NO),
+            new TextField("recipients_names", messageRecipientsNames, Field.Store.YES),
             new TextField("recipients_names_ngram", messageRecipientsNames, Field.Store.YES),
             new TextField("recipients_names_whitespace", messageRecipientsNames, Field.Store.YES),
             new NotIndexedField(
@@ -80,19 +80,19 @@ internal class MessageWriter : BaseWriter<MessageIndex>
                 "bcc_recipients",
                 JsonSerializer.Serialize(index.BccRecipients)
             ),
-            new TextField("attachments", messageAttachments, Field.Store.NO),
+            new TextField("attachments", messageAttachments, Field.Store.YES),
             new TextField("attachments_ngram", messageAttachments, Field.Store.YES),
             new TextField("attachments_whitespace", messageAttachments, Field.Store.YES),
-            new Int32Field("attachments_count", index.MessageAttachmentsCount, Field.Store.NO),
+            new Int32Field("attachments_count", index.MessageAttachmentsCount, Field.Store.YES),
             new NotIndexedField("html_body", index.MessageHtmlBody),
-            new Int64Field("created_at", index.MessageCreatedAt, Field.Store.NO),
-            new TextField("accessible_for_users", accessibleForUsers, Field.Store.NO),
-            new StringField("message_id", index.MessageId, Field.Store.NO),
+            new Int64Field("created_at", index.MessageCreatedAt, Field.Store.YES),
+            new TextField("accessible_for_users", accessibleForUsers, Field.Store.YES),
+            new StringField("message_id", index.MessageId, Field.Store.YES),
         };
         // One in_reply_to_id field is added per id, so a message with several ids matches a term
         // query on any of them; an empty list adds none.
-        fields.AddRange(index.InReplyToIds.Select(id => new StringField("in_reply_to_id", id, Field.Store.NO)));
-        fields.AddRange(index.ReferenceIds.Select(id => new StringField("reference_id", id, Field.Store.NO)));
+        fields.AddRange(index.InReplyToIds.Select(id => new StringField("in_reply_to_id", id, Field.Store.YES)));
+        fields.AddRange(index.ReferenceIds.Select(id => new StringField("reference_id", id, Field.Store.YES)));
         return fields;
     }
 }

@@ -7,6 +7,7 @@ using ixvoTra.Sync.Domain.Indexing;
 using ixvoTra.Sync.Shared.Extensions;
 using ixvoTra.Sync.Shared.Helpers;
 using ixvoTra.Sync.Shared.OAuth;
+using ixvoTra.Sync.Shared.Storages;
 using ixvoTra.Sync.Storages.Core.Entries;
 using ixvoTra.Sync.Storages.Providers.Egnyte;
 using Microsoft.Extensions.Logging;
@@ -121,11 +122,11 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
                     case ScanMode.Folders:
                         // The maximum length adds the root's own path length, so a pattern's
                         // length is measured from the scan root rather than the storage root.
-                        validators.Add(new EntryFolderValidator(validationData.WithoutLast, parentFolderPathLength + validationData.ValidationLength));
+                        validators.Add(new EntryFolderValidator(validationData.FolderName, parentFolderPathLength + validationData.Level));
                         break;
 
                     case ScanMode.Messages:
-                        validators.Add(new EntryMessageValidator(validationData.WithoutLast, parentFolderPathLength + validationData.ValidationLength));
+                        validators.Add(new EntryMessageValidator(validationData.FolderName, parentFolderPathLength + validationData.Level));
                         break;
 
                     default:

@@ -137,7 +137,7 @@ public class SharePointEntryFilter : IDisposable
             splitedItemId.SiteLocalPath,
             splitedItemId.ListItemId,
             splitedItemId.DriveId,
-            SharePointTypeItem.folder).ToString();
+            SharePointTypeItem.Folder).ToString();
 
         var shrdDesc = _storageDescriptor.WithItemId(rootId);
 

@@ -39,7 +39,7 @@ internal class Program
         
         LoggerStartup.Init(false, ApplicationConstants.LogDesktopFilePath, Serilog.RollingInterval.Day);
 
-        var builder = Host.CreateDefaultBuilder(args);
+        var builder = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder(args);
         builder.ConfigureServices((c, s) =>
         {
             s.AddCommonServices(c.Configuration);

@@ -1,0 +1,6 @@
+namespace ixvoTra.Sync.Application.HttpClients.Models.Graph;
+
+public class ToRecipientDto
+{
+    public EmailAddressDto EmailAddress { get; set; }
+}

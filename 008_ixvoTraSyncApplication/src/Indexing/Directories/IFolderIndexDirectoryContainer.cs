@@ -1,0 +1,8 @@
+namespace ixvoTra.Sync.Application.Indexing.Directories;
+
+/// <summary>
+/// The Lucene directory of the folder index.
+/// </summary>
+public interface IFolderIndexDirectoryContainer : IIndexDirectoryContainer
+{
+}
