@@ -32,6 +32,11 @@ public class Program {
 
 		WebApplicationBuilder builder = WebApplication.CreateBuilder(options);
 
+		// Every registration must resolve when the host is built, not at the first call.
+		builder.Host.UseDefaultServiceProvider(serviceProviderOptions => {
+			serviceProviderOptions.ValidateOnBuild = true;
+		});
+
 		builder.Host.UseWindowsService(serviceOptions => {
 			serviceOptions.ServiceName = "ixvoTra.Sync";
 		});

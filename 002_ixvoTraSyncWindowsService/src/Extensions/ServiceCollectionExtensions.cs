@@ -10,7 +10,7 @@ using Services;
 internal static class ServiceCollectionExtensions {
 	internal static IServiceCollection AddWindowsServiceServices(this IServiceCollection services) {
 		// Register common services
-		services.AddWindowsDirectoryAcl();
+		services.AddPlatformDirectoryAcl();
 
 		// Register version service
 		services.AddSingleton<IVersionService, VersionService>();

@@ -33,7 +33,7 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
     private readonly ILogger<ConfiguratorGrpcService> _logger;
     private readonly IStoragesService _storagesService;
     private readonly IStorageWatcherService _storageWatcherService;
-    private readonly IIndexManager _indexManager;
+    private readonly IEnumerable<IIndexManager> _indexManagers;
     private readonly IScanningService _scanningService;
     private readonly ISearcherFactory _searcherFactory;
     private readonly IIndexCountsService _indexCountsService;
@@ -52,7 +52,7 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
         ILogger<ConfiguratorGrpcService> logger,
         IStoragesService storagesService,
         IStorageWatcherService storageWatcherService,
-        IIndexManager indexManager,
+        IEnumerable<IIndexManager> indexManagers,
         IScanningService scanningService,
         ISearcherFactory searcherFactory,
         IIndexCountsService indexCountsService,
@@ -70,7 +70,7 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
         _logger = logger;
         _storagesService = storagesService;
         _storageWatcherService = storageWatcherService;
-        _indexManager = indexManager;
+        _indexManagers = indexManagers;
         _scanningService = scanningService;
         _searcherFactory = searcherFactory;
         _indexCountsService = indexCountsService;
@@ -205,8 +205,12 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
 
     public override Task<Empty> RequestCheckStoragesActuality(Empty request, ServerCallContext context)
     {
-        // Only raises the request. The reply is sent without waiting for the check to run.
-        _indexManager.RequestCheckStoragesActuality();
+        // Only raises the request on every index (folders and messages). The reply is sent without
+        // waiting for the checks to run.
+        foreach (var indexManager in _indexManagers)
+        {
+            indexManager.RequestCheckStoragesActuality();
+        }
 
         return Task.FromResult(new Empty());
     }
