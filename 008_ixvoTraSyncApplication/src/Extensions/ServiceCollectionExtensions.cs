@@ -201,12 +201,12 @@ public static class ServiceCollectionExtensions
             .AddHttpMessageHandler<AuthHeaderHandler>();
 
         services.AddRefitClient<IGraphClient>(new RefitSettings(serializer))
-            .ConfigureHttpClient(c => c.BaseAddress = new Uri("https://graph.microsoft.com/"))
+            .ConfigureHttpClient((s, c) => c.BaseAddress = new Uri(s.GetRequiredService<IOptions<ServerConfig>>().Value.GraphUrl))
             .AddPolicyHandler((sp, _) => HttpPolicies.ThrottlingPolicy(sp.GetRequiredService<ILoggerFactory>().CreateLogger("GraphThrottlingPolicy")))
             .AddHttpMessageHandler<ExternalAuthHeaderHandler>();
 
         services.AddRefitClient<IAutodeskClient>(new RefitSettings(serializer))
-            .ConfigureHttpClient(c => c.BaseAddress = new Uri("https://developer.api.autodesk.com/"))
+            .ConfigureHttpClient((s, c) => c.BaseAddress = new Uri(s.GetRequiredService<IOptions<ServerConfig>>().Value.AutodeskUrl))
             .AddPolicyHandler((sp, _) => HttpPolicies.ThrottlingPolicy(sp.GetRequiredService<ILoggerFactory>().CreateLogger("AutodeskThrottlingPolicy")))
             .AddHttpMessageHandler<ExternalAuthHeaderHandler>();
 
