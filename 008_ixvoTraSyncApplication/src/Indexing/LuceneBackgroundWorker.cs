@@ -105,8 +105,13 @@ internal class LuceneBackgroundWorker<TIndex> : BackgroundService, ILuceneBackgr
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
         }
+    }
 
-        // What was queued before the stop is still written.
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+
+        // What was queued before the stop is still written, also when the loop never got to run.
         while (_queue.Reader.TryPeek(out _))
         {
             await ProcessQueued();
