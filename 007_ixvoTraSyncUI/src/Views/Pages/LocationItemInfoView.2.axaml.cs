@@ -213,7 +213,11 @@ public partial class LocationItemInfoView : UserControl
         // The "#Root" path resolves against the element named Root, so the copy command comes from
         // the page's DataContext rather than the row item's. Without a Root element in scope the
         // binding resolves to nothing and the button does nothing.
-        button.Bind(Button.CommandProperty, new Binding("#Root.DataContext.CopyToClipboardCommand"));
+        button.Bind(Button.CommandProperty, new Binding("#Root.DataContext.CopyToClipboardCommand")
+        {
+            // A binding built in code has no name scope of its own; this view's holds Root.
+            NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this))
+        });
         // The command parameter is bound to the same path as the displayed text, so the copied
         // value is the full value even when the TextBlock trims it with an ellipsis.
         button.Bind(Button.CommandParameterProperty, new Binding(valuePath));
