@@ -92,7 +92,7 @@ public sealed class ApplicationHost : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         ApplicationConstants.EnsureDirectories();
         LoggerStartup.Init(false, ApplicationConstants.LogServiceFilePath, RollingInterval.Day);
-        var builder = Host.CreateEmptyApplicationBuilder(new());
+        var builder = Microsoft.Extensions.Hosting.Host.CreateEmptyApplicationBuilder(new());
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Server:BaseUrl"] = "http://127.0.0.1:9/",
@@ -111,6 +111,8 @@ public sealed class ApplicationHost : IAsyncLifetime
     {
         await _host.StopAsync();
         _host.Dispose();
+        // Quartz keeps the host's logger factory in a static; the next host in this process makes its own.
+        Quartz.Logging.LogProvider.SetCurrentLogProvider(null);
         SqliteConnection.ClearAllPools();
         Directory.Delete(Root, true);
     }
