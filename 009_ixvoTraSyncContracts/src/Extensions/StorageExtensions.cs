@@ -160,14 +160,14 @@ public static class StorageExtensions
     };
 
     /// <summary>
-    /// Errors are copied even when Value is set; Value is left unset when the result has no
-    /// storage.
+    /// Errors are copied even when Value is set (a null list, a success, gives none); Value is left
+    /// unset when the result has no storage.
     /// </summary>
     public static UpdateStorageResultProto ToProto(this ResultDto<StorageDto> self)
     {
         var x = new UpdateStorageResultProto
         {
-            Errors = { self.Errors }
+            Errors = { self.Errors ?? [] }
         };
 
         if (self.Value is not null)
