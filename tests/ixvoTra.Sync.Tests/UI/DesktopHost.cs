@@ -21,6 +21,8 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using Quartz.Logging;
 using Serilog;
 using Xunit;
 
@@ -52,6 +54,9 @@ public sealed class DesktopHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // Quartz keeps the logger factory of the last host that configured it in a static; a host
+        // disposed before must not be reached through it.
+        LogContext.SetCurrentLogProvider(NullLoggerFactory.Instance);
         _standIn = BackEndStandIn.Build(Url);
         await _standIn.StartAsync();
 
@@ -84,13 +89,10 @@ public sealed class DesktopHost : IAsyncLifetime
         var response = await http.PostAsync($"{Url}/test/token?email={WebUtility.UrlEncode(email)}", null);
         var tokens = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<TokenAnswer>())!;
 
-        await Get<IOAuthSettingsService>().SetOAuthInfo(new OAuthInfo
-        {
-            AccessToken = tokens.AccessToken,
-            RefreshToken = tokens.RefreshToken,
-            ExpiresIn = tokens.ExpiresIn,
-            TokenType = tokens.TokenType
-        });
+        // The program's own client as the stand-in knows it, as OAuthProvider fills it in.
+        var client = _standIn.Services.GetRequiredService<StandInState>().Settings.Client;
+        await Get<IOAuthSettingsService>().SetOAuthInfo(new OAuthInfo(tokens.TokenType, tokens.ExpiresIn,
+            tokens.AccessToken, tokens.RefreshToken, client.ClientId, client.ClientSecret, client.RedirectUri));
         await Get<IFetchHub>().StopManually(CancellationToken.None);
         await Get<IFetchHub>().StartManually(CancellationToken.None);
         Get<IPageSwitcherService>().SwitchPage<StoragesViewModel>(new StoragesSwitchModel(true));
@@ -100,6 +102,7 @@ public sealed class DesktopHost : IAsyncLifetime
     {
         await _host.StopAsync();
         _host.Dispose();
+        LogContext.SetCurrentLogProvider(NullLoggerFactory.Instance);
         await _standIn.StopAsync();
         await _standIn.DisposeAsync();
         SqliteConnection.ClearAllPools();

@@ -178,11 +178,22 @@ internal abstract class SearcherBase<TIndex, TResponseItem, TQuery> : ISearcher<
     }
 
     /// <summary>
-    /// An empty acl gives a query without clauses, which matches nothing.
+    /// An entry open to everyone is indexed without identities (AclResult.MarkAsAvailableToEveryone
+    /// clears them), so it matches any acl; otherwise one of the acl's identities must be listed.
     /// </summary>
     private static BooleanQuery CreateAclTermsQuery(IReadOnlyList<string> acl)
     {
-        var query = new BooleanQuery();
+        var query = new BooleanQuery
+        {
+            {
+                new BooleanQuery
+                {
+                    { new MatchAllDocsQuery(), Occur.MUST },
+                    { new WildcardQuery(new Term(BaseIndex.AclName, "*")), Occur.MUST_NOT }
+                },
+                Occur.SHOULD
+            }
+        };
 
         foreach (var identity in acl)
         {
