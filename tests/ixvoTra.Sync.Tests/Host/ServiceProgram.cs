@@ -13,6 +13,8 @@ using ixvoTra.Sync.Domain.OAuth;
 using ixvoTra.Sync.Domain.SyncEvents;
 using ixvoTra.Sync.EfCore;
 using ixvoTra.Sync.Stubs.BackEnd;
+using ixvoTra.Sync.Stubs.CloudStorages;
+using ixvoTra.Sync.Stubs.MailApi;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -28,8 +30,9 @@ namespace ixvoTra.Sync.Tests.Host;
 public class ServiceProgramCollection : ICollectionFixture<ServiceProgram>;
 
 /// <summary>
-/// The back-end stand-in in-process on a loopback port, and the real service program (002's
-/// build output) started as a child process against it, with its data folder in a temp folder
+/// The back-end, mail API and cloud storages stand-ins in-process on loopback ports, and the real
+/// service program (002's build output) started as a child process against them (trusting the
+/// cloud stand-in's certificate), with its data folder in a temp folder
 /// whose settings file holds the stand-in's tokens and whose db holds one sync event.
 /// </summary>
 public sealed class ServiceProgram : IAsyncLifetime
@@ -42,7 +45,12 @@ public sealed class ServiceProgram : IAsyncLifetime
     public HttpClient StandIn = null!;
     public ConfigurationDistributorClient Client = null!;
     public GrpcChannel Channel = null!;
+    public HttpClient MailApi = null!;
+    public string CloudUrl = null!;
+    public string CloudRoot = null!;
     private WebApplication _standIn = null!;
+    private WebApplication _mailApi = null!;
+    private WebApplication _cloud = null!;
     private Process _process = null!;
     private Task<(Guid Id, string Path)>? _storage;
 
@@ -53,9 +61,20 @@ public sealed class ServiceProgram : IAsyncLifetime
     {
         _standIn = BackEndStandIn.Build("http://127.0.0.1:0");
         await _standIn.StartAsync();
-        Url = _standIn.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Url = Address(_standIn);
         UserId = _standIn.Services.GetRequiredService<StandInState>().Settings.Users[0].Id;
         StandIn = new HttpClient { BaseAddress = new Uri(Url) };
+        _mailApi = MailApiStandIn.Build("http://127.0.0.1:0");
+        await _mailApi.StartAsync();
+        MailApi = new HttpClient { BaseAddress = new Uri(Address(_mailApi)) };
+        CloudRoot = Directory.CreateDirectory(Path.Combine(Root, "cloud")).FullName;
+        var certificate = Path.Combine(Root, "cloud.pem");
+        _cloud = CloudStoragesStandIn.Build("https://127.0.0.1:0", CloudRoot, certificate);
+        await _cloud.StartAsync();
+        CloudUrl = Address(_cloud);
+        // The program trusts the system's authorities and the cloud stand-in's certificate.
+        var trusted = Path.Combine(Root, "trusted.pem");
+        await File.WriteAllTextAsync(trusted, await File.ReadAllTextAsync("/etc/ssl/certs/ca-certificates.crt") + await File.ReadAllTextAsync(certificate));
 
         // Signed in before the start: the program reads the settings file (plain JSON off Windows).
         var data = Path.Combine(Root, "data");
@@ -75,14 +94,15 @@ public sealed class ServiceProgram : IAsyncLifetime
             WorkingDirectory = output,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            Environment = { ["XDG_DATA_HOME"] = data }
+            Environment = { ["XDG_DATA_HOME"] = data, ["SSL_CERT_FILE"] = trusted }
         };
         foreach (var argument in new[]
                  {
                      Path.Combine(output, "ixvoTra.Sync.WindowsService.dll"),
                      $"--Kestrel:Endpoints:Grpc:Url={grpcUrl}",
                      $"--Server:BaseUrl={Url}/", $"--Server:FileHubUrl={Url}{BackEndStandIn.HubPath}", $"--Server:ManagerUrl={Url}/",
-                     $"--ManagerOAuth:AuthEndpoint={Url}/connect/authorize", $"--ManagerOAuth:TokenEndpoint={Url}/connect/token"
+                     $"--ManagerOAuth:AuthEndpoint={Url}/connect/authorize", $"--ManagerOAuth:TokenEndpoint={Url}/connect/token",
+                     $"--Server:GraphUrl={Address(_mailApi)}/", $"--Server:AutodeskUrl={CloudUrl}/"
                  })
             start.ArgumentList.Add(argument);
         _process = Process.Start(start)!;
@@ -128,9 +148,15 @@ public sealed class ServiceProgram : IAsyncLifetime
         }
 
         await _standIn.DisposeAsync();
+        await _mailApi.DisposeAsync();
+        await _cloud.DisposeAsync();
         StandIn.Dispose();
+        MailApi.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
+
+    private static string Address(WebApplication app) =>
+        app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
     /// <summary>
     /// Tokens from the stand-in's sign-in server, as the desktop hands them over after sign-in.
