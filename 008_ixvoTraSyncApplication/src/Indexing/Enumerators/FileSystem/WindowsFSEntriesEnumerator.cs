@@ -215,7 +215,7 @@ internal class WindowsFSEntriesEnumerator : FSEntriesEnumerator, IEntriesEnumera
         return null;
     }
     
-    private IEnumerable<BaseStorageEntry> EnumerateItems(string folder)
+    protected virtual IEnumerable<BaseStorageEntry> EnumerateItems(string folder)
     {
         var handleFindResult = IntPtr.Zero;
         try
