@@ -393,5 +393,21 @@ public static class BackEndStandIn
 
             return Results.NoContent();
         });
+
+        // The user's filing rules, as the back-end's rule settings hand them out with the queue.
+        app.MapPut("/test/rules", (Guid userId, List<PathRuleDto> rules) =>
+        {
+            lock (state)
+            {
+                if (state.Settings.Users.FirstOrDefault(u => u.Id == userId) is not { } user)
+                {
+                    return Results.NotFound();
+                }
+
+                user.Rules = rules;
+            }
+
+            return Results.NoContent();
+        });
     }
 }
