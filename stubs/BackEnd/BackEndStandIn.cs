@@ -209,7 +209,12 @@ public static class BackEndStandIn
                 {
                     SavedMessages = state.SavedMessages.Where(m => m.UserId == user.Id).ToList(),
                     Rules = user.Rules,
-                    AccessTokens = [],
+                    AccessTokens = state.Storages.Values.Where(s => s.UserId == user.Id && s.Type != StorageType.FileSystem)
+                        .Select(s => new StorageAccessTokenDto
+                        {
+                            StorageId = s.Id, StorageType = s.Type, ServiceEndpoint = s.ServiceEndpoint,
+                            AccessToken = user.IntegrationTokens.GetValueOrDefault(IntegrationOf(s.Type).ToString())
+                        }).ToList(),
                     Features = []
                 };
             }
@@ -268,7 +273,7 @@ public static class BackEndStandIn
             };
         });
 
-        // Folder paths are an option of cloud storages; the storages here are file-system ones.
+        // Folder paths are an option of cloud storages that no user here has set.
         api.MapGet("/user-options/cloud-storage-folder-paths-option-by-storage-id/{storageId:guid}",
             (HttpContext context, Guid storageId) => VisibleStorage(context, state, storageId) is null
                 ? Results.NotFound()
@@ -278,10 +283,24 @@ public static class BackEndStandIn
         api.MapGet("/account/token-by-integration-type", (HttpContext context, AccountIntegrationType integrationType) =>
             Results.Text(UserOf(context).IntegrationTokens.GetValueOrDefault(integrationType.ToString()) ?? "", "text/plain"));
 
-        // A file-system storage belongs to no linked account, so it has no token.
+        // A file-system storage belongs to no linked account, so it has no token; a cloud storage
+        // has the token of its account.
         api.MapGet("/account/token-by-storage-id/{storageId:guid}", (HttpContext context, Guid storageId) =>
-            VisibleStorage(context, state, storageId) is null ? Results.NotFound() : Results.Text("", "text/plain"));
+            VisibleStorage(context, state, storageId) is not { } storage ? Results.NotFound()
+            : Results.Text(storage.Type == StorageType.FileSystem ? "" : UserOf(context).IntegrationTokens.GetValueOrDefault(IntegrationOf(storage.Type).ToString()) ?? "", "text/plain"));
     }
+
+    /// <summary>
+    /// The linked account a cloud storage belongs to: OneDrive for Business is reached through the
+    /// SharePoint account, as the program's SharePoint client asks.
+    /// </summary>
+    private static AccountIntegrationType IntegrationOf(StorageType type) => type switch
+    {
+        StorageType.Autodesk => AccountIntegrationType.Autodesk,
+        StorageType.Egnyte => AccountIntegrationType.Egnyte,
+        StorageType.Google => AccountIntegrationType.Google,
+        _ => AccountIntegrationType.SharePoint
+    };
 
     private static StorageDto? VisibleStorage(HttpContext context, StandInState state, Guid storageId)
     {
@@ -372,6 +391,40 @@ public static class BackEndStandIn
             var user = state.Settings.Users.FirstOrDefault(u =>
                 email is null || string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
             return user is null ? Results.NotFound() : Results.Json(state.IssueTokens(user.Id));
+        });
+
+        // A cloud storage as the server holds one once a user has linked the account: of any type,
+        // with its service endpoint and root folder, for the user (the first when none is given);
+        // token is the linked account's token.
+        app.MapPost("/test/storages", (Guid? userId, string? token, StorageDto storage) =>
+        {
+            var user = state.Settings.Users.FirstOrDefault(u => userId is null || u.Id == userId);
+            if (user is null)
+            {
+                return Results.NotFound();
+            }
+
+            storage.Id = Guid.NewGuid();
+            storage.UserId = user.Id;
+            storage.OwnerUser = user.Email;
+            storage.Status = StorageStatus.Online;
+            if (storage.RootFolder is not null)
+            {
+                storage.RootFolder.StorageId = storage.Id;
+                storage.RootFolder.StorageType = storage.Type;
+                storage.RootFolder.IsRootFolder = true;
+            }
+
+            lock (state)
+            {
+                state.Storages[storage.Id] = storage;
+                if (token is not null)
+                {
+                    user.IntegrationTokens[IntegrationOf(storage.Type).ToString()] = token;
+                }
+            }
+
+            return Results.Ok(storage);
         });
 
         app.MapPost("/test/saved-messages", (SaveMessageDto message) =>

@@ -11,7 +11,8 @@
 // - for tests and tries only: /test/hub/{method} invokes a hub method on a connected program and
 //   returns its answer, /test/events lists what the programs sent, /test/token issues tokens for a
 //   user without a browser, /test/saved-messages and /test/saved-attachments fill the save queues,
-//   PUT /test/rules?userId= sets a user's filing rules.
+//   PUT /test/rules?userId= sets a user's filing rules, POST /test/storages adds a cloud storage
+//   with its account's token.
 // Start: dotnet run --project stubs/BackEnd [--urls http://127.0.0.1:5080]
 namespace ixvoTra.Sync.Stubs.BackEnd;
 

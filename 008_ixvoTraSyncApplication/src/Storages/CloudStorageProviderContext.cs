@@ -1,4 +1,5 @@
 using System.Net;
+using ixvoTra.Sync.Application.Indexing.Searchers;
 using ixvoTra.Sync.Domain.Acl;
 using ixvoTra.Sync.Shared.OAuth;
 using ixvoTra.Sync.Shared.Storages;
@@ -11,7 +12,8 @@ namespace ixvoTra.Sync.Application.Storages;
 
 /// <summary>
 /// Server-side context: each call goes to the cloud storage provider registered under the storage
-/// type. A message path here is the provider's item id of the message.
+/// type. A message path here is the path the index keeps for the message; the provider is asked by
+/// the item id indexed with it.
 /// </summary>
 internal class CloudStorageProviderContext : ICloudStorageProviderContext
 {
@@ -24,12 +26,12 @@ internal class CloudStorageProviderContext : ICloudStorageProviderContext
 
     public Task<Stream> GetContent(string path, Guid storageId, StorageType type, string serviceEndpoint, string? integrationToken = null)
     {
-        return GetProvider(type).DownloadMessageContent(new StorageDescriptor(storageId, type, path, integrationToken, serviceEndpoint));
+        return GetProvider(type).DownloadMessageContent(new StorageDescriptor(storageId, type, ItemIdOf(storageId, path), integrationToken, serviceEndpoint));
     }
 
     public Task<string> GetMessageDownloadUrl(string token, string path, Guid storageId, StorageType type, string serviceEndpoint)
     {
-        return GetProvider(type).GetMessageDownloadUrl(new StorageDescriptor(storageId, type, path, token, serviceEndpoint));
+        return GetProvider(type).GetMessageDownloadUrl(new StorageDescriptor(storageId, type, ItemIdOf(storageId, path), token, serviceEndpoint));
     }
 
     /// <summary>
@@ -72,6 +74,15 @@ internal class CloudStorageProviderContext : ICloudStorageProviderContext
     {
         return GetProvider(storageDescriptor.StorageType)
             .GetUsersWithViewPermissionAsync(storageDescriptor, integrationProfileId, cancellationToken);
+    }
+
+    /// <summary>
+    /// A path the index does not hold is taken as the item id itself.
+    /// </summary>
+    private string ItemIdOf(Guid storageId, string path)
+    {
+        return _serviceProvider.GetRequiredService<ISearcherFactory>().GetMessageSearcher()
+            .SearchByStorageIdAndPath(storageId, path)?.ItemId ?? path;
     }
 
     private ICloudStorageProvider GetProvider(StorageType type)

@@ -121,6 +121,8 @@ public static class MessageModelsExtensions
         // SentOn is sent as a raw tick count.
         m.SentOn = self.SentOn.Ticks;
         m.StorageId = self.StorageId.ToString();
+        m.ItemId = self.ItemId;
+        m.Score = self.Score;
         m.Acl.AddRange(self.Acl);
         return m;
     }

@@ -64,12 +64,18 @@ public sealed class DesktopHost : IAsyncLifetime
         ApplicationConstants.EnsureDirectories();
         LoggerStartup.Init(false, ApplicationConstants.LogDesktopFilePath, RollingInterval.Day);
 
+        var client = _standIn.Services.GetRequiredService<StandInState>().Settings.Client;
         var builder = Microsoft.Extensions.Hosting.Host.CreateEmptyApplicationBuilder(new());
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Server:BaseUrl"] = Url + "/",
             ["Server:FileHubUrl"] = Url + BackEndStandIn.HubPath,
-            ["Server:ManagerUrl"] = Url
+            ["Server:ManagerUrl"] = Url,
+            ["ManagerOAuth:ClientId"] = client.ClientId,
+            ["ManagerOAuth:ClientSecret"] = client.ClientSecret,
+            ["ManagerOAuth:RedirectUri"] = client.RedirectUri,
+            ["ManagerOAuth:AuthEndpoint"] = Url + "/connect/authorize",
+            ["ManagerOAuth:TokenEndpoint"] = Url + "/connect/token"
         });
         builder.Services.AddCommonServices(builder.Configuration);
         builder.Services.AddUIServices();
