@@ -148,7 +148,7 @@ public static class ServiceCollectionExtensions
         //odfb
         services.AddKeyedTransient<ICloudStorageProvider, OneDriveForBusinessStorageProvider>(StorageType.OneDriveForBusiness);
         // Resolves the same transient instance registered as ICloudStorageProvider under the
-        // OneDrive key, so both keyed lookups construct OneDriveForBusinessStorageProvider; the
+        // OneDriveForBusiness key, so both keyed lookups construct OneDriveForBusinessStorageProvider; the
         // cast throws InvalidCastException if that class stops implementing
         // ISharePointStorageProvider.
         services.AddKeyedTransient<ISharePointStorageProvider>(StorageType.OneDriveForBusiness, (s, _) => (ISharePointStorageProvider)s.GetRequiredKeyedService<ICloudStorageProvider>(StorageType.OneDriveForBusiness));

@@ -23,7 +23,7 @@ internal class ConversationRoutingStrategy : IConversationRoutingStrategy
 		// configured rule.
 		var output = new RoutingOutput(null);
 
-		// Without the Conversation license feature, an empty output is returned and no index is
+		// Without the ConversationFiling license feature, an empty output is returned and no index is
 		// searched.
 		if (!features.Contains(LicenseFeature.ConversationFiling))
 		{

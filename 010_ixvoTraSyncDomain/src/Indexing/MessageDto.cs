@@ -2,13 +2,13 @@ namespace ixvoTra.Sync.Domain.Indexing;
 
 public class MessageDto
 {
-    /// <summary>
-    /// Only the body is carried, and it can be replaced after construction.
-    /// </summary>
     public MessageDto() : this(string.Empty)
     {
     }
 
+    /// <summary>
+    /// Only the body is carried, and it can be replaced after construction.
+    /// </summary>
     public MessageDto(string body)
     {
         Body = body;

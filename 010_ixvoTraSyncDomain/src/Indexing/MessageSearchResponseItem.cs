@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace ixvoTra.Sync.Domain.Indexing;
 
 /// <summary>
-/// Search hit for a message. Message fields beyond the base ones are optional and set after
-/// construction.
+/// Search hit for a message. Message fields beyond the base ones are optional; the long
+/// constructor sets the main ones, the others are set after construction.
 /// </summary>
 public class MessageSearchResponseItem : SearchResponseItem
 {

@@ -264,6 +264,15 @@ public class ScanningTests(ApplicationHost host) : IClassFixture<ApplicationHost
         ApplicationHost.WriteEml(eml, "Arrived", "watched body");
         await ApplicationHost.Until(() => Messages.SearchByStorageIdAndPath(storage.Id, eml) is not null);
         Assert.Contains("watched body", await Body(storage.Id, eml));
+
+        // A renamed folder takes the entries below it along; none stay under the old path.
+        var sub = Directory.CreateDirectory(Path.Combine(folder, "Sub")).FullName;
+        await ApplicationHost.Until(() => Folders.SearchByStorageIdAndPath(storage.Id, sub) is not null);
+        var renamed = Path.Combine(root, "Renamed");
+        Directory.Move(folder, renamed);
+        await ApplicationHost.Until(() => Messages.SearchByStorageIdAndPath(storage.Id, Path.Combine(renamed, "arrived.eml")) is not null);
+        await ApplicationHost.Until(() => Folders.SearchAllByPathPrefix(storage.Id, root).Select(x => x.Path).Order()
+            .SequenceEqual(new[] { renamed, Path.Combine(renamed, "Sub") }.Order()));
     }
 
     [Fact]

@@ -57,7 +57,9 @@ internal abstract class BaseWriter<TIndex> : IWriter<TIndex>, IDisposable
             return;
         }
 
-        GetWriter().DeleteDocuments(indexes.Select(CreateKeyQuery).ToArray());
+        // An entry goes with everything below its path: the watcher removes a renamed or deleted
+        // folder by its own path only.
+        GetWriter().DeleteDocuments(indexes.Select(CreateSubtreeQuery).ToArray());
     }
 
     public void Remove(Query query) => GetWriter().DeleteDocuments(query);
@@ -107,4 +109,23 @@ internal abstract class BaseWriter<TIndex> : IWriter<TIndex>, IDisposable
         { new TermQuery(new Term(BaseIndex.StorageIdFieldName, index.StorageId.ToString())), Occur.MUST },
         { new TermQuery(new Term(BaseIndex.PathFieldName, index.Path)), Occur.MUST }
     };
+
+    private static Query CreateSubtreeQuery(TIndex index)
+    {
+        var path = index.Path.TrimEnd('\\', '/');
+
+        return new BooleanQuery
+        {
+            { new TermQuery(new Term(BaseIndex.StorageIdFieldName, index.StorageId.ToString())), Occur.MUST },
+            {
+                new BooleanQuery
+                {
+                    { new TermQuery(new Term(BaseIndex.PathFieldName, index.Path)), Occur.SHOULD },
+                    { new PrefixQuery(new Term(BaseIndex.PathFieldName, path + '\\')), Occur.SHOULD },
+                    { new PrefixQuery(new Term(BaseIndex.PathFieldName, path + '/')), Occur.SHOULD }
+                },
+                Occur.MUST
+            }
+        };
+    }
 }

@@ -13,7 +13,6 @@ public class ResultDto<T>
         Value = value;
     }
 
-
     public List<string>? Errors { get; set; }
     public T? Value { get; set; }
     /// <summary>
