@@ -72,7 +72,6 @@ public static class BackEndStandIn
             await next(context);
         });
 
-        app.MapGet("/", () => "ixvoTra back-end stand-in");
         app.MapHub<AgentHub>(HubPath);
         MapBackEnd(app.MapGroup("/api/app"), state);
         app.MapSignIn(state);
@@ -340,14 +339,14 @@ public static class BackEndStandIn
     {
         // Body: a JSON array of the method's arguments (none when empty). The answer is the
         // program's result; with noResult=true the method is only sent, as for handlers that return
-        // nothing. instanceId picks the program when several are connected (default: the latest).
-        app.MapPost("/test/hub/{method}", async (string method, Guid? instanceId, bool? noResult, HttpRequest request,
+        // nothing. The latest connected program is asked.
+        app.MapPost("/test/hub/{method}", async (string method, bool? noResult, HttpRequest request,
             IHubContext<AgentHub> hub, CancellationToken cancellationToken) =>
         {
             ConnectedProgram? program;
             lock (state)
             {
-                program = state.Programs.LastOrDefault(p => instanceId is null || p.InstanceId == instanceId);
+                program = state.Programs.LastOrDefault();
             }
 
             if (program is null)
@@ -394,11 +393,11 @@ public static class BackEndStandIn
         });
 
         // A cloud storage as the server holds one once a user has linked the account: of any type,
-        // with its service endpoint and root folder, for the user (the first when none is given);
-        // token is the linked account's token.
-        app.MapPost("/test/storages", (Guid? userId, string? token, StorageDto storage) =>
+        // with its service endpoint and root folder, for the first user; token is the linked
+        // account's token.
+        app.MapPost("/test/storages", (string? token, StorageDto storage) =>
         {
-            var user = state.Settings.Users.FirstOrDefault(u => userId is null || u.Id == userId);
+            var user = state.Settings.Users.FirstOrDefault();
             if (user is null)
             {
                 return Results.NotFound();

@@ -1,7 +1,7 @@
 // The OAuth 2.0 sign-in server as the program's OAuthProvider meets it (see Program.cs): the
 // authorization code flow for the one configured client, with the browser sent back to the
 // program's loopback redirect URI, and the refresh_token grant. There is no sign-in form: the
-// user named by login_hint, or else the first configured user, is signed in.
+// first configured user is signed in.
 using Microsoft.AspNetCore.WebUtilities;
 
 namespace ixvoTra.Sync.Stubs.BackEnd;
@@ -30,9 +30,7 @@ public static class SignIn
                 answer["state"] = query["state"];
             }
 
-            string? loginHint = query["login_hint"];
-            var user = state.Settings.Users.FirstOrDefault(u =>
-                loginHint is null || string.Equals(u.Email, loginHint, StringComparison.OrdinalIgnoreCase));
+            var user = state.Settings.Users.FirstOrDefault();
 
             if (query["response_type"] != "code")
             {
@@ -47,7 +45,7 @@ public static class SignIn
                 var code = StandInState.NewSecret();
                 lock (state)
                 {
-                    state.Codes[code] = new AuthorizationCode(user.Id, client.ClientId, redirectUri,
+                    state.Codes[code] = new AuthorizationCode(user.Id, redirectUri,
                         DateTimeOffset.UtcNow + CodeLifetime);
                 }
 

@@ -65,7 +65,7 @@ public record StandInEvent(DateTimeOffset Time, string Kind, Guid? UserId, Guid?
 
 public record ConnectedProgram(string ConnectionId, Guid UserId, Guid InstanceId);
 
-public record AuthorizationCode(Guid UserId, string ClientId, string RedirectUri, DateTimeOffset Expires);
+public record AuthorizationCode(Guid UserId, string RedirectUri, DateTimeOffset Expires);
 
 /// <summary>
 /// Every member is used under a lock on the instance.

@@ -17,10 +17,6 @@ public class AuthHeaderHandler(IOAuthSettingsService oAuthSettingsService) : Del
         CancellationToken cancellationToken
     )
     {
-        // The body is kept so the request can be sent a second time; HttpClient does not send the
-        // same message twice.
-        var content = request.Content is null ? null : await request.Content.ReadAsByteArrayAsync(cancellationToken);
-
         SetToken(request, await _oAuthSettingsService.GetAccessToken());
         var response = await base.SendAsync(request, cancellationToken);
 
@@ -53,11 +49,12 @@ public class AuthHeaderHandler(IOAuthSettingsService oAuthSettingsService) : Del
             retryRequest.Headers.TryAddWithoutValidation(header.Key, header.Value);
         }
 
-        if (content is not null)
+        // HttpClient does not send the same message twice, so a copy with the same body is sent.
+        if (request.Content is not null)
         {
-            retryRequest.Content = new ByteArrayContent(content);
+            retryRequest.Content = new ByteArrayContent(await request.Content.ReadAsByteArrayAsync(cancellationToken));
 
-            foreach (var header in request.Content!.Headers)
+            foreach (var header in request.Content.Headers)
             {
                 retryRequest.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }

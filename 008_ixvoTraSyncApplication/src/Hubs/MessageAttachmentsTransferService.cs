@@ -199,7 +199,6 @@ public sealed class MessageAttachmentsTransferService : IMessageAttachmentsTrans
             _transfers.Clear();
         }
 
-        DeleteTransferDirectories();
         return Task.CompletedTask;
     }
 

@@ -40,11 +40,7 @@ internal class LuceneBackgroundWorker<TIndex> : BackgroundService, ILuceneBackgr
 
     public void EnqueueIndexForDelete(TIndex folderIndex) => Enqueue(new WorkItem(WorkKind.Delete, folderIndex, null));
 
-    public void RequestMergeSegments() => Enqueue(new WorkItem(WorkKind.Command, null, () =>
-    {
-        _writer.MergeSegments();
-        return Task.CompletedTask;
-    }));
+    public void RequestMergeSegments() => Enqueue(_writer.MergeSegments);
 
     public void PurgeStaleIndicesForStorage(StorageScanOptions storageScanOptions)
     {
@@ -58,20 +54,13 @@ internal class LuceneBackgroundWorker<TIndex> : BackgroundService, ILuceneBackgr
 
         if (storageScanOptions.IsPathScoped)
         {
-            query.Add(CreatePathQuery(storageScanOptions.Path), Occur.MUST);
+            query.Add(IndexQueries.CreatePathQuery(storageScanOptions.Path), Occur.MUST);
         }
 
-        EnqueueRemove(query);
+        Enqueue(() => _writer.Remove(query));
     }
 
-    public void DeleteIndexesOnPath(Guid storageId, string path)
-    {
-        EnqueueRemove(new BooleanQuery
-        {
-            { new TermQuery(new Term(BaseIndex.StorageIdFieldName, storageId.ToString())), Occur.MUST },
-            { CreatePathQuery(path), Occur.MUST }
-        });
-    }
+    public void DeleteIndexesOnPath(Guid storageId, string path) => Enqueue(() => _writer.Remove(IndexQueries.CreateSubtreeQuery(storageId, path)));
 
     public void RequestCheckStoragesActuality() => Enqueue(new WorkItem(WorkKind.Command, null, async () =>
     {
@@ -175,28 +164,13 @@ internal class LuceneBackgroundWorker<TIndex> : BackgroundService, ILuceneBackgr
         batch.Clear();
     }
 
-    private void EnqueueRemove(Query query) => Enqueue(new WorkItem(WorkKind.Command, null, () =>
+    private void Enqueue(Action command) => Enqueue(new WorkItem(WorkKind.Command, null, () =>
     {
-        _writer.Remove(query);
+        command();
         return Task.CompletedTask;
     }));
 
     private void Enqueue(WorkItem item) => _queue.Writer.TryWrite(item);
-
-    /// <summary>
-    /// The path itself or any path below it, with either separator.
-    /// </summary>
-    private static Query CreatePathQuery(string path)
-    {
-        var trimmed = path.TrimEnd('\\', '/');
-
-        return new BooleanQuery
-        {
-            { new TermQuery(new Term(BaseIndex.PathFieldName, trimmed)), Occur.SHOULD },
-            { new PrefixQuery(new Term(BaseIndex.PathFieldName, trimmed + '\\')), Occur.SHOULD },
-            { new PrefixQuery(new Term(BaseIndex.PathFieldName, trimmed + '/')), Occur.SHOULD }
-        };
-    }
 
     private enum WorkKind
     {

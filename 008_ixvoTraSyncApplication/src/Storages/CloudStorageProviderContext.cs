@@ -18,10 +18,12 @@ namespace ixvoTra.Sync.Application.Storages;
 internal class CloudStorageProviderContext : ICloudStorageProviderContext
 {
     private readonly IServiceProvider _serviceProvider;
+    private readonly ISearcherFactory _searcherFactory;
 
-    public CloudStorageProviderContext(IServiceProvider serviceProvider)
+    public CloudStorageProviderContext(IServiceProvider serviceProvider, ISearcherFactory searcherFactory)
     {
         _serviceProvider = serviceProvider;
+        _searcherFactory = searcherFactory;
     }
 
     public Task<Stream> GetContent(string path, Guid storageId, StorageType type, string serviceEndpoint, string? integrationToken = null)
@@ -81,8 +83,7 @@ internal class CloudStorageProviderContext : ICloudStorageProviderContext
     /// </summary>
     private string ItemIdOf(Guid storageId, string path)
     {
-        return _serviceProvider.GetRequiredService<ISearcherFactory>().GetMessageSearcher()
-            .SearchByStorageIdAndPath(storageId, path)?.ItemId ?? path;
+        return _searcherFactory.GetMessageSearcher().SearchByStorageIdAndPath(storageId, path)?.ItemId ?? path;
     }
 
     private ICloudStorageProvider GetProvider(StorageType type)

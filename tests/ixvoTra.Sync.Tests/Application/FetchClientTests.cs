@@ -9,7 +9,6 @@ using ixvoTra.Sync.Application.Settings;
 using ixvoTra.Sync.Application.Storages;
 using ixvoTra.Sync.Application.SyncIdentities;
 using ixvoTra.Sync.Domain.HttpClients.Models;
-using ixvoTra.Sync.Domain.OAuth;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
@@ -19,20 +18,6 @@ namespace ixvoTra.Sync.Tests.Application;
 
 public class FetchClientTests
 {
-    private sealed class Tokens : IOAuthSettingsService
-    {
-        public Task<string?> GetAccessToken(bool forceRefresh = false) => Task.FromResult<string?>("token");
-        public Task SetOAuthInfo(OAuthInfo oAuthInfo) => throw new NotSupportedException();
-        public Task Clear() => throw new NotSupportedException();
-    }
-
-    private sealed class Identity : ISyncIdentityService
-    {
-        public readonly Guid Id = Guid.NewGuid();
-        public Guid GetInstanceId() => Id;
-        public Task<string> GetShortInstanceIdAsString() => throw new NotSupportedException();
-    }
-
     private sealed class Backend : HttpMessageHandler
     {
         public readonly List<(HttpRequestMessage Request, string Body)> Requests = [];
@@ -44,7 +29,7 @@ public class FetchClientTests
         }
     }
 
-    private static ServiceProvider Program(Backend backend, Identity identity)
+    private static ServiceProvider Program(Backend backend, ServerRequestHandlersTests.Identity identity)
     {
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Server:BaseUrl"] = "http://127.0.0.1:5999/" })
@@ -52,7 +37,7 @@ public class FetchClientTests
         var services = new ServiceCollection()
             .AddCommonServices(configuration)
             .AddServerSideServices(configuration)
-            .AddSingleton<IOAuthSettingsService>(new Tokens())
+            .AddSingleton<IOAuthSettingsService>(new ServerRequestHandlersTests.Tokens("token"))
             .AddSingleton<ISyncIdentityService>(identity);
         // The backend answers in place of the network, behind the program's own handlers.
         services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.PrimaryHandler = backend));
@@ -66,7 +51,7 @@ public class FetchClientTests
     [Fact]
     public async Task CompletionOfASavedMessageReachesTheBackendWithNumericEnums()
     {
-        var identity = new Identity();
+        var identity = new ServerRequestHandlersTests.Identity();
         var backend = new Backend();
         await using var provider = Program(backend, identity);
 
@@ -102,7 +87,7 @@ public class FetchClientTests
     public async Task DraftMessageIsSentInTheMailApiForm()
     {
         var backend = new Backend();
-        await using var provider = Program(backend, new Identity());
+        await using var provider = Program(backend, new ServerRequestHandlersTests.Identity());
 
         await provider.GetRequiredService<IGraphClient>().CreateDraftMessage(new DraftMessageCreateRequest
         {

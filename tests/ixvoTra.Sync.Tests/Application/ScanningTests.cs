@@ -63,10 +63,6 @@ public class BackEnd : DispatchProxy
     }
 }
 
-/// <summary>
-/// The service side as the programs join it (AddCommonServices, AddPlatformDirectoryAcl,
-/// AddServerSideServices, hosted services started), its data folder in a temp folder.
-/// </summary>
 public class VersionService : VersionServiceBase
 {
     public override string GetCommonInfo() => _version;
@@ -77,6 +73,10 @@ public class FileManager : IFileManagerService
     public Task Open(string location) => Task.CompletedTask;
 }
 
+/// <summary>
+/// The service side as the programs join it (AddCommonServices, AddPlatformDirectoryAcl,
+/// AddServerSideServices, hosted services started), its data folder in a temp folder.
+/// </summary>
 public sealed class ApplicationHost : IAsyncLifetime
 {
     public readonly string Root = Directory.CreateTempSubdirectory("ixvotra-app-").FullName;

@@ -11,7 +11,7 @@ namespace ixvoTra.Sync.Tests.Application;
 
 public class ServerRequestHandlersTests
 {
-    private sealed class Tokens(params string?[] tokens) : IOAuthSettingsService
+    internal sealed class Tokens(params string?[] tokens) : IOAuthSettingsService
     {
         public readonly List<bool> Calls = [];
 
@@ -25,7 +25,7 @@ public class ServerRequestHandlersTests
         public Task Clear() => throw new NotSupportedException();
     }
 
-    private sealed class Identity : ISyncIdentityService
+    internal sealed class Identity : ISyncIdentityService
     {
         public readonly Guid Id = Guid.NewGuid();
         public Guid GetInstanceId() => Id;

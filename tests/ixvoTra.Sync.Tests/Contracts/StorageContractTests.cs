@@ -79,7 +79,7 @@ public class StorageContractTests
                 return Task.FromResult(new ResultDto<StorageDto> { Errors = ["not found"] }.ToProto());
             storage.CustomName = update.CustomName ?? storage.CustomName;
             storage.FoldersIndexingInterval = update.FoldersIndexingInterval ?? storage.FoldersIndexingInterval;
-            return Task.FromResult(new ResultDto<StorageDto>(storage) { Errors = [] }.ToProto());
+            return Task.FromResult(new ResultDto<StorageDto>(storage).ToProto());
         }
     }
 }

@@ -6,6 +6,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using ixvoTra.Sync.Contracts;
 using ixvoTra.Sync.Contracts.Extensions;
+using ixvoTra.Sync.Tests.Application;
 using Xunit;
 
 namespace ixvoTra.Sync.Tests.Host;
@@ -34,13 +35,13 @@ public class BackEndJobsTests(ServiceProgram program)
     public async Task ConnectsWithTokenAndInstanceIdAndReportsScans()
     {
         var instanceId = await InstanceId();
-        await ServiceProgram.Until(async () => (await program.Events("Connected")).Any(e =>
+        await ApplicationHost.Until(async () => (await program.Events("Connected")).Any(e =>
             e.GetProperty("instanceId").GetGuid() == instanceId && e.GetProperty("userId").GetGuid() == program.UserId));
         Assert.Equal(ConnectionStateEnumProto.Connected, (await program.Client.GetConnectionStateAsync(new Empty())).ConnectionState);
 
         var (storageId, _) = await program.Storage();
         bool Reported(JsonElement e) => e.GetProperty("data").GetProperty("storageId").GetGuid() == storageId;
-        await ServiceProgram.Until(async () => (await program.Events("OnStorageScanStopped")).Any(Reported));
+        await ApplicationHost.Until(async () => (await program.Events("OnStorageScanStopped")).Any(Reported));
         var started = (await program.Events("OnStorageScanStarted")).First(Reported);
         Assert.Equal(program.UserId, started.GetProperty("data").GetProperty("userId").GetGuid());
     }
@@ -104,7 +105,7 @@ public class BackEndJobsTests(ServiceProgram program)
 
         var name = (await program.Hub("GetLogFileName")).GetString()!;
         Assert.StartsWith("ixvoTra.Sync.Service", name);
-        await ServiceProgram.Until(async () =>
+        await ApplicationHost.Until(async () =>
         {
             var log = await program.Hub("DownloadLog");
             return log.GetProperty("fileName").GetString() == name
@@ -139,10 +140,10 @@ public class BackEndJobsTests(ServiceProgram program)
         await File.WriteAllTextAsync(Path.Combine(projects, "later.eml"), ServiceProgram.Eml.Replace("Quarterly offer", "Later note").Replace("The quarterly offer is attached.", "Sent later."));
         var stopped = (await program.Events("OnStorageScanStopped")).Count;
         Assert.Equal("Started", (await program.Hub("ReindexPath", new { path = projects, storageId })).GetProperty("status").GetString());
-        await ServiceProgram.Until(async () => !(await program.Hub("GetStorageScanningState", storageId)).GetBoolean());
-        await ServiceProgram.Until(async () => (await program.Events("OnStorageScanStopped")).Count == stopped + 1);
+        await ApplicationHost.Until(async () => !(await program.Hub("GetStorageScanningState", storageId)).GetBoolean());
+        await ApplicationHost.Until(async () => (await program.Events("OnStorageScanStopped")).Count == stopped + 1);
 
-        await ServiceProgram.Until(async () => (await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
+        await ApplicationHost.Until(async () => (await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
             { StorageIdList = { storageId.ToString() }, Text = "later" })).Items.Count == 1);
         Assert.Contains("Sent later.", (await program.Hub("GetMessage", new { storageId, path = Path.Combine(projects, "later.eml") })).GetProperty("body").GetString());
     }

@@ -7,6 +7,7 @@ using ixvoTra.Sync.Storages.Providers.Autodesk;
 using ixvoTra.Sync.Storages.Providers.Egnyte;
 using ixvoTra.Sync.Storages.Providers.SharePoint;
 using ixvoTra.Sync.Stubs.CloudStorages;
+using ixvoTra.Sync.Tests.Application;
 using Xunit;
 
 namespace ixvoTra.Sync.Tests.Host;
@@ -94,7 +95,7 @@ public class CloudStorageTests(ServiceProgram program)
         foreach (var mode in new[] { 1, 2 })
             await program.Client.ScanStorageAsync(new ScanStorageProto
                 { ScanKey = new ScanStorageKeyProto { Id = id, ScanMode = mode }, ScanType = 1, IndexingMode = 2 });
-        await ServiceProgram.Until(async () =>
+        await ApplicationHost.Until(async () =>
         {
             var counts = await program.Client.GetIndexCountsAsync(new IndexCountRequestProto { StoragesId = { id } });
             return counts.FolderCounts?.Items.SingleOrDefault()?.IndexCount >= 2 && counts.MessageCounts?.Items.SingleOrDefault()?.IndexCount == 1;
@@ -189,9 +190,9 @@ public class CloudStorageTests(ServiceProgram program)
         };
 
         await program.Send("HandleStorageSubscriptionEvents", Event(3));
-        await ServiceProgram.Until(async () => (await Alpha()).Count == 0);
+        await ApplicationHost.Until(async () => (await Alpha()).Count == 0);
         await program.Send("HandleStorageSubscriptionEvents", Event(2));
-        await ServiceProgram.Until(async () => (await Alpha()).Count == 1);
+        await ApplicationHost.Until(async () => (await Alpha()).Count == 1);
         Assert.Equal(folder.Acl, (await Alpha()).Single().Acl);
     }
 
@@ -218,11 +219,11 @@ public class CloudStorageTests(ServiceProgram program)
         })).EnsureSuccessStatusCode();
 
         await program.Send("UploadedMessagesFS");
-        await ServiceProgram.Until(async () => (await program.Events("CompleteDownloadMessage")).Any(e => e.GetProperty("data").GetProperty("id").GetGuid() == id));
+        await ApplicationHost.Until(async () => (await program.Events("CompleteDownloadMessage")).Any(e => e.GetProperty("data").GetProperty("id").GetGuid() == id));
         var completion = (await program.Events("CompleteDownloadMessage")).Select(e => e.GetProperty("data")).Single(d => d.GetProperty("id").GetGuid() == id);
         Assert.True(completion.GetProperty("filed").GetBoolean(), completion.ToString());
         Assert.Contains(subject, await File.ReadAllTextAsync(Path.Combine(program.CloudRoot, cloud.Kind, cloud.Base, "Projects", $"Alpha{type}", "Site-visit.eml")));
-        await ServiceProgram.Until(async () => (await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
+        await ApplicationHost.Until(async () => (await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
             { StorageIdList = { cloud.Id.ToString() }, Text = "visit" })).Items.Any(m => m.MessageSubject == subject));
     }
 }

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ixvoTra.Sync.Contracts;
 using ixvoTra.Sync.Storages.Providers.FileSystem;
+using ixvoTra.Sync.Tests.Application;
 using Xunit;
 
 namespace ixvoTra.Sync.Tests.Host;
@@ -55,7 +56,7 @@ public class MailJobsTests(ServiceProgram program)
     {
         async Task<List<JsonElement>> Reported() => (await program.Events("CompleteDownloadMessage"))
             .Select(e => e.GetProperty("data")).Where(d => d.GetProperty("id").GetGuid() == id).ToList();
-        await ServiceProgram.Until(async () => (await Reported()).Count > 0);
+        await ApplicationHost.Until(async () => (await Reported()).Count > 0);
         return (await Reported()).Single();
     }
 
@@ -82,7 +83,7 @@ public class MailJobsTests(ServiceProgram program)
 
         var file = Path.Combine(archive, "Site-visit.eml");
         Assert.Contains("conversation-" + id, await File.ReadAllTextAsync(file));
-        await ServiceProgram.Until(async () => (await Search("visit")).Count == 1);
+        await ApplicationHost.Until(async () => (await Search("visit")).Count == 1);
         Assert.Equal(file, (await Search("visit")).Single().Path);
 
         var syncEvent = (await SyncEvent(messageId))!.Value;
@@ -149,7 +150,7 @@ public class MailJobsTests(ServiceProgram program)
         })).EnsureSuccessStatusCode();
 
         await program.Send("UploadedAttachments");
-        await ServiceProgram.Until(async () => (await program.Events("CompleteDownloadAttachment"))
+        await ApplicationHost.Until(async () => (await program.Events("CompleteDownloadAttachment"))
             .Any(e => e.GetProperty("data").GetGuid() == id));
         Assert.Equal("widget 43", await File.ReadAllTextAsync(Path.Combine(archive, "2026-prices.txt")));
     }

@@ -15,6 +15,7 @@ using ixvoTra.Sync.EfCore;
 using ixvoTra.Sync.Stubs.BackEnd;
 using ixvoTra.Sync.Stubs.CloudStorages;
 using ixvoTra.Sync.Stubs.MailApi;
+using ixvoTra.Sync.Tests.Application;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -112,7 +113,7 @@ public sealed class ServiceProgram : IAsyncLifetime
         _process.BeginErrorReadLine();
 
         var port = new Uri(grpcUrl).Port;
-        await Until(() =>
+        await ApplicationHost.Until(() =>
         {
             Assert.False(_process.HasExited, $"The service program ended:\n{Output}");
             using var tcp = new TcpClient();
@@ -200,7 +201,7 @@ public sealed class ServiceProgram : IAsyncLifetime
         foreach (var mode in new[] { 1, 2 })
             await Client.ScanStorageAsync(new ScanStorageProto
                 { ScanKey = new ScanStorageKeyProto { Id = storage.Id, ScanMode = mode }, ScanType = 1, IndexingMode = 2 });
-        await Until(async () =>
+        await ApplicationHost.Until(async () =>
         {
             var counts = await Client.GetIndexCountsAsync(new IndexCountRequestProto { StoragesId = { storage.Id } });
             return counts.FolderCounts?.Items.Single().IndexCount >= 3 && counts.MessageCounts?.Items.Single().IndexCount == 1;
@@ -234,21 +235,7 @@ public sealed class ServiceProgram : IAsyncLifetime
     public async Task<List<JsonElement>> Events(string kind) =>
         (await StandIn.GetFromJsonAsync<List<JsonElement>>($"/test/events?kind={kind}"))!;
 
-    public static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 150; i++)
-        {
-            if (await condition())
-                return;
-            await Task.Delay(200);
-        }
-
-        Assert.Fail("Condition not met in 30 s.");
-    }
-
-    public static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
-
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();

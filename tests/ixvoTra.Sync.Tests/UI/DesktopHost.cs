@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Headless;
 using ixvoTra.Sync.Application;
@@ -11,6 +10,7 @@ using ixvoTra.Sync.Application.Settings;
 using ixvoTra.Sync.Application.Versioning;
 using ixvoTra.Sync.Domain.OAuth;
 using ixvoTra.Sync.Stubs.BackEnd;
+using ixvoTra.Sync.Tests.Host;
 using ixvoTra.Sync.UI;
 using ixvoTra.Sync.UI.Extensions;
 using ixvoTra.Sync.UI.Model;
@@ -44,7 +44,7 @@ public static class TestApp
 public sealed class DesktopHost : IAsyncLifetime
 {
     public readonly string Root = Directory.CreateTempSubdirectory("ixvotra-ui-").FullName;
-    public readonly string Url = $"http://127.0.0.1:{FreePort()}";
+    public readonly string Url = $"http://127.0.0.1:{ServiceProgram.FreePort()}";
     private WebApplication _standIn = null!;
     private IHost _host = null!;
 
@@ -113,12 +113,5 @@ public sealed class DesktopHost : IAsyncLifetime
         await _standIn.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Directory.Delete(Root, true);
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using ixvoTra.Sync.Application.HttpClients;
 using ixvoTra.Sync.Application.HttpClients.Models;
 using ixvoTra.Sync.Domain.Indexing;
+using ixvoTra.Sync.Tests.Desktop;
 using ixvoTra.Sync.UI.Model;
 using ixvoTra.Sync.UI.ViewModels.Micro;
 using ixvoTra.Sync.UI.ViewModels.Pages;
@@ -153,22 +154,12 @@ public class DesktopPagesTests(DesktopHost host) : IClassFixture<DesktopHost>
     /// <summary>
     /// Runs the UI thread's jobs and layout until the condition holds (at most a minute).
     /// </summary>
-    private static async Task Until(Window window, Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 600; i++)
+    private static Task Until(Window window, Func<bool> condition, string what) =>
+        DesktopAppTests.Until(() =>
         {
-            Dispatcher.UIThread.RunJobs();
             window.UpdateLayout();
-            if (condition())
-            {
-                return;
-            }
-
-            await Task.Delay(100);
-        }
-
-        Assert.Fail($"Timed out waiting for {what}.");
-    }
+            return condition();
+        }, what);
 
     private sealed class BindingErrors : ILogSink
     {

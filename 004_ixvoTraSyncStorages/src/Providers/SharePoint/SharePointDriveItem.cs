@@ -16,9 +16,6 @@ namespace ixvoTra.Sync.Storages.Providers.SharePoint
         [JsonPropertyName("webUrl")]
         public string? WebUrl { get; set; }
 
-        [JsonPropertyName("driveType")]
-        public string? DriveType { get; set; }
-
         [JsonPropertyName("createdDateTime")]
         public DateTime? CreatedDateTime { get; set; }
     }

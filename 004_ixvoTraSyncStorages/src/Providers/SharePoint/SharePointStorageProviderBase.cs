@@ -123,13 +123,7 @@ public abstract class SharePointStorageProviderBase : ISharePointStorageProvider
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var driveRootId = new SharePointItemId(SharePointItemId.RootValue, id.Domain, id.SiteLocalPath, null, drive.Id, SharePointTypeItem.Folder);
-                var entry = new StorageItemEntry(driveRootId.ToString(), drive.Name ?? string.Empty, true, drive.CreatedDateTime?.Ticks ?? default)
-                {
-                    WebUrl = drive.WebUrl ?? string.Empty,
-                    ParentItemId = storageDescriptor.ItemId,
-                    IsReadOnly = IsItemReadOnly(driveRootId)
-                };
-                entry.Path = entry.DisplayPath = GetDisplayPath(baseUrl, entry.WebUrl, entry.WebUrl, entry.Name);
+                var entry = MapDrive(drive, driveRootId, storageDescriptor.ItemId, baseUrl);
 
                 var walk = canEnumerateChildren?.Invoke(entry) ?? true;
                 yield return entry;
@@ -208,14 +202,7 @@ public abstract class SharePointStorageProviderBase : ISharePointStorageProvider
                 }
 
                 currentId = new SharePointItemId(SharePointItemId.RootValue, currentId.Domain, currentId.SiteLocalPath, null, drive.Id, SharePointTypeItem.Folder);
-                var driveEntry = new StorageItemEntry(currentId.ToString(), drive.Name ?? string.Empty, true, drive.CreatedDateTime?.Ticks ?? default)
-                {
-                    WebUrl = drive.WebUrl ?? string.Empty,
-                    ParentItemId = storageDescriptor.ItemId,
-                    IsReadOnly = IsItemReadOnly(currentId)
-                };
-                driveEntry.Path = driveEntry.DisplayPath = GetDisplayPath(baseUrl, driveEntry.WebUrl, driveEntry.WebUrl, driveEntry.Name);
-                pathSegmentsEntries.Add(driveEntry);
+                pathSegmentsEntries.Add(MapDrive(drive, currentId, storageDescriptor.ItemId, baseUrl));
                 segments.RemoveAt(0);
             }
             else
@@ -491,14 +478,12 @@ public abstract class SharePointStorageProviderBase : ISharePointStorageProvider
     /// </summary>
     protected string GetCurrentPath(string rootWebUrl, string itemWebUrl)
     {
-        var root = NormalizeUrl(rootWebUrl);
-        var item = NormalizeUrl(itemWebUrl);
-        if (!IsSameOrChildUrl(item, root))
+        if (!IsSameOrChildUrl(itemWebUrl, rootWebUrl))
         {
             return string.Empty;
         }
 
-        return PathHelper.CombineCloud(item[root.Length..]);
+        return PathHelper.CombineCloud(NormalizeUrl(itemWebUrl)[NormalizeUrl(rootWebUrl).Length..]);
     }
 
     private async IAsyncEnumerable<StorageItemEntry> EnumerateChildren(StorageDescriptor storageDescriptor, SharePointItemId parentId, SharePointDriveItem drive, string baseUrl,
@@ -524,6 +509,21 @@ public abstract class SharePointStorageProviderBase : ISharePointStorageProvider
         {
             yield return MapItem(item, parentId, drive, baseUrl);
         }
+    }
+
+    /// <summary>
+    /// A drive's root folder as an entry under its site.
+    /// </summary>
+    private StorageItemEntry MapDrive(SharePointDriveItem drive, SharePointItemId driveRootId, string siteItemId, string baseUrl)
+    {
+        var entry = new StorageItemEntry(driveRootId.ToString(), drive.Name ?? string.Empty, true, drive.CreatedDateTime?.Ticks ?? default)
+        {
+            WebUrl = drive.WebUrl ?? string.Empty,
+            ParentItemId = siteItemId,
+            IsReadOnly = IsItemReadOnly(driveRootId)
+        };
+        entry.Path = entry.DisplayPath = GetDisplayPath(baseUrl, entry.WebUrl, entry.WebUrl, entry.Name);
+        return entry;
     }
 
     private StorageItemEntry MapItem(SharePointItem item, SharePointItemId parentId, SharePointDriveItem drive, string baseUrl)

@@ -111,7 +111,7 @@ internal abstract class SearcherBase<TIndex, TResponseItem, TQuery> : ISearcher<
             ? EncodeCursor(docs.ScoreDocs[^1])
             : null;
 
-        return new SearchTopDocsResult(docs.ScoreDocs, docs, cursor);
+        return new SearchTopDocsResult(docs, cursor);
     }
 
     /// <summary>
@@ -150,31 +150,10 @@ internal abstract class SearcherBase<TIndex, TResponseItem, TQuery> : ISearcher<
     /// </summary>
     protected IEnumerable<Document> SearchAllByPathPrefix(Guid storageId, string path, ISet<string> fieldsToLoad)
     {
-        var query = new BooleanQuery
-        {
-            { new TermQuery(new Term(BaseIndex.StorageIdFieldName, storageId.ToString())), Occur.MUST },
-            { CreatePathQuery(path), Occur.MUST }
-        };
-
         var searcher = GetSearcher();
-        var docs = searcher.Search(query, Math.Max(1, searcher.IndexReader.MaxDoc));
+        var docs = searcher.Search(IndexQueries.CreateSubtreeQuery(storageId, path), Math.Max(1, searcher.IndexReader.MaxDoc));
 
         return docs.ScoreDocs.Select(scoreDoc => searcher.Doc(scoreDoc.Doc, fieldsToLoad)).ToList();
-    }
-
-    /// <summary>
-    /// The path itself or any path below it, with either separator.
-    /// </summary>
-    private static Query CreatePathQuery(string path)
-    {
-        var trimmed = path.TrimEnd('\\', '/');
-
-        return new BooleanQuery
-        {
-            { new TermQuery(new Term(BaseIndex.PathFieldName, trimmed)), Occur.SHOULD },
-            { new PrefixQuery(new Term(BaseIndex.PathFieldName, trimmed + '\\')), Occur.SHOULD },
-            { new PrefixQuery(new Term(BaseIndex.PathFieldName, trimmed + '/')), Occur.SHOULD }
-        };
     }
 
     /// <summary>
@@ -256,7 +235,10 @@ internal abstract class SearcherBase<TIndex, TResponseItem, TQuery> : ISearcher<
     }
 
     /// <summary>
-    /// ScoreDocs is the page of hits; Docs holds the same hits with their totals.
+    /// Docs holds the page of hits with their totals.
     /// </summary>
-    protected record SearchTopDocsResult(ScoreDoc[] ScoreDocs, TopDocs Docs, string? NextCursor);
+    protected record SearchTopDocsResult(TopDocs Docs, string? NextCursor)
+    {
+        public ScoreDoc[] ScoreDocs => Docs.ScoreDocs;
+    }
 }

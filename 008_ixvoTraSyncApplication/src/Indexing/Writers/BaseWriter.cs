@@ -52,14 +52,9 @@ internal abstract class BaseWriter<TIndex> : IWriter<TIndex>, IDisposable
 
     public void Remove(IReadOnlyList<TIndex> indexes)
     {
-        if (indexes.Count == 0)
-        {
-            return;
-        }
-
         // An entry goes with everything below its path: the watcher removes a renamed or deleted
         // folder by its own path only.
-        GetWriter().DeleteDocuments(indexes.Select(CreateSubtreeQuery).ToArray());
+        GetWriter().DeleteDocuments(indexes.Select(index => IndexQueries.CreateSubtreeQuery(index.StorageId, index.Path)).ToArray());
     }
 
     public void Remove(Query query) => GetWriter().DeleteDocuments(query);
@@ -68,12 +63,8 @@ internal abstract class BaseWriter<TIndex> : IWriter<TIndex>, IDisposable
 
     public void RemoveAll() => GetWriter().DeleteAll();
 
-    public void MergeSegments()
-    {
-        var writer = GetWriter();
-        writer.ForceMerge(1);
-        writer.Commit();
-    }
+    // The background worker commits after the pass that merges.
+    public void MergeSegments() => GetWriter().ForceMerge(1);
 
     public void Dispose()
     {
@@ -109,23 +100,4 @@ internal abstract class BaseWriter<TIndex> : IWriter<TIndex>, IDisposable
         { new TermQuery(new Term(BaseIndex.StorageIdFieldName, index.StorageId.ToString())), Occur.MUST },
         { new TermQuery(new Term(BaseIndex.PathFieldName, index.Path)), Occur.MUST }
     };
-
-    private static Query CreateSubtreeQuery(TIndex index)
-    {
-        var path = index.Path.TrimEnd('\\', '/');
-
-        return new BooleanQuery
-        {
-            { new TermQuery(new Term(BaseIndex.StorageIdFieldName, index.StorageId.ToString())), Occur.MUST },
-            {
-                new BooleanQuery
-                {
-                    { new TermQuery(new Term(BaseIndex.PathFieldName, index.Path)), Occur.SHOULD },
-                    { new PrefixQuery(new Term(BaseIndex.PathFieldName, path + '\\')), Occur.SHOULD },
-                    { new PrefixQuery(new Term(BaseIndex.PathFieldName, path + '/')), Occur.SHOULD }
-                },
-                Occur.MUST
-            }
-        };
-    }
 }

@@ -13,7 +13,8 @@ namespace ixvoTra.Sync.Application.Indexing.Enumerators.FileSystem;
 /// </summary>
 internal class CrossplatformFSEntriesEnumerator : WindowsFSEntriesEnumerator
 {
-    // Hidden, system and reparse-point entries are skipped, as on Windows.
+    // Hidden, system and reparse-point entries are skipped, as on Windows. .NET marks links as
+    // reparse points here too, so they are never followed and cannot cause loops.
     private static readonly EnumerationOptions _enumerationOptions = new()
     {
         AttributesToSkip = FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint,
@@ -51,10 +52,6 @@ internal class CrossplatformFSEntriesEnumerator : WindowsFSEntriesEnumerator
 
         foreach (var info in entries)
         {
-            // Links are never followed, so they cannot cause loops.
-            if (info.LinkTarget is not null)
-                continue;
-
             if (info is DirectoryInfo)
             {
                 yield return new StorageFolderEntry(
