@@ -120,15 +120,13 @@ public class SyncMessageEventRepository : ISyncMessageEventRepository
             .Where(x => x.CreateAt < today.Date.AddDays(1))
             .CountAsync(cancellationToken);
 
-        // The month lower bound is strict, so events stamped exactly at midnight on the 1st are
-        // left out of MonthCount.
         var monthCount = await query
-            .Where(x => x.CreateAt > monthFrom)
+            .Where(x => x.CreateAt >= monthFrom)
             .Where(x => x.CreateAt < monthFrom.AddMonths(1))
             .CountAsync(cancellationToken);
 
         var weekCount = await query
-            .Where(x => x.CreateAt > weekRange.Item1)
+            .Where(x => x.CreateAt >= weekRange.Item1)
             .Where(x => x.CreateAt < weekRange.Item2)
             .CountAsync(cancellationToken);
 
@@ -137,8 +135,8 @@ public class SyncMessageEventRepository : ISyncMessageEventRepository
         var list = await query.GroupBy(x => new { x.CreateAt.Year, x.CreateAt.Month })
             .Select(g => g.Count()).ToListAsync(cancellationToken);
 
-        // Convert.ToInt32 rounds to even, so an average of 2.5 becomes 2 and 3.5 becomes 4.
-        var average = list.Count == 0 ? 0 : Convert.ToInt32(list.Average());
+        // Rounded half away from zero, so an average of 2.5 becomes 3.
+        var average = list.Count == 0 ? 0 : Convert.ToInt32(Math.Round(list.Average(), MidpointRounding.AwayFromZero));
 
         return new StatisticEventDto
         {

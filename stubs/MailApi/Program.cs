@@ -70,7 +70,7 @@ public static class MailApiStandIn
         {
             var list = body is JsonArray array ? array.OfType<JsonObject>().ToList() : [body.AsObject()];
             if (list.Any(u => string.IsNullOrEmpty((string?)u["id"])))
-                return Error(400, "Request_BadRequest", "Every user needs an id.");
+                return Error(400, "Every user needs an id.");
             foreach (var user in list)
                 users[(string)user["id"]!] = user;
             return Results.NoContent();
@@ -92,20 +92,20 @@ public static class MailApiStandIn
             string? auth = context.HttpContext.Request.Headers.Authorization;
             return auth is not null && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth[7..].Trim().Length > 0
                 ? await next(context)
-                : Error(401, "InvalidAuthenticationToken", "Access token is empty.");
+                : Error(401, "No access token.");
         });
         graph.MapGet("/me/messages/{id}/$value", (string id) =>
             messages.TryGetValue(Key(id), out var eml)
                 ? Results.Bytes(eml, "message/rfc822")
-                : Error(404, "ErrorItemNotFound", "The specified object was not found in the store."));
+                : Error(404, $"No message {Key(id)}."));
         graph.MapGet("/me/messages/{messageId}/attachments/{attachmentId}/$value", (string messageId, string attachmentId) =>
             attachments.TryGetValue((Key(messageId), Key(attachmentId)), out var attachment)
                 ? Results.Bytes(attachment.Content, attachment.ContentType)
-                : Error(404, "ErrorItemNotFound", "The specified object was not found in the store."));
+                : Error(404, $"No attachment {Key(attachmentId)} in message {Key(messageId)}."));
         graph.MapPost("/me/messages", (JsonObject? draft) =>
         {
             if (draft is null)
-                return Error(400, "ErrorInvalidRequest", "The request body is empty.");
+                return Error(400, "No draft in the request.");
             var id = Guid.NewGuid().ToString("N");
             draft["id"] = id;
             draft["conversationId"] = Guid.NewGuid().ToString("N");
@@ -148,7 +148,7 @@ public static class MailApiStandIn
                 ? byId
                 : users.Values.FirstOrDefault(u => string.Equals((string?)u["userPrincipalName"], key, StringComparison.OrdinalIgnoreCase));
             return user is null
-                ? Error(404, "Request_ResourceNotFound", $"Resource '{key}' does not exist or one of its queried reference-property objects are not present.")
+                ? Error(404, $"No user {key}.")
                 : Results.Json(Project(user, request, null));
         });
 
@@ -189,10 +189,12 @@ public static class MailApiStandIn
     }
 
     private static IResult GroupNotFound(string groupId) =>
-        Error(404, "Request_ResourceNotFound", $"Resource '{Key(groupId)}' does not exist or one of its queried reference-property objects are not present.");
+        Error(404, $"No group {Key(groupId)}.");
 
-    private static IResult Error(int status, string code, string message) =>
-        Results.Json(new { error = new { code, message } }, statusCode: status);
+    /// <summary>
+    /// Callers read only the status; the text goes to their logs.
+    /// </summary>
+    private static IResult Error(int status, string message) => Results.Text(message, statusCode: status);
 
     private static List<string> Ids(JsonNode? node) =>
         node is JsonArray array ? array.Select(n => (string)n!).ToList() : [];

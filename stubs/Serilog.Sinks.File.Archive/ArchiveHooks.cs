@@ -26,7 +26,7 @@ public class ArchiveHooks : FileLifecycleHooks
         catch (Exception ex)
         {
             // Rethrown, so the sink keeps the log file rather than deleting it unarchived.
-            Serilog.Debugging.SelfLog.WriteLine("Error while archiving file {0}: {1}", path, ex);
+            Serilog.Debugging.SelfLog.WriteLine("Rolled log file {0} was not archived: {1}", path, ex);
             throw;
         }
     }

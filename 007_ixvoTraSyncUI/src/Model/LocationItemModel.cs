@@ -26,9 +26,9 @@ public class LocationItemModel
     public string DisplayWebUrl => !string.IsNullOrWhiteSpace(WebUrl) ? WebUrl : "-";
 
     /// <summary>
-    /// Formatted with the current culture, with no time zone conversion.
+    /// Formatted with the current culture, in local time.
     /// </summary>
     public string DisplayScanTime => ScanTime is null
         ? "-"
-        : ScanTime.Value.ToString("yyyy-MM-dd HH:mm:ss");
+        : ScanTime.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
 }

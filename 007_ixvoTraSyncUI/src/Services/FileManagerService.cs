@@ -23,9 +23,8 @@ internal class FileManagerService : IFileManagerService
         else
         {
             using Process fileOpener = new();
-            // Outside Windows the parent directory is opened through the shell, so the location's
-            // own folder is not shown; a root or null location makes GetDirectoryName return null.
-            fileOpener.StartInfo.FileName = Path.GetDirectoryName(location)!;
+            // Outside Windows the location itself is opened through the shell.
+            fileOpener.StartInfo.FileName = location;
             fileOpener.StartInfo.UseShellExecute = true;
             fileOpener.Start();
             await fileOpener.WaitForExitAsync();

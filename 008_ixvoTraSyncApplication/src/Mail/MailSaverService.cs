@@ -412,14 +412,13 @@ internal class MailSaverService : BackgroundService, IMailSaverService
                                 // destinations do not replace it.
                                 path ??= messageFolderPath;
 
-                                // Each event carries the path of the first successful folder, not
-                                // the folder filed in this iteration.
+                                // Each event carries the folder filed in this iteration.
                                 await _eventsService.AddMessageEventAsync(
                                     saveMessageDto.UserId,
                                     folder.StorageId,
                                     saveMessageDto.MessageId,
                                     saveMessageDto.MessageSubject,
-                                    TypeUploader.Auto, filed, path);
+                                    TypeUploader.Auto, filed, messageFolderPath);
                             }
                         }
                     }

@@ -36,7 +36,7 @@ internal class AdvancedStrategy : BaseRuleRoutingStrategy
 			return output;
 		}
 
-		// The template keeps only its shape. For "I77741707" the core is "[a-zA-Z]{1}\d{8}", so
+		// The template keeps only its shape. For "I77741707" the core is "\p{L}{1}\d{8}", so
 		// any single letter followed by eight digits matches.
 		string pattern = RulesHelpers.GenerateMixedPattern(rule.Template);
 

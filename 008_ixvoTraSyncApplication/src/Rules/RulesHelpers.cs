@@ -24,7 +24,7 @@ internal partial class RulesHelpers
 
 	/// <example>
 	/// Input: "I77741707"<br/>
-	/// Output: "((.+)\s+|^)[a-zA-Z]{1}\d{8}((\s+).+|$)"
+	/// Output: "((.+)\s+|^)\p{L}{1}\d{8}((\s+).+|$)"
 	/// </example>
 	public static string GenerateMixedPattern(string input)
 	{
@@ -35,12 +35,10 @@ internal partial class RulesHelpers
 		}
 
 		string regex = "";
-		// Counts are bytes, so a run longer than 255 characters wraps around and gives a wrong
-		// quantifier.
-		byte spacesCount = 0;
-		byte digitsCount = 0;
-		byte charCount = 0;
-		byte symbolsCount = 0;
+		int spacesCount = 0;
+		int digitsCount = 0;
+		int charCount = 0;
+		int symbolsCount = 0;
 
 		var bracketsMatch = GetBracketsGroupRegex().Match(input);
 
@@ -67,9 +65,7 @@ internal partial class RulesHelpers
 					}
 				}
 
-				// Letters outside a-z never match this class, even though Char.IsLetter counted
-				// them.
-				regex += $"[a-zA-Z]{{{charCount}}}";
+				regex += $"\\p{{L}}{{{charCount}}}";
 				charCount = 0;
 			}
 
@@ -149,7 +145,7 @@ internal partial class RulesHelpers
 	/// <summary>
 	/// Appends an escaped symbol with its run length. "--" becomes "\-{2}".
 	/// </summary>
-	private static void CountOtherSymbols(string input, char symbol, ref string regex, ref byte symbolsCount, ref int i)
+	private static void CountOtherSymbols(string input, char symbol, ref string regex, ref int symbolsCount, ref int i)
 	{
 		if (input.Contains(symbol.ToString()) && i < input.Length && input[i] == symbol)
 		{

@@ -23,12 +23,10 @@ public static class ScanTimeCalculator
         var anchor = new DateTimeOffset(now.Year, now.Month, now.Day, 0, 0, 0, now.Offset)
                    + start.ToTimeSpan();
 
-        // If anchor is still in the future, that's the next run
+        // If anchor is still in the future, step back by whole intervals to the first time > now
         if (anchor > now)
         {
-            // If the start time is later today, it is returned as is, even when it is more than
-            // one interval away.
-            return anchor;
+            return anchor.AddTicks(-((anchor - now).Ticks - 1) / interval.Ticks * interval.Ticks);
         }
 
         // Otherwise, advance by full intervals until we reach the first time > now

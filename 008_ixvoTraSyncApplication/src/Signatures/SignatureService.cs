@@ -130,8 +130,8 @@ internal partial class SignatureService : ISignatureService
         var senderAdress = mimeMessage.From.Mailboxes.FirstOrDefault()?.Address ?? string.Empty;
         body.From = new EmailAddressDto(senderName, senderAdress);
 
-        // The MIME date is shown in UTC, whereas the .msg path formats SentOn as it stands.
-        body.SentOn = mimeMessage.Date.UtcDateTime.ToString("f", new CultureInfo("en-EN"));
+        // The MIME date is shown in local time, as the .msg path shows SentOn.
+        body.SentOn = mimeMessage.Date.LocalDateTime.ToString("f", new CultureInfo("en-EN"));
         body.Subject = mimeMessage.Subject;
 
         return body;

@@ -1,4 +1,5 @@
 using System.Reactive.Subjects;
+using ixvoTra.Sync.Application.Storages;
 
 namespace ixvoTra.Sync.Application.UIRefresher;
 
@@ -6,7 +7,7 @@ namespace ixvoTra.Sync.Application.UIRefresher;
 /// Server-side refresher: each request is pushed to the current subscribers (the in-process UI or
 /// the gRPC stream to the client UI).
 /// </summary>
-internal class UIRefresherService : IUIRefresherService
+internal class UIRefresherService(IStoragesService storagesService) : IUIRefresherService
 {
     private readonly Subject<bool> _refreshStoragesSubject = new();
 
@@ -14,6 +15,14 @@ internal class UIRefresherService : IUIRefresherService
 
     public void RefreshStorages(bool refreshCache = true)
     {
-        _refreshStoragesSubject.OnNext(refreshCache);
+        // With refreshCache the storage cache is reloaded from the server first, then the
+        // subscribers are signalled.
+        if (refreshCache)
+        {
+            _ = storagesService.GetStorages(true).ContinueWith(_ => _refreshStoragesSubject.OnNext(true));
+            return;
+        }
+
+        _refreshStoragesSubject.OnNext(false);
     }
 }

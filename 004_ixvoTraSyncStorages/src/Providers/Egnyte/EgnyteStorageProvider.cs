@@ -656,6 +656,7 @@ public class EgnyteStorageProvider : IEgnyteStorageProvider
 
         var pathSegments = egnyteItemId.Path
             .Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .Select(RemoveEmoji)
             .Select(Uri.EscapeDataString)
             .ToArray();
 
@@ -671,10 +672,8 @@ public class EgnyteStorageProvider : IEgnyteStorageProvider
         }
 
         // Path.Combine uses the OS separator, so backslashes are turned into the forward slashes
-        // the API path needs. Emoji are removed after escaping, which leaves only characters that
-        // were not percent-encoded.
-        path = Path.Combine(path, Uri.EscapeDataString(name)).Replace('\\', '/');
-        return RemoveEmoji(path);
+        // the API path needs. Emoji are removed before escaping, as in the permission look-up.
+        return Path.Combine(path, Uri.EscapeDataString(RemoveEmoji(name))).Replace('\\', '/');
     }
 
     private async Task<StorageItemEntry> CreateFolder(StorageDescriptor storageDescriptor, string folderName)
@@ -690,15 +689,15 @@ public class EgnyteStorageProvider : IEgnyteStorageProvider
             var path = Path.Combine(
                 Path.Combine(egnyteItemId.Path
                     .Split('/', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(RemoveEmoji)
                     .Select(Uri.EscapeDataString)
-                    .ToArray()), Uri.EscapeDataString(folderName)).Replace('\\', '/');
+                    .ToArray()), Uri.EscapeDataString(RemoveEmoji(folderName))).Replace('\\', '/');
 
             var content = JsonContent.Create(new
             {
                 action = "add_folder"
             });
 
-            path = RemoveEmoji(path);
             var item = await _egnyteClient.CreateFolder(path, content, storageDescriptor.AccessToken,
                 storageDescriptor.ServiceEndpoint, AccountIntegrationType.Egnyte);
 

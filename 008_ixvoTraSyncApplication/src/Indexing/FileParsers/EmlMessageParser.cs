@@ -48,9 +48,9 @@ public class EmlMessageParser : BaseMessageParser
             await _cloudStorageProviderContext.GetContent(filePath, storage.Id, storage.Type,
                 storage.ServiceEndpoint, integrationToken);
 
-        // If the storage returns no content, the result is an empty string, not the original HTML.
+        // If the storage returns no content, the HTML body given is returned.
         if (stream is null)
-            return string.Empty;
+            return htmlBody;
 
         // The stream is rewound because the provider may return it positioned at its end. The same
         // applies to the other stream overloads below.

@@ -7,9 +7,9 @@ public class FileParserFactory(IServiceProvider serviceProvider) : IFileParserFa
 {
     public IFileParser<MessageIndex> GetParser(string filePath)
     {
-        var extension = Path.GetExtension(filePath);
-        // Extension keeps its leading dot and case, so parsers must be registered under keys like
-        // ".eml"; unknown extensions throw.
+        var extension = Path.GetExtension(filePath).ToLowerInvariant();
+        // Extension keeps its leading dot and is lower-cased, so parsers must be registered under
+        // keys like ".eml"; unknown extensions throw.
         return serviceProvider.GetRequiredKeyedService<IFileParser<MessageIndex>>(extension);
     }
 }

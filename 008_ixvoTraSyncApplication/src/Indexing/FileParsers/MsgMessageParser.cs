@@ -53,9 +53,9 @@ public class MsgMessageParser(
 
 		try
 		{
-			// Content that cannot be fetched yields an empty body rather than an exception.
+			// Content that cannot be fetched yields the HTML body given rather than an exception.
 			if (stream == null)
-				return string.Empty;
+				return htmlBody;
 
 			stream.Seek(0, SeekOrigin.Begin);
 

@@ -59,14 +59,13 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
 
         var luceneQuery = await CreateMainQuery(hasFilters, acl, query, analyzer);
 
-        // Either bound may be null, which leaves that side open. Both bounds are exclusive, so a
-        // message whose sent_on ticks equal FromDate or ToDate exactly is not returned.
+        // Either bound may be null, which leaves that side open. Both bounds are inclusive.
         if (query.FromDate != null || query.ToDate != null)
         {
             var filter = NumericRangeFilter.NewInt64Range(
                 "sent_on",
                 query.FromDate?.Ticks, query.ToDate?.Ticks,
-                false, false);
+                true, true);
             return Search(luceneQuery, query.TopCount, filter, sort, query.NextCursor);
         }
 

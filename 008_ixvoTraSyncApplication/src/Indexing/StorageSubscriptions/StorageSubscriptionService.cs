@@ -59,8 +59,8 @@ internal class StorageSubscriptionService : BackgroundService, IStorageSubscript
     }
 
     /// <summary>
-    /// Any exception other than cancellation ends the loop for good, and the finally block then
-    /// closes the channel so later events are rejected instead of piling up unread.
+    /// A failed item is logged and the loop goes on with the next. When the loop ends, the finally
+    /// block closes the channel so later events are rejected instead of piling up unread.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -71,7 +71,14 @@ internal class StorageSubscriptionService : BackgroundService, IStorageSubscript
                 // The timestamp is taken when the item is dequeued, not when the event was
                 // received, so a backlog shows up as later scan times.
                 var scanTimestamp = DateTime.UtcNow.Ticks;
-                await ProcessItem(item, scanTimestamp);
+                try
+                {
+                    await ProcessItem(item, scanTimestamp);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, $"Failed to process storage event: FolderName: \"{item.FolderIndexDto.Name}\", IndexingOperationType: \"{item.IndexOperationType}\"");
+                }
             }
         }
         catch (OperationCanceledException)

@@ -58,10 +58,11 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
 
         // Strips the root's own name (or the scoped path) so stored paths start at the scan root.
         // For example, with a root path "/Shared/Mail" named "Mail", the cut-off is "/Shared/".
-        // String.Replace removes every occurrence, not only the trailing one.
-        var cutOffPath = !scanOptions.IsPathScoped
-                             ? parentItemEntry.Path.Replace(parentItemEntry.Name, "")
-                             : parentItemEntry.Path.Replace(scanOptions.Path, "");
+        // Only the trailing occurrence is cut.
+        var trailingPart = !scanOptions.IsPathScoped ? parentItemEntry.Name : scanOptions.Path;
+        var cutOffPath = parentItemEntry.Path.EndsWith(trailingPart, StringComparison.Ordinal)
+                             ? parentItemEntry.Path[..^trailingPart.Length]
+                             : parentItemEntry.Path;
 
         var validators = CreateValidators(out var standardPaths, scanOptions.ScanMode, parentItemEntry.Path, emailFolderPaths, cancellationToken);
         var indexingContext = new EgnyteIndexingContext(validators,

@@ -63,14 +63,15 @@ public class SharePointEntryFilter : IDisposable
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    // In folder mode this validator settles the entry on its own. The loop breaks
-                    // here whether or not the entry passed, so no later validator sees it.
+                    // In folder mode a folder validator yields or caches the entry; the loop breaks
+                    // only when the entry passed, so later validators still see the others.
                     if (_scanMode == ScanMode.Folders && validator is EntryFolderValidator entryFolderValidator)
                     {
                         foreach (var item in YieldIfValidOrCache(entryFolderValidator, entry))
                             yield return item;
 
-                        break;
+                        if (entryFolderValidator.Validate(entry))
+                            break;
                     }
                     else if (validator.Validate(entry))
                     {

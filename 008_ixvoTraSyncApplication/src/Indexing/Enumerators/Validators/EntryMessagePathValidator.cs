@@ -23,7 +23,7 @@ public class EntryMessagePathValidator(string? withParentPath = null) : IEntryVa
             return false;
         }
 
-        var extension = Path.GetExtension(entry.Name);
+        var extension = Path.GetExtension(entry.Name).ToLowerInvariant();
         if (extension is not ".msg" and not ".eml")
         {
             return false;

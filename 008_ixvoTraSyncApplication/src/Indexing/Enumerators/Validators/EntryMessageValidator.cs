@@ -22,7 +22,7 @@ public class EntryMessageValidator : EntryValidator
 
         // Folder entries were already rejected above, so only file names reach this extension
         // check.
-        var extension = Path.GetExtension(entry.Name);
+        var extension = Path.GetExtension(entry.Name).ToLowerInvariant();
         if (extension is not ".msg" and not ".eml")
         {
             return false;
