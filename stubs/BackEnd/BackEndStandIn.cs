@@ -272,11 +272,17 @@ public static class BackEndStandIn
             };
         });
 
-        // Folder paths are an option of cloud storages that no user here has set.
+        // The mail-folder templates of a cloud storage (PUT /test/folder-paths); none until set.
         api.MapGet("/user-options/cloud-storage-folder-paths-option-by-storage-id/{storageId:guid}",
-            (HttpContext context, Guid storageId) => VisibleStorage(context, state, storageId) is null
-                ? Results.NotFound()
-                : Results.Ok(Array.Empty<string>()));
+            (HttpContext context, Guid storageId) =>
+            {
+                lock (state)
+                {
+                    return VisibleStorage(context, state, storageId) is null
+                        ? Results.NotFound()
+                        : Results.Ok(state.FolderPaths.GetValueOrDefault(storageId) ?? []);
+                }
+            });
 
         // Refit reads these answers as the raw body; an empty body means no token.
         api.MapGet("/account/token-by-integration-type", (HttpContext context, AccountIntegrationType integrationType) =>
@@ -441,6 +447,16 @@ public static class BackEndStandIn
             lock (state)
             {
                 state.SavedAttachments.Add((userId, attachment));
+            }
+
+            return Results.NoContent();
+        });
+
+        app.MapPut("/test/folder-paths/{storageId:guid}", (Guid storageId, List<string> paths) =>
+        {
+            lock (state)
+            {
+                state.FolderPaths[storageId] = paths;
             }
 
             return Results.NoContent();

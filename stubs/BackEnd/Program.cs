@@ -12,7 +12,7 @@
 //   returns its answer, /test/events lists what the programs sent, /test/token issues tokens for a
 //   user without a browser, /test/saved-messages and /test/saved-attachments fill the save queues,
 //   PUT /test/rules?userId= sets a user's filing rules, POST /test/storages adds a cloud storage
-//   with its account's token.
+//   with its account's token, PUT /test/folder-paths/{storageId} sets its mail-folder templates.
 // Start: dotnet run --project stubs/BackEnd [--urls http://127.0.0.1:5080]
 namespace ixvoTra.Sync.Stubs.BackEnd;
 

@@ -82,6 +82,8 @@ public class StandInState(StandInSettings settings)
 
     public Dictionary<Guid, StorageDto> Storages { get; } = [];
 
+    public Dictionary<Guid, List<string>> FolderPaths { get; } = [];
+
     public List<SaveMessageDto> SavedMessages { get; } = [];
 
     public List<(Guid UserId, SavedAttachmentDto Attachment)> SavedAttachments { get; } = [];

@@ -136,6 +136,10 @@ public sealed class IndexingTests : IAsyncLifetime
         Assert.Equal(4, first.Items.Concat(second.Items).Select(x => x.Path).Distinct().Count());
         Assert.Single(second.Items);
 
+        // Both date bounds are inclusive: messages sent exactly on either bound are found.
+        var dated = await messages.SearchByQuery(new MessageSearchQueryInput { Text = "quarterly", FromDate = new DateTime(2024, 1, 2), ToDate = new DateTime(2024, 1, 3) });
+        Assert.Equal(["m2.eml", "m3.eml"], dated.Items.Select(x => Path.GetFileName(x.Path)).Order());
+
         var scopes = new List<StorageSearchScopeInput> { new() { StorageId = _storageId } };
         var forBob = await messages.SearchByQuery(new MessageSearchQueryInput { Text = "report", StorageSearchScopes = scopes }, ["bob"]);
         Assert.Equal("/data/Mail/Archive/old.eml", Assert.Single(forBob.Items).Path);

@@ -203,8 +203,9 @@ public class ScanningTests(ApplicationHost host) : IClassFixture<ApplicationHost
     {
         var (storage, root) = await host.AddStorage();
         var projects = Directory.CreateDirectory(Path.Combine(root, "Inbox", "Projects")).FullName;
-        var eml = Path.Combine(projects, "hello.eml");
-        var msg = Path.Combine(root, "Inbox", "report.msg");
+        // Extensions are matched in any case.
+        var eml = Path.Combine(projects, "hello.EML");
+        var msg = Path.Combine(root, "Inbox", "report.MSG");
         ApplicationHost.WriteEml(eml, "Hello", "first body");
         ApplicationHost.WriteMsg(msg, "Report", "msg body");
 
@@ -284,6 +285,8 @@ public class ScanningTests(ApplicationHost host) : IClassFixture<ApplicationHost
             scheduled = Directory.CreateDirectory(Path.Combine(path, "Scheduled")).FullName;
             s.FoldersIndexingIsEnable = true;
             s.FoldersIndexingInterval = TimeSpan.FromSeconds(2);
+            // A start time later today still runs on its grid within one interval, not at the start.
+            s.FoldersIndexingScanStartTime = new TimeOnly(23, 59, 59);
         });
 
         await ApplicationHost.Until(() => Folders.SearchByStorageIdAndPath(storage.Id, scheduled) is not null);

@@ -109,10 +109,9 @@ public class SyncMessageEventRepositoryTests : IAsyncLifetime
         var today = new DateTime(2025, 6, 18, 15, 0, 0); // a Wednesday
         await Add(new DateTime(2025, 6, 18, 9, 0, 0));
         await Add(new DateTime(2025, 6, 18, 10, 0, 0));
-        await Add(new DateTime(2025, 6, 16, 12, 0, 0));
-        await Add(new DateTime(2025, 6, 2, 12, 0, 0));
-        await Add(new DateTime(2025, 5, 10, 12, 0, 0));
-        await Add(new DateTime(2025, 5, 11, 12, 0, 0));
+        await Add(new DateTime(2025, 6, 16, 0, 0, 0)); // the week's first instant
+        await Add(new DateTime(2025, 6, 1, 0, 0, 0)); // the month's first instant
+        await Add(new DateTime(2025, 5, 10, 12, 0, 0)); // months of 4 and 1 average 2.5
         await Add(new DateTime(2025, 6, 18, 11, 0, 0), user: Guid.NewGuid());
 
         var stats = await _repository.GetStatisticAsync([_user], today);

@@ -48,7 +48,7 @@ public class CloudStorageTests(ServiceProgram program)
             new SharePointItemId("Team", "Team", "/sites/Team", null, null, SharePointTypeItem.Site).ToString()),
         StorageType.OneDriveForBusiness => ("onedrive", "me/Documents",
             new SharePointItemId(SharePointItemId.RootValue, "me", null, null, CloudStoragesStandIn.IdOf("me/Documents"), SharePointTypeItem.Folder).ToString()),
-        StorageType.Egnyte => ("egnyte", "Shared/Mail", new EgnyteItemId(CloudStoragesStandIn.IdOf("Shared/Mail"), "/Shared/Mail").ToString()),
+        StorageType.Egnyte => ("egnyte", "Shared/Mail/Mail", new EgnyteItemId(CloudStoragesStandIn.IdOf("Shared/Mail/Mail"), "/Shared/Mail/Mail").ToString()),
         _ => ("autodesk", "Hub/Project/Mail", new AutodeskId
         {
             HubId = "b." + CloudStoragesStandIn.IdOf("Hub"), ProjectsId = "b." + CloudStoragesStandIn.IdOf("Hub/Project"),
@@ -62,7 +62,7 @@ public class CloudStorageTests(ServiceProgram program)
     private const string Permissions = """
         {"sharepoint": {"items": {"Team/Documents/Projects": [{"roles": ["read"], "grantedToV2": {"user": {"id": "ann-id", "displayName": "Ann", "email": "ann@example.com"}}}]}},
          "onedrive": {"items": {"me/Documents/Projects": [{"roles": ["read"], "grantedToV2": {"user": {"id": "ann-id", "displayName": "Ann", "email": "ann@example.com"}}}]}},
-         "egnyte": {"users": [{"id": 7, "userName": "ann", "email": "ann@example.com"}], "items": {"Shared/Mail/Projects": {"userPerms": {"ann": "Viewer"}}}},
+         "egnyte": {"users": [{"id": 7, "userName": "ann", "email": "ann@example.com"}], "items": {"Shared/Mail/Mail/Projects": {"userPerms": {"ann": "Viewer"}}}},
          "autodesk": {"users": {"Hub/Project": [{"autodeskId": "ann-id", "email": "ann@example.com"}]},
                       "items": {"Hub/Project/Mail/Projects": [{"autodeskId": "ann-id", "email": "ann@example.com", "subjectId": "00000000-0000-0000-0000-000000000001",
                                                                "subjectStatus": "ACTIVE", "subjectType": "USER", "actions": ["VIEW"]}]}}}
@@ -75,7 +75,8 @@ public class CloudStorageTests(ServiceProgram program)
     }
 
     /// <summary>
-    /// Puts Projects/Alpha{type} and a message into the stand-in, adds the storage on the back-end,
+    /// Puts Projects/Alpha{type} and a message into the stand-in, adds the storage on the back-end
+    /// (SharePoint and OneDrive with two mail-folder templates, Alpha{type} matching the second),
     /// refreshes the program's cache and scans folders and messages as the desktop does.
     /// </summary>
     private async Task<Cloud> AddStorage(StorageType type)
@@ -83,7 +84,7 @@ public class CloudStorageTests(ServiceProgram program)
         var (kind, @base, rootId) = Layout(type);
         await File.WriteAllTextAsync(Path.Combine(program.CloudRoot, "permissions.json"), Permissions);
         var folder = Directory.CreateDirectory(Path.Combine(program.CloudRoot, kind, @base, "Projects", $"Alpha{type}")).FullName;
-        await File.WriteAllTextAsync(Path.Combine(folder, "..", "offer.eml"), ServiceProgram.Eml.Replace("Quarterly offer", $"Quarterly offer {type}")
+        await File.WriteAllTextAsync(Path.Combine(folder, "..", "offer.EML"), ServiceProgram.Eml.Replace("Quarterly offer", $"Quarterly offer {type}")
             .Replace("text/plain; charset", "text/html; charset").Replace("The quarterly offer is attached.", "<p>The quarterly offer is attached.</p><img src=\"cid:logo\">"));
         var response = await program.StandIn.PostAsJsonAsync($"/test/storages?token={Token}", new
         {
@@ -91,6 +92,8 @@ public class CloudStorageTests(ServiceProgram program)
             rootFolder = new { id = rootId, name = @base.Split('/')[^1] }
         });
         var id = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        if (type is StorageType.SharePoint or StorageType.OneDriveForBusiness)
+            (await program.StandIn.PutAsJsonAsync($"/test/folder-paths/{id}", new[] { @"*\Projects", $@"*\*\Alpha{type}" })).EnsureSuccessStatusCode();
         var storage = (await program.Client.GetStoragesAsync(new GetStoragesRequestProto { Refresh = true })).StoragesList.Single(s => s.Id == id);
         foreach (var mode in new[] { 1, 2 })
             await program.Client.ScanStorageAsync(new ScanStorageProto
@@ -115,9 +118,23 @@ public class CloudStorageTests(ServiceProgram program)
         var messages = await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
             { StorageIdList = { cloud.Id.ToString() }, Text = "quarterly" });
         var message = Assert.Single(messages.Items);
-        Assert.Equal(($"Quarterly offer {type}", $@"{cloud.Name}\Projects\offer.eml"), (message.MessageSubject, message.Path));
+        Assert.Equal(($"Quarterly offer {type}", $@"{cloud.Name}\Projects\offer.EML"), (message.MessageSubject, message.Path));
         var body = await program.Client.GetMessageAsync(new GetMessageRequestProto { StorageId = cloud.Id.ToString(), Path = message.Path });
         Assert.Contains("The quarterly offer is attached.", body.Body);
+
+        // Once the storage no longer gives the file, the indexed body is shown.
+        var file = Path.Combine(program.CloudRoot, cloud.Kind, cloud.Base, "Projects", "offer.EML");
+        var eml = await File.ReadAllBytesAsync(file);
+        File.Delete(file);
+        try
+        {
+            body = await program.Client.GetMessageAsync(new GetMessageRequestProto { StorageId = cloud.Id.ToString(), Path = message.Path });
+            Assert.Contains("The quarterly offer is attached.", body.Body);
+        }
+        finally
+        {
+            await File.WriteAllBytesAsync(file, eml);
+        }
     }
 
     /// <summary>
@@ -170,7 +187,8 @@ public class CloudStorageTests(ServiceProgram program)
 
     /// <summary>
     /// B9: the back-end passes on the storage's change events; a deleted folder leaves the index
-    /// and an added one enters it with the access list the storage gives.
+    /// and an added one enters it with the access list the storage gives, also after an event
+    /// whose item the storage cannot read.
     /// </summary>
     [Theory]
     [MemberData(nameof(Types))]
@@ -180,18 +198,15 @@ public class CloudStorageTests(ServiceProgram program)
         async Task<List<FolderSearchResponseItemProto>> Alpha() =>
             (await program.Client.SearchFoldersByQueryAsync(new FolderSearchQueryInputProto { Query = $"Alpha{type}" })).Items.ToList();
         var folder = Assert.Single(await Alpha());
-        object Event(int operation) => new[]
+        object Events(int operation, params string[] itemIds) => itemIds.Select(itemId => new
         {
-            new
-            {
-                folderIndexDto = new { storageId = cloud.Id, storageType = type, folder.ItemId, folder.Path, name = $"Alpha{type}", folder.WebUrl },
-                indexOperationType = operation, integrationProfileId = "owner-profile", accessToken = Token, serviceEndpoint = cloud.Storage.ServiceEndpoint
-            }
-        };
+            folderIndexDto = new { storageId = cloud.Id, storageType = type, itemId, folder.Path, name = $"Alpha{type}", folder.WebUrl },
+            indexOperationType = operation, integrationProfileId = "owner-profile", accessToken = Token, serviceEndpoint = cloud.Storage.ServiceEndpoint
+        }).ToArray();
 
-        await program.Send("HandleStorageSubscriptionEvents", Event(3));
+        await program.Send("HandleStorageSubscriptionEvents", Events(3, folder.ItemId));
         await ApplicationHost.Until(async () => (await Alpha()).Count == 0);
-        await program.Send("HandleStorageSubscriptionEvents", Event(2));
+        await program.Send("HandleStorageSubscriptionEvents", Events(2, "unknown-item", folder.ItemId));
         await ApplicationHost.Until(async () => (await Alpha()).Count == 1);
         Assert.Equal(folder.Acl, (await Alpha()).Single().Acl);
     }

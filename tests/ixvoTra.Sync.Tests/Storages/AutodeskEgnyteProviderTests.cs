@@ -64,6 +64,20 @@ public class AutodeskEgnyteProviderTests
     }
 
     [Fact]
+    public async Task EgnyteCreatedFoldersAndUploadsDropEmojiFromThePath()
+    {
+        _api.Json["POST /pubapi/v1/fs/Shared/Team"] = """{"name":"Team","path":"/Shared/Team","folder_id":"t1","is_folder":true}""";
+        _api.Status["POST /pubapi/v1/fs-content/Shared/Team/m.eml"] = System.Net.HttpStatusCode.OK;
+        var shared = new StorageDescriptor(Guid.NewGuid(), StorageType.Egnyte, new EgnyteItemId("r1", "/Shared").ToString(), "t", Endpoint);
+
+        Assert.Single(await Egnyte().FindPathSegments(shared, "Team\U0001F4C1", createIfNotExists: true));
+        await Egnyte().UploadFileAsync(shared.WithItemId(new EgnyteItemId("t1", "/Shared/Team\U0001F4C1").ToString()), new MemoryStream([1]), "m\U0001F4E7.eml", CancellationToken.None);
+
+        Assert.Equal(["POST /pubapi/v1/fs/Shared/Team", "POST /pubapi/v1/fs-content/Shared/Team/m.eml"],
+            _api.Requests.Select(x => x.Route).Where(x => x.StartsWith("POST")));
+    }
+
+    [Fact]
     public async Task EgnyteViewPermissionsMergeUsersGroupMembersAndAdministrators()
     {
         var finance = Guid.NewGuid();
