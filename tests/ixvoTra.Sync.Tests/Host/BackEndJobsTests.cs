@@ -155,12 +155,13 @@ public class BackEndJobsTests(ServiceProgram program)
         using var stream = program.Client.SubscribeStoragesRefreshed(new Empty());
         var next = stream.ResponseStream.MoveNext(CancellationToken.None);
 
-        // Another program of the user creates a storage on the back-end.
+        // Another program of the user creates a storage of a folder here on the back-end.
+        var other = Directory.CreateDirectory(Path.Combine(program.Root, "Other")).FullName;
         var token = (await program.NewOAuthInfo()).AccessToken;
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/app/file-system-storage")
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
-            Content = JsonContent.Create(new { computerName = "other", path = "/srv/other" })
+            Content = JsonContent.Create(new { computerName = Environment.MachineName, path = other })
         };
         var created = await (await program.StandIn.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         var id = created.GetProperty("id").GetString();
@@ -171,6 +172,11 @@ public class BackEndJobsTests(ServiceProgram program)
         await program.Send("RefreshStorages");
         Assert.True(await next.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.True(stream.ResponseStream.Current.Refresh);
+        // The program's own cache is reloaded before the signal, so the back-end's commands find the storage.
+        Assert.Equal("Started", (await program.Hub("ReindexPath", new { path = other, storageId = id })).GetProperty("status").GetString());
+        await ApplicationHost.Until(async () => !(await program.Hub("GetStorageScanningState", id)).GetBoolean());
+        await ApplicationHost.Until(async () => (await program.Events("OnStorageScanStopped"))
+            .Any(e => e.GetProperty("data").GetProperty("storageId").GetString() == id));
         Assert.Contains((await program.Client.GetStoragesAsync(new GetStoragesRequestProto { Refresh = stream.ResponseStream.Current.Refresh })).StoragesList, s => s.Id == id);
         Assert.Contains((await program.Client.GetStoragesAsync(new GetStoragesRequestProto())).StoragesList, s => s.Id == id);
     }

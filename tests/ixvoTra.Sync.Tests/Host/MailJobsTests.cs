@@ -64,9 +64,9 @@ public class MailJobsTests(ServiceProgram program)
         (await program.Client.SearchMessagesByQueryAsync(new MessageSearchQueryRequestProto
             { StorageIdList = { (await program.Storage()).Id.ToString() }, Text = text })).Items;
 
-    private async Task<JsonElement?> SyncEvent(string messageId) =>
+    private async Task<List<JsonElement>> SyncEvents(string messageId) =>
         (await program.Hub("GetSyncMessageEvents", new { userIds = new[] { program.UserId } })).EnumerateArray()
-        .Cast<JsonElement?>().FirstOrDefault(e => e!.Value.GetProperty("messageId").GetString() == messageId);
+        .Where(e => e.GetProperty("messageId").GetString() == messageId).ToList();
 
     [Fact]
     public async Task QueuedMessageIsFiledIndexedReportedAndRecorded()
@@ -86,7 +86,7 @@ public class MailJobsTests(ServiceProgram program)
         await ApplicationHost.Until(async () => (await Search("visit")).Count == 1);
         Assert.Equal(file, (await Search("visit")).Single().Path);
 
-        var syncEvent = (await SyncEvent(messageId))!.Value;
+        var syncEvent = Assert.Single(await SyncEvents(messageId));
         Assert.Equal(archive, syncEvent.GetProperty("destination").GetString());
         Assert.Equal("Site visit", syncEvent.GetProperty("messageSubject").GetString());
     }
@@ -95,32 +95,43 @@ public class MailJobsTests(ServiceProgram program)
     public async Task AutoMessageIsFiledByRuleOnlyWhereARuleMatches()
     {
         var (storageId, path) = await program.Storage();
-        // Only the user's own or company rules route; a keyword rule finds the indexed folder Alpha.
+        // Two folders of one name, indexed when the back-end has the storage reindexed.
+        string[] named = [Path.Combine(path, "Archive", "Köhler456"), Path.Combine(path, "Projects", "Köhler456")];
+        foreach (var folder in named)
+            Directory.CreateDirectory(folder);
+        Assert.Equal("Started", (await program.Hub("ReindexPath", new { path, storageId })).GetProperty("status").GetString());
+        await ApplicationHost.Until(async () => !(await program.Hub("GetStorageScanningState", storageId)).GetBoolean());
+        await ApplicationHost.Until(async () => (await program.Client.SearchFoldersByQueryAsync(new FolderSearchQueryInputProto { Query = "Köhler456" }))
+            .Items.Count(i => named.Contains(i.Path)) == 2);
+        // Only the user's own or company rules route: a keyword rule finds the indexed folder Alpha, a
+        // pattern rule keeps the template's shape (six letters of any alphabet, three digits) and
+        // finds the subject's word as a folder name.
         var rules = new object[]
         {
             new { creatorUserId = program.UserId, storageId, type = 4, matchType = 2, storageFolderKeywords = new[] { "Alpha" } },
+            new { creatorUserId = program.UserId, storageId, type = 1, matchType = 2, template = "Müller123" },
             new { creatorUserId = Guid.NewGuid(), storageId, type = 4, matchType = 2, storageFolderKeywords = new[] { "Archive" } }
         };
         (await program.StandIn.PutAsJsonAsync($"/test/rules?userId={program.UserId}", rules)).EnsureSuccessStatusCode();
-        var routed = await Queue("Alpha kickoff", "Kickoff agenda.", 2, null);
+        var routed = await Queue("Alpha kickoff Köhler456", "Kickoff agenda.", 2, null);
         var unrouted = await Queue("Archive cleanup", "Nothing matches.", 2, null);
 
         await program.Send("UploadedMessagesFS");
         var completion = await Completion(routed.Id);
-        var alpha = Path.Combine(path, "Projects", "Alpha");
+        string[] folders = [Path.Combine(path, "Projects", "Alpha"), .. named];
         Assert.True(completion.GetProperty("filed").GetBoolean());
-        Assert.Equal(alpha, completion.GetProperty("path").GetString());
-        var match = Assert.Single(completion.GetProperty("filingRuleMatches").EnumerateArray());
-        Assert.Equal(4, match.GetProperty("pathRuleType").GetInt32());
-        Assert.Equal(["Alpha"], match.GetProperty("matches").EnumerateArray().Select(m => m.GetString()));
-        Assert.True(File.Exists(Path.Combine(alpha, "Alpha-kickoff.eml")));
-        Assert.NotNull(await SyncEvent(routed.MessageId));
+        Assert.Contains(completion.GetProperty("path").GetString(), folders);
+        Assert.Equal([(1, "Köhler456"), (4, "Alpha")], completion.GetProperty("filingRuleMatches").EnumerateArray()
+            .Select(m => (m.GetProperty("pathRuleType").GetInt32(), Assert.Single(m.GetProperty("matches").EnumerateArray()).GetString())).Order());
+        Assert.All(folders, folder => Assert.True(File.Exists(Path.Combine(folder, "Alpha-kickoff-Köhler456.eml"))));
+        // Each folder filed leaves its own sync event.
+        Assert.Equal(folders.Order(), (await SyncEvents(routed.MessageId)).Select(e => e.GetProperty("destination").GetString()).Order());
 
         // The other user's rule and the conversation filing (not licensed) route nothing.
         completion = await Completion(unrouted.Id);
         Assert.False(completion.GetProperty("filed").GetBoolean());
         Assert.Empty(Directory.GetFiles(path, "Archive-cleanup.eml", SearchOption.AllDirectories));
-        Assert.Null(await SyncEvent(unrouted.MessageId));
+        Assert.Empty(await SyncEvents(unrouted.MessageId));
     }
 
     [Fact]
