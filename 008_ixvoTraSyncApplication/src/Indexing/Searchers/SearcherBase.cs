@@ -71,7 +71,16 @@ internal abstract class SearcherBase<TIndex, TResponseItem, TQuery> : ISearcher<
                     return new IndexSearcher(new MultiReader());
                 }
 
-                _reader = DirectoryReader.Open(directory);
+                try
+                {
+                    _reader = DirectoryReader.Open(directory);
+                }
+                catch (IOException)
+                {
+                    // The first commit is still being written, so it has no earlier one to fall
+                    // back on: search an empty reader until it is complete.
+                    return new IndexSearcher(new MultiReader());
+                }
             }
             else
             {
