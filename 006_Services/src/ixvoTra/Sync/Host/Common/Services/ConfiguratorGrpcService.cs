@@ -256,9 +256,10 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
     {
         // The subscription lives until the method returns. Events are forwarded only while the
         // client keeps the call open, and disposal stops them after cancellation.
+        var writeLock = new SemaphoreSlim(1, 1);
         using var subscription = _fetchHub
             .ConnectionStateChanged
-            .Subscribe(value => responseStream.WriteAsync(new ConnectionStateProto { ConnectionState = value.ToProto() }));
+            .Subscribe(value => _ = WriteSerializedAsync(writeLock, responseStream, new ConnectionStateProto { ConnectionState = value.ToProto() }));
 
         _logger.Info("Subscription \"ConnectionStateChanged\" started");
 
@@ -276,10 +277,11 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
     {
         // Same lifetime rule as the connection-state stream: disposal after cancellation stops the
         // forwarding.
+        var writeLock = new SemaphoreSlim(1, 1);
         using var subscription = _uIRefresherService
             .RefreshStoragesChanged
             .Subscribe(
-                refreshCache => responseStream.WriteAsync(new RefreshStoragesProto()
+                refreshCache => _ = WriteSerializedAsync(writeLock, responseStream, new RefreshStoragesProto()
                 {
                     Refresh = refreshCache
                 }));
@@ -392,6 +394,23 @@ public class ConfiguratorGrpcService : ConfigurationDistributor.ConfigurationDis
         token.Register(() => tcs.SetResult(null));
 
         return tcs.Task;
+    }
+
+    private async Task WriteSerializedAsync<T>(SemaphoreSlim writeLock, IServerStreamWriter<T> responseStream, T message)
+    {
+        await writeLock.WaitAsync();
+        try
+        {
+            await responseStream.WriteAsync(message);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "Failed to write to the response stream");
+        }
+        finally
+        {
+            writeLock.Release();
+        }
     }
 
     public override async Task<GetMessageResponseProto> GetMessage(GetMessageRequestProto request, ServerCallContext context)
