@@ -77,6 +77,7 @@ namespace ixvoTra.Sync.UI.ViewModels.Pages
             this.QuerySubject
                 .Select(query => new FolderSearchQueryInput { Query = query })
                 .SwitchSelect(query => Observable.FromAsync(() => searcherFactory.GetFolderSearcher().SearchByQuery(query)))
+                .Retry()
                 // Results arrive on a pool thread; Folders is bound to the view, so it is changed on
                 // the UI thread.
                 .Subscribe(result => Dispatcher.UIThread.Post(() =>
