@@ -102,13 +102,30 @@ internal class FetchHub : IHostedService, IFetchHub
         // the connection makes, including reconnects.
         var instanceId = _syncIdentityService.GetInstanceId();
 
-        // Start and stop use the same key, so they never overlap. The null check below makes a
-        // second start a no-op while a connection exists.
+        // Start and stop use the same key, so they never overlap. The check below makes a
+        // second start a no-op while a connection exists that is not disconnected.
         using (await _asyncKeyedLocker.LockAsync(nameof(FetchHub)).ConfigureAwait(false))
         {
             if (_connection is not null)
             {
-                return;
+                if (_connection.State != HubConnectionState.Disconnected)
+                {
+                    return;
+                }
+
+                UnsubscribeFromStorageScanning();
+                _connection.Closed -= ConnectionOnClosed;
+                _connection.Reconnected -= ConnectionOnReconnected;
+                _connection.Reconnecting -= ConnectionOnReconnecting;
+                if (_subscriptions is not null)
+                {
+                    foreach (var subscription in _subscriptions)
+                    {
+                        subscription.Dispose();
+                    }
+                }
+
+                _connection = null;
             }
 
             try
