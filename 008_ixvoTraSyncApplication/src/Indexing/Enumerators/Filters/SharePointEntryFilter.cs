@@ -21,6 +21,7 @@ public class SharePointEntryFilter : IDisposable
     private string _webUrl;
     private bool _parentFolderIndexing;
     private readonly Dictionary<string, StorageItemEntry> foundFoldersCache;
+    private readonly HashSet<string> emittedFoldersCache;
 
     public SharePointEntryFilter(
         ISharePointStorageProvider sharePointStorageProvider,
@@ -37,6 +38,7 @@ public class SharePointEntryFilter : IDisposable
 
         notFoundPathsCache = new Queue<string>();
         foundFoldersCache = new Dictionary<string, StorageItemEntry>(StringComparer.OrdinalIgnoreCase);
+        emittedFoldersCache = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
     public async IAsyncEnumerable<StorageItemEntry> FilterAsync(
@@ -144,6 +146,8 @@ public class SharePointEntryFilter : IDisposable
 
         while (notFoundPathsCache.TryDequeue(out var path) && !cancellationToken.IsCancellationRequested)
         {
+            if (emittedFoldersCache.Contains(path))
+                continue;
             // A parent already cached because it was seen before its child is returned from the
             // cache instead of being fetched again from the library.
             if (foundFoldersCache.TryGetValue(path, out var cachedEntry))
@@ -187,12 +191,13 @@ public class SharePointEntryFilter : IDisposable
                 yield return cachedParent;
 
                 // Removing the folder after yielding it emits each cached parent at most once,
-                // even when many children share it; later children find it missing and queue its
-                // path, which stays harmless because the follow-up pass checks the cache first and
-                // never finds it there.
+                // even when many children share it; its path is remembered so later children
+                // neither yield nor queue it again.
                 foundFoldersCache.Remove(pathToCheck);
+                emittedFoldersCache.Add(pathToCheck);
             }
-            else if (!notFoundPathsCache.Contains(pathToCheck, StringComparer.OrdinalIgnoreCase))
+            else if (!emittedFoldersCache.Contains(pathToCheck)
+                     && !notFoundPathsCache.Contains(pathToCheck, StringComparer.OrdinalIgnoreCase))
             {
                 notFoundPathsCache.Enqueue(pathToCheck);
             }
@@ -203,6 +208,7 @@ public class SharePointEntryFilter : IDisposable
     {
         notFoundPathsCache.Clear();
         foundFoldersCache.Clear();
+        emittedFoldersCache.Clear();
     }
 
     public void Dispose()
