@@ -44,6 +44,7 @@ public class EntryMessageValidator : EntryValidator
         // The depth is counted on the parent directory, not the file path. The match is on the end
         // of that path, compared without regard to case.
         return directoryName.Split('\\').Length <= Level &&
-               directoryName.EndsWith(SearchedValue, StringComparison.OrdinalIgnoreCase);
+               (directoryName.Equals(SearchedValue, StringComparison.OrdinalIgnoreCase) ||
+                directoryName.EndsWith('\\' + SearchedValue, StringComparison.OrdinalIgnoreCase));
     }
 }
