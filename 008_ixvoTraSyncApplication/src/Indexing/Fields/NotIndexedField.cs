@@ -22,7 +22,7 @@ public sealed class NotIndexedField : Field
         IsStored = true
     }.Freeze();
 
-    public NotIndexedField(string name, TextReader reader) : base(name, reader, TypeStored)
+    public NotIndexedField(string name, TextReader reader) : base(name, reader.ReadToEnd(), TypeStored)
     {
     }
 
