@@ -72,17 +72,17 @@ public class EmlMessageParser : BaseMessageParser
         return Parse(message, urlPath, createdAt, storageId, itemId, acl);
     }
 
-    public override Task<FileContentDto?> GetAttachmentAsync(string filePath, string fileName, CancellationToken cancellationToken = default)
+    public override async Task<FileContentDto?> GetAttachmentAsync(string filePath, string fileName, CancellationToken cancellationToken = default)
     {
         using var message = MimeMessage.Load(filePath, cancellationToken);
-        return GetAttachmentAsync(message, fileName, cancellationToken);
+        return await GetAttachmentAsync(message, fileName, cancellationToken);
     }
 
-    public override Task<FileContentDto?> GetAttachmentAsync(Stream stream, string fileName, CancellationToken cancellationToken = default)
+    public override async Task<FileContentDto?> GetAttachmentAsync(Stream stream, string fileName, CancellationToken cancellationToken = default)
     {
         stream.Seek(0, SeekOrigin.Begin);
         using var message = MimeMessage.Load(stream, cancellationToken);
-        return GetAttachmentAsync(message, fileName, cancellationToken);
+        return await GetAttachmentAsync(message, fileName, cancellationToken);
     }
 
     public override async Task<List<FileContentDto>> GetAttachmentsAsync(string filePath, CancellationToken cancellationToken = default)
