@@ -202,12 +202,12 @@ internal class FolderSearcher : SearcherBase<FolderIndex, FolderSearchResponseIt
         var qPathEnglish = qpPathEnglish.Parse(QueryParserBase.Escape(input.Query));
 
         pathQuery.Add(qPathEnglish, Occur.SHOULD);
-        // These raw term lookups use the escaped text without analysis, so they only hit when the
+        // These raw term lookups use the text as typed, without analysis, so they only hit when the
         // whole input equals one indexed token.
-        pathQuery.Add(new TermQuery(new Term("path_english", QueryParserBase.Escape(input.Query))), Occur.SHOULD);
-        pathQuery.Add(new TermQuery(new Term("path_ngram", QueryParserBase.Escape(input.Query))), Occur.SHOULD);
-        pathQuery.Add(new TermQuery(new Term("name_exact", QueryParserBase.Escape(input.Query))), Occur.SHOULD);
-        pathQuery.Add(new TermQuery(new Term("name_partial", QueryParserBase.Escape(input.Query))), Occur.SHOULD);
+        pathQuery.Add(new TermQuery(new Term("path_english", input.Query)), Occur.SHOULD);
+        pathQuery.Add(new TermQuery(new Term("path_ngram", input.Query)), Occur.SHOULD);
+        pathQuery.Add(new TermQuery(new Term("name_exact", input.Query)), Occur.SHOULD);
+        pathQuery.Add(new TermQuery(new Term("name_partial", input.Query)), Occur.SHOULD);
 
         // At least one path or name clause must match; the storage clause alone is not enough.
         mainQuery.Add(pathQuery, Occur.MUST);
@@ -224,7 +224,7 @@ internal class FolderSearcher : SearcherBase<FolderIndex, FolderSearchResponseIt
                 // e.g. "\foo" is a prefix, "foo\" is a suffix, "\foo\" is the whole name.
                 var isPrefix = constraint.StartsWith('\\');
                 var isSuffix = constraint.EndsWith('\\');
-                var term = QueryParserBase.Escape(constraint.Trim('\\').ToLowerInvariant());
+                var term = constraint.Trim('\\').ToLowerInvariant();
 
                 switch (isPrefix)
                 {
