@@ -390,13 +390,15 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 long delayMs = nextReadyAtUtc - DateTime.UtcNow.Ticks;
                 if (delayMs > 0)
                 {
+                    using var signalCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                     Task delayTask = Task.Delay(TimeSpan.FromTicks(delayMs), stoppingToken);
-                    Task signalTask = _retrySignal.WaitAsync(stoppingToken);
+                    Task signalTask = _retrySignal.WaitAsync(signalCts.Token);
                     // Either the delay elapses or a new retry was scheduled, which may be due
                     // sooner than the current head; in both cases the loop re-peeks instead of
                     // dequeuing, so the earliest item is always chosen fresh. A signal left over
                     // from this race only causes one extra harmless pass.
                     await Task.WhenAny(delayTask, signalTask).ConfigureAwait(false);
+                    signalCts.Cancel();
                     continue;
                 }
 
@@ -527,6 +529,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 switch(processingItem.ChangeType)
                 {
                     case WatcherChangeTypes.Created:
+                    case WatcherChangeTypes.Renamed when processingItem.OldFullPath is null:
                         createdAt = GetCreationTimeSafe(processingItem.FullPath);
                         itemsToInsert.Add(new StorageWatcherResult(processingItem.StorageId, processingItem.FullPath, createdAt, processingItem.ChangeType, processingItem.IsMessage, null, processingItem.ProcessingAttempt));
                         break;
