@@ -262,9 +262,9 @@ internal sealed partial class WindowsDirectoryAclResolver(
         // partial.
         using var memberEnumerator = members.GetEnumerator();
 
-        // Leaving the loop because of cancellation returns collected members; the throw below only
-        // fires if cancellation arrives between the check and the call.
-        while (!cancellationToken.IsCancellationRequested)
+        // Cancellation throws instead of returning collected members, so an incomplete list is
+        // never cached as complete.
+        while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
