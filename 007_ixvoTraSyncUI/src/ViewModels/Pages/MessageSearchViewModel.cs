@@ -72,6 +72,7 @@ internal partial class MessageSearchViewModel : PageViewModel
                                  SortOrder  = SortOrder.Desc
                             })
            .SwitchSelect(query => Observable.FromAsync(() => searcherFactory.GetMessageSearcher().SearchByQuery(query)))
+           .Retry()
            .Select(result => result.Items.OfType<MessageSearchResponseItem>())
            // Results arrive on a pool thread; Messages is bound to the view, so it is changed on the
            // UI thread.
