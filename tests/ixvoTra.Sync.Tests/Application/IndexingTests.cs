@@ -82,6 +82,20 @@ public sealed class IndexingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task NameFiltersMatchNamesWithQuerySyntaxCharactersAsTyped()
+    {
+        InsertFolders(1, "/data/Mail/Smith-Jones (2024)", "/data/Mail/Smith");
+        await Written();
+
+        // A whole name, a name's start and a name's end.
+        foreach (var filter in new[] { @"\Smith-Jones (2024)\", @"\Smith-J", @"-Jones (2024)\" })
+        {
+            var found = await Searchers.GetFolderSearcher().SearchByQuery(new FolderSearchQueryInput { Query = "smith", AdditionalFilters = [filter] });
+            Assert.Equal("/data/Mail/Smith-Jones (2024)", Assert.Single(found.Items).Path);
+        }
+    }
+
+    [Fact]
     public async Task WorkerPurgesStaleEntriesDeletesPathsAndDropsRemovedStorages()
     {
         InsertFolders(1, "/data/Mail", "/data/Mail/A", "/data/Mail/A/Sub", "/data/Mail/B", "/data/Mail/C");

@@ -277,6 +277,30 @@ public class ScanningTests(ApplicationHost host) : IClassFixture<ApplicationHost
     }
 
     [Fact]
+    public async Task WatcherRetriesMessagesStillHeldByTheirWriter()
+    {
+        var (storage, root) = await host.AddStorage();
+        await host.Get<IStorageWatcherService>().RefreshAsync();
+
+        // Each message is held open while the watcher first reads it, so it is indexed on a
+        // retry; the second arrives after the first one's retry has run.
+        foreach (var name in new[] { "first.eml", "second.eml" })
+        {
+            var draft = Path.GetTempFileName();
+            ApplicationHost.WriteEml(draft, name, "held body");
+            var eml = Path.Combine(root, name);
+            await using (var writer = new FileStream(eml, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                await writer.WriteAsync(await File.ReadAllBytesAsync(draft));
+                await Task.Delay(TimeSpan.FromSeconds(2));
+            }
+
+            File.Delete(draft);
+            await ApplicationHost.Until(() => Messages.SearchByStorageIdAndPath(storage.Id, eml) is not null);
+        }
+    }
+
+    [Fact]
     public async Task ScheduledFolderIndexJobRuns()
     {
         string scheduled = null!;

@@ -93,7 +93,12 @@ public class CloudStorageTests(ServiceProgram program)
         });
         var id = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
         if (type is StorageType.SharePoint or StorageType.OneDriveForBusiness)
+        {
             (await program.StandIn.PutAsJsonAsync($"/test/folder-paths/{id}", new[] { @"*\Projects", $@"*\*\Alpha{type}" })).EnsureSuccessStatusCode();
+            // A folder whose name only ends like a template's is not a mail folder; its message is not counted below.
+            var lookalike = Directory.CreateDirectory(Path.Combine(program.CloudRoot, kind, @base, "OldProjects")).FullName;
+            await File.WriteAllTextAsync(Path.Combine(lookalike, "old.eml"), ServiceProgram.Eml);
+        }
         var storage = (await program.Client.GetStoragesAsync(new GetStoragesRequestProto { Refresh = true })).StoragesList.Single(s => s.Id == id);
         foreach (var mode in new[] { 1, 2 })
             await program.Client.ScanStorageAsync(new ScanStorageProto
