@@ -781,9 +781,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
         ArgumentException.ThrowIfNullOrEmpty(item.Id);
         var type = item.MapType();
 
-        // Only the Items type is marked as not a file, and the version branch below keeps this
-        // flag. In the container branch this flag is always true, since Items never reaches it.
-        var isFile = type is not AutodeskItemType.Items;
+        // Only the Items type is marked as not a directory; the version branch below keeps this
+        // flag true. In the container branch this flag is always true, since Items never reaches it.
+        var isDirectory = type is not AutodeskItemType.Items;
         switch (type)
         {
             case AutodeskItemType.Items:
@@ -793,14 +793,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
                 var itemId = new AutodeskItemId { ProjectsId = projectId, ItemId = fileId };
                 string? name = item.Attributes?.Name ?? item.Attributes?.DisplayName;
 
-                string? itemIdString = itemId.ToString();
                 string fileName = name ?? item.Id;
-                bool dataIsFile = isFile;
-                AutodeskAttribute? attributes = item.Attributes;
-                long? createTime;
-                createTime = attributes != null ? attributes.CreateTime?.Ticks : null;
 
-                return new StorageItemEntry(itemIdString, fileName, dataIsFile, createTime ?? default);
+                return new StorageItemEntry(itemId.ToString(), fileName, isDirectory, item.Attributes?.CreateTime?.Ticks ?? default);
             }
 
             default:
@@ -819,7 +814,7 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
                     IsReadOnly = isReadOnly
                 };
 
-                return new StorageItemEntry(itemId.ToString(), item.Attributes?.Name ?? item.Id, isFile, item.Attributes?.CreateTime?.Ticks ?? default)
+                return new StorageItemEntry(itemId.ToString(), item.Attributes?.Name ?? item.Id, isDirectory, item.Attributes?.CreateTime?.Ticks ?? default)
                 {
                     WebUrl = WebUtility.UrlDecode(item.Links?.WebView?.Href) ?? string.Empty,
                     IsReadOnly = isReadOnly
