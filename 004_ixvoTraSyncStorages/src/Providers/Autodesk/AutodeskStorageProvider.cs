@@ -338,9 +338,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
                 memoryStream.Seek(0, SeekOrigin.Begin);
 
                 var uploadUri = uploadKeys.GetUrl();
-                var s3Data = RestService.For<IAutodeskS3Client>(uploadUri.GetLeftPart(UriPartial.Authority));
+                var autodeskS3Client = RestService.For<IAutodeskS3Client>(uploadUri.GetLeftPart(UriPartial.Authority));
                 var streamContent = new StreamContent(memoryStream);
-                await s3Data.UploadContent(streamContent, uploadUri.PathAndQuery.TrimStart('/'));
+                await autodeskS3Client.UploadContent(streamContent, uploadUri.PathAndQuery.TrimStart('/'));
 
                 AutodeskCompleteUpload body = new(uploadKeys.UploadKey);
                 await autodeskClient.CompleteUpload(projectId, objectKey, body, storageDescriptor.AccessToken, AccountIntegrationType.Autodesk);
@@ -616,9 +616,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
         Func<Task<AutodeskResultsResponse<AutodeskProjectItem>>> firstPageFunc = () => autodeskClient.GetProjects(accountId, storageDescriptor.AccessToken, AccountIntegrationType.Autodesk);
         Func<string, Task<AutodeskResultsResponse<AutodeskProjectItem>>> nextPageFunc = GetNextPageFunc<AutodeskResultsResponse<AutodeskProjectItem>>(storageDescriptor.AccessToken);
 
-        // Despite its name, this holds the first Forbidden error from any project, whatever that
-        // project's status is. It is rethrown only when no project could be returned at all.
-        Refit.ApiException? firstNonActiveProjectFailure = null;
+        // Holds the first Forbidden error from any project, whatever that project's status is. It
+        // is rethrown only when no project could be returned at all.
+        Refit.ApiException? firstForbiddenProjectFailure = null;
         bool enumeratedAny = false;
         int skippedNonActiveCount = 0;
 
@@ -642,9 +642,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
             }
             catch (Refit.ApiException e) when (e.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound)
             {
-                if (e.StatusCode == HttpStatusCode.Forbidden && firstNonActiveProjectFailure is null)
+                if (e.StatusCode == HttpStatusCode.Forbidden && firstForbiddenProjectFailure is null)
                 {
-                    firstNonActiveProjectFailure = e;
+                    firstForbiddenProjectFailure = e;
                 }
 
                 // Propagated when the admin API returned the project but the BIM 360 API refuses access (commonly 403, occasionally 404).
@@ -668,10 +668,10 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
             logger.Info($"Skipped {skippedNonActiveCount} Autodesk project(s) with a non-active status. StorageId: \"{storageDescriptor.StorageId}\"");
         }
 
-        if (!enumeratedAny && firstNonActiveProjectFailure is not null)
+        if (!enumeratedAny && firstForbiddenProjectFailure is not null)
         {
             // The hub is accessible but every project is non-active (typically the 403 the v2 API returns for inactive projects). Re-raise so the original badRequest reason propagates to the caller instead of being swallowed as an empty storage.
-            throw firstNonActiveProjectFailure;
+            throw firstForbiddenProjectFailure;
         }
     }
 
@@ -722,7 +722,7 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
                 yield break;
             }
 
-            var (items, nextLink1) = pageSelector(response);
+            var (items, pageNextLink) = pageSelector(response);
             if (items is not { } data)
             {
                 yield break;
@@ -730,7 +730,7 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
 
             // The next link is read before the page's items are yielded, so the paging state is
             // settled before control returns to the consumer.
-            nextLink = nextLink1;
+            nextLink = pageNextLink;
 
             foreach (TItem result in data)
             {
@@ -766,9 +766,9 @@ public class AutodeskStorageProvider(IAutodeskClient autodeskClient, ILogger<Aut
         }
 
         (string projectId, string objectKey) = ParseObjectId(storageDataId);
-        var uploadUrl = new Uri((await autodeskClient.GetS3Url(projectId, objectKey, storageDescriptor.AccessToken, AccountIntegrationType.Autodesk)).Url);
+        var downloadUrl = new Uri((await autodeskClient.GetS3Url(projectId, objectKey, storageDescriptor.AccessToken, AccountIntegrationType.Autodesk)).Url);
 
-        return uploadUrl;
+        return downloadUrl;
     }
 
     /// <summary>
