@@ -143,7 +143,7 @@ public class SyncMessageEventRepository : ISyncMessageEventRepository
             TodayCount = todayCount,
             MonthCount = monthCount,
             WeekCount = weekCount,
-            AveragePerMonth = Convert.ToInt32(average)
+            AveragePerMonth = average
         };
     }
 

@@ -197,9 +197,9 @@ public static class StorageExtensions
     /// </summary>
     public static OAuthStorageDescriptor ToDomain(this StorageDescriptorProto self)
     {
-        var accessToken = string.IsNullOrEmpty(self.AccessToken) ? (string?)null : self.AccessToken;
-        var serviceEndpoint = string.IsNullOrEmpty(self.ServiceEndpoint) ? (string?)null : self.ServiceEndpoint;
-        var outlookAccessToken = string.IsNullOrEmpty(self.OutlookAccessToken) ? (string?)null : self.OutlookAccessToken;
+        var accessToken = string.IsNullOrEmpty(self.AccessToken) ? null : self.AccessToken;
+        var serviceEndpoint = string.IsNullOrEmpty(self.ServiceEndpoint) ? null : self.ServiceEndpoint;
+        var outlookAccessToken = string.IsNullOrEmpty(self.OutlookAccessToken) ? null : self.OutlookAccessToken;
         return new OAuthStorageDescriptor(
             Guid.Parse(self.StorageId),
             self.Type.ToDomain(),

@@ -395,8 +395,7 @@ public class EgnyteStorageProvider : IEgnyteStorageProvider
             var requestResult = await _egnyteClient.GetGroups(storageDescriptor.AccessToken,
                 storageDescriptor.ServiceEndpoint, AccountIntegrationType.Egnyte);
 
-            // The as-cast gives null if ToList does not return a List of EgnyteGroup.
-            return requestResult.Resources.ToList() as List<EgnyteGroup>;
+            return requestResult.Resources.ToList();
         }
         catch (Refit.ApiException e) when (e.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound)
         {
