@@ -20,9 +20,9 @@ public static class FolderModelsExtensions
     /// </summary>
     public static SearchResponse<FolderSearchResponseItem> ToDomain(this FolderSearchResponseProto self)
     {
-        var mi = new SearchResponse<FolderSearchResponseItem>();
+        var response = new SearchResponse<FolderSearchResponseItem>();
 
-        mi.Items.AddRange(self.Items.Select(i => i.ToDomain()));
-        return mi;
+        response.Items.AddRange(self.Items.Select(i => i.ToDomain()));
+        return response;
     }
 }
