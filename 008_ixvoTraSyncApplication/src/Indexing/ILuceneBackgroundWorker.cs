@@ -32,6 +32,6 @@ internal interface ILuceneBackgroundWorker : IIndexManager
 /// </summary>
 internal interface ILuceneBackgroundWorker<TIndex> : ILuceneBackgroundWorker where TIndex : BaseIndex
 {
-    void EnqueueIndexForInsert(TIndex folderIndex);
-    void EnqueueIndexForDelete(TIndex folderIndex);
+    void EnqueueIndexForInsert(TIndex index);
+    void EnqueueIndexForDelete(TIndex index);
 }

@@ -36,9 +36,9 @@ internal class LuceneBackgroundWorker<TIndex> : BackgroundService, ILuceneBackgr
         _logger = logger;
     }
 
-    public void EnqueueIndexForInsert(TIndex folderIndex) => Enqueue(new WorkItem(WorkKind.Insert, folderIndex, null));
+    public void EnqueueIndexForInsert(TIndex index) => Enqueue(new WorkItem(WorkKind.Insert, index, null));
 
-    public void EnqueueIndexForDelete(TIndex folderIndex) => Enqueue(new WorkItem(WorkKind.Delete, folderIndex, null));
+    public void EnqueueIndexForDelete(TIndex index) => Enqueue(new WorkItem(WorkKind.Delete, index, null));
 
     public void RequestMergeSegments() => Enqueue(_writer.MergeSegments);
 
