@@ -229,7 +229,7 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
 
     private async IAsyncEnumerable<BaseIndex> EnumerateFolderItems(StorageScanOptions scanOptions, IReadOnlyList<EgnyteUser> users, IReadOnlyList<EgnyteGroup> groups, EgnyteIndexingContext indexingContext, EgnyteIndexFilter egnyteFilter, EgnyteIndexingController indexingController, IEntryValidator<StorageItemEntry>? defaultValidator, StorageItemEntry folderItem, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var folderItemDescriptor = indexingContext.ParenItemDescriptor.WithItemId(folderItem.ItemId);
+        var folderItemDescriptor = indexingContext.ParentItemDescriptor.WithItemId(folderItem.ItemId);
         var onlyEnumerateFolders = ShouldEnumerateOnlyFolders(scanOptions.ScanMode, egnyteFilter, folderItem);
         var parentAcl = await GetParentAcl(scanOptions, users, groups, folderItemDescriptor, onlyEnumerateFolders, cancellationToken);
         // The enumerator is driven by hand so it is disposed even when the consumer stops
@@ -321,7 +321,7 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
         // permissions can differ from the parent's.
         if (filteredEntry.IsDirectory)
         {
-            var descriptor = indexingContext.ParenItemDescriptor.WithItemId(entry.ItemId);
+            var descriptor = indexingContext.ParentItemDescriptor.WithItemId(entry.ItemId);
             var aclResult = await _egnyteStorageProvider.GetUsersWithViewPermissionAsync(users, groups, descriptor, scanOptions.IntegrationProfileId, cancellationToken);
 
             aclIds = aclResult.IdentityIds.ToList();

@@ -24,7 +24,7 @@ internal class EgnyteIndexingContext
         ParentItemEntry = parentItemEntry;
         // The descriptor identifies the root item inside the Egnyte storage given by storageId and
         // serviceEndpoint.
-        ParenItemDescriptor = new StorageDescriptor(
+        ParentItemDescriptor = new StorageDescriptor(
             storageId,
             StorageType.Egnyte,
             parentItemEntry.ItemId,
@@ -37,7 +37,7 @@ internal class EgnyteIndexingContext
     }
 
     public StorageItemEntry ParentItemEntry { get; }
-    public StorageDescriptor ParenItemDescriptor { get; }
+    public StorageDescriptor ParentItemDescriptor { get; }
     public IReadOnlyList<IEntryValidator<StorageItemEntry>> Validators { get; }
     public bool HasFolderPathsForIndexing { get; }
     public string? CutOffPath { get; }
