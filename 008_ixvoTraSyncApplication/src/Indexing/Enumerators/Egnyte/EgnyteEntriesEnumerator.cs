@@ -180,15 +180,15 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
             // it. When there are no segments it stays null, and nothing is enumerated.
             if (scanOptions.ScanMode == ScanMode.Messages && entries.Count > 0 && aclIds is not null)
             {
-                // Despite its name, this takes the deepest path segment, and messages are read
-                // only from that folder.
-                var firstEntry = entries.Last();
-                var firstDescriptor = storageDescriptor.WithItemId(firstEntry.ItemId);
+                // This takes the deepest path segment, and messages are read only from that
+                // folder.
+                var lastEntry = entries.Last();
+                var lastDescriptor = storageDescriptor.WithItemId(lastEntry.ItemId);
                 // An empty prefix with int.MaxValue as the length puts no path or depth limit on
                 // this validator, so only its message check applies.
                 var messageValidator = new EntryMessageValidator(string.Empty, int.MaxValue);
 
-                await foreach (var entry in _egnyteStorageProvider.EnumerateItems(firstDescriptor, false, cancellationToken))
+                await foreach (var entry in _egnyteStorageProvider.EnumerateItems(lastDescriptor, false, cancellationToken))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -197,7 +197,7 @@ internal class EgnyteEntriesEnumerator : CloudEntriesEnumerator, IEntriesEnumera
 
                     entry.Path = entry.Path.Substring(cutOffPath.Length);
 
-                    var index = await CreateIndex(scanOptions, entry, firstDescriptor, aclIds, cancellationToken);
+                    var index = await CreateIndex(scanOptions, entry, lastDescriptor, aclIds, cancellationToken);
 
                     if (index is not null)
                         yield return index;
