@@ -444,10 +444,10 @@ abstract class SharePointEntriesEnumeratorBase(
     /// Evaluates if the path should be considered for indexing.
     /// </summary>
     /// <returns>ShouldConsider = true when the entry is not a directory (always true) ShouldConsider = false when the entry is a directory and it does not meet the deepness level.</returns>
-    private (bool ShouldConsider, bool IceFolder) GetEntryDepthPermissions(StorageItemEntry  entry,
-                                                                          string            rootPath,
-                                                                          StorageScanOptions scanOptions,
-                                                                          bool ignoreFolderDepth)
+    private (bool ShouldConsider, bool CanEnumerateChildren) GetEntryDepthPermissions(StorageItemEntry  entry,
+                                                                                     string            rootPath,
+                                                                                     StorageScanOptions scanOptions,
+                                                                                     bool ignoreFolderDepth)
     {
         // This mutates entry.Path, so later path checks and the index built from this entry see
         // the prefixed path. ApplyBasePath returns early when the prefix is already there, so
@@ -456,14 +456,14 @@ abstract class SharePointEntriesEnumeratorBase(
 
         if (!entry.IsDirectory)
         {
-            return (true, /*isReadOnlyDirectory*/false);
+            return (true, /*canEnumerateChildren*/false);
         }
 
         // When target folder paths are given, the depth limit is not applied to directories. The
         // validators decide which folders match instead.
         if (ignoreFolderDepth)
         {
-            return (true, /*isReadOnlyDirectory*/true);
+            return (true, /*canEnumerateChildren*/true);
         }
 
         return this.GetFolderDepthPermissions(rootPath, entry.Path, scanOptions.FolderDepthToConsider, scanOptions.ScanMode == ScanMode.Messages);
