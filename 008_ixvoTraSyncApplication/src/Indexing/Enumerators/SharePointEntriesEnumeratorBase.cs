@@ -178,7 +178,7 @@ abstract class SharePointEntriesEnumeratorBase(
                 var siteAcl = await _sharePointStorageProvider.GetUsersWithViewPermissionAsync(
                     siteDescriptor, scanOptions.IntegrationProfileId, cancellationToken);
 
-                var siteItemIndex = new StorageFolderEntry(
+                var siteEntry = new StorageFolderEntry(
                     GetSiteDirectoryPath(site.Name, context.ParentPath),
                     site.CreatedAt,
                     site.ItemId,
@@ -186,7 +186,7 @@ abstract class SharePointEntriesEnumeratorBase(
                     siteAcl.IdentityIds.ToList(),
                     true);
 
-                var siteIndex = CreateFolderIndex(siteItemIndex, scanOptions);
+                var siteIndex = CreateFolderIndex(siteEntry, scanOptions);
 
                 if (siteIndex is not null)
                 {
