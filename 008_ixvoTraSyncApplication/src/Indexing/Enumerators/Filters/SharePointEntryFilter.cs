@@ -142,7 +142,7 @@ public class SharePointEntryFilter : IDisposable
             splitedItemId.DriveId,
             SharePointTypeItem.Folder).ToString();
 
-        var shrdDesc = _storageDescriptor.WithItemId(rootId);
+        var rootDescriptor = _storageDescriptor.WithItemId(rootId);
 
         while (notFoundPathsCache.TryDequeue(out var path) && !cancellationToken.IsCancellationRequested)
         {
@@ -158,7 +158,7 @@ public class SharePointEntryFilter : IDisposable
             }
 
             var pathSegmentEntries = await _sharePointStorageProvider.FindPathSegments(
-                shrdDesc,
+                rootDescriptor,
                 path,
                 _webUrl,
                 false,
