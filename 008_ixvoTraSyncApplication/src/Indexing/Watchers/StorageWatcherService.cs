@@ -387,11 +387,11 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 // The queue priority is an absolute UTC tick count, so this difference is in
                 // ticks, not milliseconds; it is passed to TimeSpan.FromTicks accordingly. A value
                 // of 0 or less means the earliest item is already due.
-                long delayMs = nextReadyAtUtc - DateTime.UtcNow.Ticks;
-                if (delayMs > 0)
+                long delayTicks = nextReadyAtUtc - DateTime.UtcNow.Ticks;
+                if (delayTicks > 0)
                 {
                     using var signalCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-                    Task delayTask = Task.Delay(TimeSpan.FromTicks(delayMs), stoppingToken);
+                    Task delayTask = Task.Delay(TimeSpan.FromTicks(delayTicks), stoppingToken);
                     Task signalTask = _retrySignal.WaitAsync(signalCts.Token);
                     // Either the delay elapses or a new retry was scheduled, which may be due
                     // sooner than the current head; in both cases the loop re-peeks instead of
