@@ -585,9 +585,9 @@ internal class MessageSearcher : SearcherBase<MessageIndex, MessageSearchRespons
         exactWhitespaceQuery.Boost = ExactWordBoost;
         weighted.Add(exactWhitespaceQuery, Occur.SHOULD);
 
-        var partialWhitespaceQuery = CreateQueryFromArray(ngramField, input);
-        partialWhitespaceQuery.Boost = PartialWordBoost;
-        weighted.Add(partialWhitespaceQuery, Occur.SHOULD);
+        var partialNgramQuery = CreateQueryFromArray(ngramField, input);
+        partialNgramQuery.Boost = PartialWordBoost;
+        weighted.Add(partialNgramQuery, Occur.SHOULD);
 
         return weighted;
     }
