@@ -349,11 +349,10 @@ internal class FolderSearcher : SearcherBase<FolderIndex, FolderSearchResponseIt
         var itemId = document.GetField("item_id_as_json")?.GetStringValue() ?? string.Empty;
         var webUrl = document.GetField("web_url")?.GetStringValue() ?? string.Empty;
         var accessControlList = document.GetField("accessible_for_users")?.GetStringValue();
-        List<string> acl;
         
         // Viewer ids are kept as one '|'-separated string; a missing or empty value yields an
         // empty list, not a list with one empty id.
-        acl = accessControlList is { Length: > 0 } ? accessControlList.Split('|').ToList() : [];
+        List<string> acl = accessControlList is { Length: > 0 } ? accessControlList.Split('|').ToList() : [];
         var scanTime = document.GetField("scan_time")?.GetInt64Value() ?? 0;
         // Read-only is stored as an integer, and only the value 1 counts as true; a missing field
         // means not read-only.

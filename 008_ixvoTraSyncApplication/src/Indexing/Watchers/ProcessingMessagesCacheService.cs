@@ -23,13 +23,11 @@ internal class ProcessingMessagesCacheService : IProcessingMessagesCacheService
     /// </summary>
     public bool EnqueueSavingMessage(string path)
     {
-        var added = _savingMessages.TryAdd(Path.GetFullPath(path), default);
-        return added;
+        return _savingMessages.TryAdd(Path.GetFullPath(path), default);
     }
 
     public bool RemoveSavingMessage(string path)
     {
-        var removed = _savingMessages.TryRemove(Path.GetFullPath(path), out _);
-        return removed;
+        return _savingMessages.TryRemove(Path.GetFullPath(path), out _);
     }
 }
