@@ -58,23 +58,22 @@ internal class SyncMessageEventsRetentionCleanupJob : IJob
                 return;
             }
 
-            var rawRetentionPeriodInMonths = retentionOption.RetentionPeriodInMonths;
+            var retentionPeriodInMonths = retentionOption.RetentionPeriodInMonths;
 
             // Negative months are rejected and zero means retention is off. Only a positive value
             // gets as far as deletion.
-            if (rawRetentionPeriodInMonths < 0)
+            if (retentionPeriodInMonths < 0)
             {
                 _logger.Warning($"Message events retention cleanup job skipped because retention period is invalid. {nameof(retentionOption.RetentionPeriodInMonths)}: \"{retentionOption.RetentionPeriodInMonths}\".");
                 return;
             }
 
-            if (rawRetentionPeriodInMonths == 0)
+            if (retentionPeriodInMonths == 0)
             {
                 _logger.Info("Message events retention cleanup job skipped because retention is disabled.");
                 return;
             }
 
-            var retentionPeriodInMonths = rawRetentionPeriodInMonths;
             // Cutoff is measured in calendar months back from now in UTC. For example, 3 months
             // from 31 May gives 28 or 29 February, because AddMonths clamps the day.
             var cutoffDate = DateTime.UtcNow.AddMonths(-retentionPeriodInMonths);
