@@ -120,8 +120,7 @@ internal class ScanningService : IScanningService
 
         // Falls back to the root folder name when no root path is available.
         var storagePath = storage.GetRootFolderPath()
-                          ?? storage.RootFolder?.Name
-                          ?? null;
+                          ?? storage.RootFolder?.Name;
 
         if (string.IsNullOrWhiteSpace(storagePath))
         {
