@@ -81,7 +81,7 @@ internal class StorageWatcher
 
             // A null result means the attribute check ran past 10 seconds; an exception it
             // captured is rethrown so the catch blocks below log it.
-            var wrap = await __fileSystemHelper.GetAttributesWithTimeoutAsync(StorageUrl, 10_000).ConfigureAwait(false);
+            var wrap = await __fileSystemHelper.GetAttributesWithTimeoutAsync(StorageUrl, ApplicationConstants.FileExistsTimeout).ConfigureAwait(false);
             if (wrap is null)
             {
                 __logger.Warning($"Check path \"{StorageUrl}\" ({StorageId}) took more than predefined timeout.");

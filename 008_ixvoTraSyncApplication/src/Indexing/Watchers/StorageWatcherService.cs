@@ -211,7 +211,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                     // An unreachable path would make a watcher fail or hang, so its storage is
                     // checked with a 10 second limit first and all of its watchers are released if
                     // it does not respond.
-                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(path, millisecondsTimeout: 10000, cancellationToken);
+                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(path, millisecondsTimeout: Constants.FileExistsTimeout, cancellationToken);
                     if (wrapper is null || wrapper.InnerException != null)
                     {
                         _logger.Warning($"(FSW) Storage path \"{path}\" ({storage.Id}) is not available. Missing watcher won't be recovered.");
@@ -495,7 +495,7 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 // change types; a timeout (null) or an error drops the event without retry.
                 if (processingItem.ChangeType is not WatcherChangeTypes.Deleted)
                 {
-                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(processingItem.FullPath, millisecondsTimeout: 10000, cancellationToken);
+                    FileAttributesWrapper? wrapper = await _fileSystemHelper.GetAttributesWithTimeoutAsync(processingItem.FullPath, millisecondsTimeout: Constants.FileExistsTimeout, cancellationToken);
                     if (wrapper == null)
                     {
                         _logger.Warning($"Check item \"{processingItem.FullPath}\" took more than predefined timeout.");
@@ -691,15 +691,15 @@ namespace ixvoTra.Sync.Application.Indexing.Watchers
                 // file still locked after the fifth attempt is dropped.
                 processingItem.IncrementProcessingAttempt();
                 MessageIndex messageIndex = fileParser.Parse(processingItem.FullPath, processingItem.CreatedAt, processingItem.StorageId, string.Empty, acl, cancellationToken);
-                _logger.Info($"(FSW) Item \"{processingItem.FullPath}\" has been processed successfully. Attempt: {processingItem.ProcessingAttempt} of {5}.");
+                _logger.Info($"(FSW) Item \"{processingItem.FullPath}\" has been processed successfully. Attempt: {processingItem.ProcessingAttempt} of {StorageWatcherResult.MaxFailedProcessingCount}.");
                 messageIndex.ScanTime = now;
                 return messageIndex;
             }
             catch (IOException)
             {
-                if (processingItem.ProcessingAttempt < 5)
+                if (processingItem.ProcessingAttempt < StorageWatcherResult.MaxFailedProcessingCount)
                 {
-                    _logger.Warning($"(FSW) Error during process item \"{processingItem.FullPath}\". Attempt: {processingItem.ProcessingAttempt} of {5}.");
+                    _logger.Warning($"(FSW) Error during process item \"{processingItem.FullPath}\". Attempt: {processingItem.ProcessingAttempt} of {StorageWatcherResult.MaxFailedProcessingCount}.");
                     ScheduleRetry(processingItem, cancellationToken);
                 }
                 else
