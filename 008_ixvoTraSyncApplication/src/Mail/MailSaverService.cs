@@ -298,8 +298,6 @@ internal class MailSaverService : BackgroundService, IMailSaverService
         IReadOnlyDictionary<Guid, StorageAccessTokenDto> accessTokens,
         CancellationToken cancellationToken)
     {
-        // sw is never changed here, so filed becomes true as soon as one destination succeeds.
-        bool sw = true;
         bool filed = false;
         string? path = null;
         HashSet<Application.HttpClients.Models.FilingRuleMatch> filingRuleMatches = [];
@@ -407,7 +405,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
 
                             if (messageFolderPath != null)
                             {
-                                filed |= sw;
+                                filed = true;
                                 // The first successful folder becomes the reported path; later
                                 // destinations do not replace it.
                                 path ??= messageFolderPath;
