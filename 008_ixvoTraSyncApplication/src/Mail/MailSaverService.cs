@@ -759,7 +759,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
 
         // Wraps the downloaded stream so it is disposed even when parsing fails; only the
         // rewritten copy is returned.
-        ConfiguredAsyncDisposable _ = messageStream.ConfigureAwait(false);
+        ConfiguredAsyncDisposable configuredMessageStream = messageStream.ConfigureAwait(false);
         try
         {
             MimeMessage message = await MimeMessage.LoadAsync(messageStream, _cancellationToken);
@@ -776,7 +776,7 @@ internal class MailSaverService : BackgroundService, IMailSaverService
         }
         finally
         {
-            await _.DisposeAsync();
+            await configuredMessageStream.DisposeAsync();
         }
     }
 
