@@ -166,7 +166,7 @@ internal class FetchHub : IHostedService, IFetchHub
                         (MessageBaseQuery query) => _hubHandlers.GetMessageAttachments(query)),
                     hubConnection.On(HubOperations.GetMessageAttachmentChunkOperation,
                         (MessageAttachmentChunkQuery query) => _hubHandlers.GetMessageAttachmentChunk(query)),
-                    hubConnection.On(HubOperations.ReleaseMessageAttachmentsOperation, (Guid messageId) => _hubHandlers.ReleaseMessageAttachments(messageId)),
+                    hubConnection.On(HubOperations.ReleaseMessageAttachmentsOperation, (Guid transferId) => _hubHandlers.ReleaseMessageAttachments(transferId)),
                     hubConnection.On(HubOperations.CreateDraftMessageOperation,
                         (CreateDraftMessageQuery query) => _hubHandlers.CreateDraftMessage(query)),
                     hubConnection.On(HubOperations.DownloadMessageContentOperation,
