@@ -115,7 +115,7 @@ public interface IHubHandlers
     /// Receives server broadcast when another host has acquired the
     /// integration lock.
     /// </summary>
-    Task OnIntegrationLocked(IntegrationLockedEvent query);
+    Task OnIntegrationLocked(IntegrationLockedEvent integrationLockedEvent);
 
     /// <summary>
     /// Resolves the Windows SID for a given username.
