@@ -14,5 +14,5 @@ public interface IFileSystemHelper
     /// <param name="millisecondsTimeout">Timeout in milliseconds (default: 10000ms)</param>
     /// <param name="cancellationToken">Cancellation token to support external cancellation</param>
     /// <returns>FileAttributesWrapper containing disk attributes information</returns>
-    Task<FileAttributesWrapper> GetAttributesWithTimeoutAsync(string path, int millisecondsTimeout = 10000, CancellationToken cancellationToken = default);
+    Task<FileAttributesWrapper> GetAttributesWithTimeoutAsync(string path, int millisecondsTimeout = ApplicationConstants.FileExistsTimeout, CancellationToken cancellationToken = default);
 }
