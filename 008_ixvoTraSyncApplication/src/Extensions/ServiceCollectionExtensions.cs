@@ -368,24 +368,24 @@ public static class ServiceCollectionExtensions
             // waits for the next scheduled slot and keeps the remaining repeat count, so missed
             // runs are not replayed in a burst.
             q.ScheduleJob<SyncMessageEventsRetentionCleanupJob>(trigger => trigger
-                    .WithIdentity("SyncMessageEventsRetentionCleanupJob.Trigger", "sync-message-events-retention")
-                    .StartAt(DateTimeOffset.UtcNow.AddHours(12))
+                    .WithIdentity("SyncMessageEventsRetentionCleanupJob.Trigger", ApplicationConstants.SyncMessageEventsRetentionGroup)
+                    .StartAt(DateTimeOffset.UtcNow.AddHours(ApplicationConstants.SyncMessageEventsRetentionHoursInterval))
                     .WithSimpleSchedule(s => s
-                        .WithIntervalInHours(12)
+                        .WithIntervalInHours(ApplicationConstants.SyncMessageEventsRetentionHoursInterval)
                         .RepeatForever()
                         .WithMisfireHandlingInstructionNextWithExistingCount()),
-                job => job.WithIdentity("SyncMessageEventsRetentionCleanupJob", "sync-message-events-retention"));
+                job => job.WithIdentity("SyncMessageEventsRetentionCleanupJob", ApplicationConstants.SyncMessageEventsRetentionGroup));
 
             // Watcher recovery first runs 5 minutes after startup, then every 5 minutes, skipping
             // missed fires in the same way as the cleanup job.
             q.ScheduleJob<FileSystemWatcherRecoveryJob>(trigger => trigger
-                    .WithIdentity("FileSystemWatcherRecoveryJob.Trigger", "file-system-watcher-recovery")
-                    .StartAt(DateTimeOffset.UtcNow.AddMinutes(5))
+                    .WithIdentity("FileSystemWatcherRecoveryJob.Trigger", ApplicationConstants.FileSystemWatcherRecoveryJobGroup)
+                    .StartAt(DateTimeOffset.UtcNow.AddMinutes(ApplicationConstants.FileSystemWatcherRecoveryMinutesInterval))
                     .WithSimpleSchedule(s => s
-                        .WithIntervalInMinutes(5)
+                        .WithIntervalInMinutes(ApplicationConstants.FileSystemWatcherRecoveryMinutesInterval)
                         .RepeatForever()
                         .WithMisfireHandlingInstructionNextWithExistingCount()),
-                job => job.WithIdentity("FileSystemWatcherRecoveryJob", "file-system-watcher-recovery"));
+                job => job.WithIdentity("FileSystemWatcherRecoveryJob", ApplicationConstants.FileSystemWatcherRecoveryJobGroup));
         });
 
         services.AddQuartzHostedService();
