@@ -245,6 +245,6 @@ internal partial class RulesHelpers
 	[GeneratedRegex(REGEX_BRACKETS_GROUP_PATTERN)]
 	private static partial Regex GetBracketsGroupRegex();
 
-	public static bool IsExactMatch(RuleMatchOptionType t) => t == RuleMatchOptionType.Exact;
+	public static bool IsExactMatch(RuleMatchOptionType matchType) => matchType == RuleMatchOptionType.Exact;
 
 }
