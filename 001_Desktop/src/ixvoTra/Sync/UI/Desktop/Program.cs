@@ -26,11 +26,11 @@ internal class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        _mutex = new Mutex(true, "ixvoTra.Sync_E308BCAF-F708-4FCC-BE13-86880E5CCE59", out bool mutex);
+        _mutex = new Mutex(true, "ixvoTra.Sync_E308BCAF-F708-4FCC-BE13-86880E5CCE59", out bool createdNew);
         
         // False means another process already holds the mutex, so this copy exits before touching
         // folders or logs.
-        if (!mutex)
+        if (!createdNew)
         {
             return;
         }
@@ -70,9 +70,9 @@ internal class Program
             LogVersionInfo(app.Services);
 
             var avaloniaApp = BuildAvaloniaApp();
-            avaloniaApp.AfterSetup(_ =>
+            avaloniaApp.AfterSetup(appBuilder =>
             {
-                (_.Instance as App)!.Services = app.Services;
+                (appBuilder.Instance as App)!.Services = app.Services;
             });
             // Blocks until the desktop lifetime ends, then the host is stopped.
             avaloniaApp.StartWithClassicDesktopLifetime(args);
