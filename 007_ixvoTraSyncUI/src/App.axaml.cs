@@ -41,9 +41,9 @@ public class App : Avalonia.Application
                     lifetime.MainWindow = Services.GetRequiredService<MainWindow>();
                 }
             }
-            else if (ApplicationLifetime is ISingleViewApplicationLifetime plugin)
+            else if (ApplicationLifetime is ISingleViewApplicationLifetime singleViewLifetime)
             {
-                plugin.MainView = Services.GetService<MainView>()!;
+                singleViewLifetime.MainView = Services.GetService<MainView>()!;
             }
         }
 
