@@ -38,10 +38,10 @@ public sealed class MultiBooleanConverter : IMultiValueConverter
 		
 		for (var i = 0; i < actualBooleans.Count; i++)
 		{
-			var isCorrect = actualBooleans[i];
+			var actualBoolean = actualBooleans[i];
 			var expectedBoolean = expectedBooleans[i];
 
-			if (isCorrect != expectedBoolean)
+			if (actualBoolean != expectedBoolean)
 			{
 				return false;
 			}
