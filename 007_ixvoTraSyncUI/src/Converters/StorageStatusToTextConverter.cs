@@ -24,15 +24,15 @@ internal class StorageStatusToTextConverter : IValueConverter
 
 		// Parameter holds three labels, online;offline;undefined; empty entries are removed, so an
 		// empty label shifts the rest and fails the count.
-		var colorParams = texts.Split(';', StringSplitOptions.RemoveEmptyEntries);
-		if (colorParams.Length != 3)
+		var textParams = texts.Split(';', StringSplitOptions.RemoveEmptyEntries);
+		if (textParams.Length != 3)
 		{
 			return null;
 		}
 
-		var onlineText = colorParams[0];
-		var offlineText = colorParams[1];
-		var undefinedText = colorParams[2];
+		var onlineText = textParams[0];
+		var offlineText = textParams[1];
+		var undefinedText = textParams[2];
 
 		return status switch
 		{
