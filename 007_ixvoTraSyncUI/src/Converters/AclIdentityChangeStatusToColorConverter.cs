@@ -30,13 +30,8 @@ internal class AclIdentityChangeStatusToColorConverter : IValueConverter
         var removeColor = parameters[1];
         var fallbackColor = parameters[2];
 
-        AclIdentityChangeStatus changeStatus;
         // A non-status value, including null, takes the fallback colour.
-        if (value is AclIdentityChangeStatus status)
-        {
-            changeStatus = status;
-        }
-        else
+        if (value is not AclIdentityChangeStatus changeStatus)
         {
             return GetBrush(fallbackColor);
         }

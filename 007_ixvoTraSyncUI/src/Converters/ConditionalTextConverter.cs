@@ -17,12 +17,7 @@ internal class ConditionalTextConverter : IValueConverter
             return null;
         }
 
-        bool boolValue;
-        if (value is bool boolVal)
-        {
-            boolValue = boolVal;
-        }
-        else
+        if (value is not bool boolValue)
         {
             return null;
         }
