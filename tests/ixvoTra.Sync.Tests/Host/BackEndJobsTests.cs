@@ -12,8 +12,9 @@ using Xunit;
 namespace ixvoTra.Sync.Tests.Host;
 
 /// <summary>
-/// B1, B2, B10 and sign-in with refresh: the service program connected to the back-end stand-in,
-/// which sends it the back-end's hub commands for the file-system storage.
+/// The back-end connection, its hub commands and sign-in with refresh: the service program
+/// connected to the back-end stand-in, which sends it the back-end's hub commands for the
+/// file-system storage.
 /// </summary>
 [Collection(nameof(ServiceProgram))]
 public class BackEndJobsTests(ServiceProgram program)

@@ -20,10 +20,10 @@ namespace ixvoTra.Sync.Tests.Host;
 public class CloudStorageCollection : ICollectionFixture<ServiceProgram>;
 
 /// <summary>
-/// B5, B9, B3, D8 and the reads of B2 on SharePoint, OneDrive for Business, Egnyte and Autodesk
-/// storages: each created on the back-end stand-in with its linked account's token, its files kept
-/// by the cloud storages stand-in that the service program reaches through the storage's service
-/// endpoint (Autodesk through its base address).
+/// Scans, change events, queued messages, access lists and the back-end's reads on SharePoint,
+/// OneDrive for Business, Egnyte and Autodesk storages: each created on the back-end stand-in with
+/// its linked account's token, its files kept by the cloud storages stand-in that the service
+/// program reaches through the storage's service endpoint (Autodesk through its base address).
 /// </summary>
 [Collection(nameof(CloudStorageTests))]
 public class CloudStorageTests(ServiceProgram program)
@@ -171,7 +171,7 @@ public class CloudStorageTests(ServiceProgram program)
     }
 
     /// <summary>
-    /// D8: the location page asks for a cloud folder's access list by the item id its search
+    /// The location page asks for a cloud folder's access list by the item id its search
     /// found; the scan stamped the same list into the index.
     /// </summary>
     [Theory]
@@ -191,7 +191,7 @@ public class CloudStorageTests(ServiceProgram program)
     }
 
     /// <summary>
-    /// B9: the back-end passes on the storage's change events; a deleted folder leaves the index
+    /// The back-end passes on the storage's change events; a deleted folder leaves the index
     /// and an added one enters it with the access list the storage gives, also after an event
     /// whose item the storage cannot read.
     /// </summary>
@@ -217,7 +217,7 @@ public class CloudStorageTests(ServiceProgram program)
     }
 
     /// <summary>
-    /// B3: a message queued for a cloud folder is downloaded from the mail API, uploaded into the
+    /// A message queued for a cloud folder is downloaded from the mail API, uploaded into the
     /// folder, indexed and reported.
     /// </summary>
     [Theory]

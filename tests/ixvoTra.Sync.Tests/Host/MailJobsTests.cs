@@ -15,9 +15,9 @@ namespace ixvoTra.Sync.Tests.Host;
 public class MailJobsCollection : ICollectionFixture<ServiceProgram>;
 
 /// <summary>
-/// B3, B4 and CreateDraftMessage: the back-end stand-in queues messages and attachments whose
-/// content the mail API stand-in serves, and tells the service program to save them into its
-/// file-system storage; the stand-in grants no licence feature.
+/// Queued messages and attachments, and CreateDraftMessage: the back-end stand-in queues messages
+/// and attachments whose content the mail API stand-in serves, and tells the service program to
+/// save them into its file-system storage; the stand-in grants no licence feature.
 /// </summary>
 [Collection(nameof(MailJobsTests))]
 public class MailJobsTests(ServiceProgram program)

@@ -7,8 +7,8 @@ using Xunit;
 namespace ixvoTra.Sync.Tests.Host;
 
 /// <summary>
-/// S1, S2: the service program as it starts, called through ConfigurationDistributorClient as the
-/// desktop in client mode calls it.
+/// The service program as it starts, called through ConfigurationDistributorClient as the desktop
+/// in client mode calls it.
 /// </summary>
 [Collection(nameof(ServiceProgram))]
 public class ServiceProgramTests(ServiceProgram program)
