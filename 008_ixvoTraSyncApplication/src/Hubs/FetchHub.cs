@@ -113,18 +113,9 @@ internal class FetchHub : IHostedService, IFetchHub
                     return;
                 }
 
+                // A connection that closed for good is never started again, so only its
+                // scanning forwarder is released before a fresh connection is built below.
                 UnsubscribeFromStorageScanning();
-                _connection.Closed -= ConnectionOnClosed;
-                _connection.Reconnected -= ConnectionOnReconnected;
-                _connection.Reconnecting -= ConnectionOnReconnecting;
-                if (_subscriptions is not null)
-                {
-                    foreach (var subscription in _subscriptions)
-                    {
-                        subscription.Dispose();
-                    }
-                }
-
                 _connection = null;
             }
 
