@@ -9,8 +9,7 @@ internal partial class RulesHelpers
 	public const string REGEX_BRACKETS_GROUP_PATTERN = @"(?<=\[).+?(?=\])";
 
 	/// <summary>
-	/// Only brackets and braces are escaped. Other regex metacharacters in the name keep their
-	/// regex meaning.
+	/// Every regex metacharacter in the name is escaped, so the name matches as typed.
 	/// </summary>
 	public static string GenerateRegexForSubfolders(string filename)
 	{
@@ -120,10 +119,11 @@ internal partial class RulesHelpers
 			CountOtherSymbols(input, ')', ref regex, ref symbolsCount, ref i);
 
 			// The next bracket match is only used when all brackets in the input pair up. Its
-			// inner text is inserted raw, and the two bracket characters are skipped.
+			// inner text is inserted escaped, so it matches as typed, and the two bracket
+			// characters are skipped.
 			if (i < input.Length && input[i] == '[' && IsBalanced(input))
 			{
-				regex += bracketsMatch.Value;
+				regex += Regex.Escape(bracketsMatch.Value);
 				i += bracketsMatch.Length + 2;
 				bracketsMatch = bracketsMatch.NextMatch();
 			}
@@ -214,7 +214,7 @@ internal partial class RulesHelpers
 		string regex = "";
 		foreach (var ch in input)
 		{
-			if (ch =='(' | ch == ')' | ch == '[' | ch == ']'| ch == '{' | ch == '}')
+			if ("()[]{}\\^$.|?*+".Contains(ch))
 			{
 				regex += Regex.Escape(ch.ToString());
 			}

@@ -105,11 +105,12 @@ public class MailJobsTests(ServiceProgram program)
             .Items.Count(i => named.Contains(i.Path)) == 2);
         // Only the user's own or company rules route: a keyword rule finds the indexed folder Alpha, a
         // pattern rule keeps the template's shape (six letters of any alphabet, three digits) and
-        // finds the subject's word as a folder name.
+        // finds the subject's word as a folder name; a template's bracketed part is taken as typed.
         var rules = new object[]
         {
             new { creatorUserId = program.UserId, storageId, type = 4, matchType = 2, storageFolderKeywords = new[] { "Alpha" } },
             new { creatorUserId = program.UserId, storageId, type = 1, matchType = 2, template = "Müller123" },
+            new { creatorUserId = program.UserId, storageId, type = 1, matchType = 2, template = "[C++]101" },
             new { creatorUserId = Guid.NewGuid(), storageId, type = 4, matchType = 2, storageFolderKeywords = new[] { "Archive" } }
         };
         (await program.StandIn.PutAsJsonAsync($"/test/rules?userId={program.UserId}", rules)).EnsureSuccessStatusCode();
