@@ -1,15 +1,18 @@
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Grpc.Net.Client;
 using ixvoTra.Sync.Application;
 using ixvoTra.Sync.Application.Extensions;
 using ixvoTra.Sync.Application.Storages;
 using ixvoTra.Sync.Application.Logger;
 using ixvoTra.Sync.Application.Versioning;
 using ixvoTra.Sync.Contracts;
+using ixvoTra.Sync.Domain.Indexing;
 using ixvoTra.Sync.Stubs.BackEnd;
 using ixvoTra.Sync.Tests.Host;
 using ixvoTra.Sync.UI.Extensions;
+using ixvoTra.Sync.UI.Services;
 using ixvoTra.Sync.UI.ViewModels.Pages;
 using ixvoTra.Sync.UI.Views;
 using Microsoft.Extensions.Configuration;
@@ -121,6 +124,15 @@ public class ClientModeTests(ClientDesktop desktop) : IClassFixture<ClientDeskto
         var messageSearch = (MessageSearchViewModel)main.CurrentPage;
         messageSearch.Query = "Beta";
         await DesktopAppTests.Until(() => messageSearch.Messages.Count == 1, "the message search results");
+        // A body that fails to load, the service being out of reach, leaves its item no longer loading.
+        using (var unreachable = GrpcChannel.ForAddress($"http://127.0.0.1:{ServiceProgram.FreePort()}"))
+        {
+            var failing = ActivatorUtilities.CreateInstance<MessageSearchViewModel>(desktop.Get<IServiceProvider>(),
+                new SearcherFactoryClientImpl(desktop.Get<IFolderSearcher>(), new MessagesSearcherClientImpl(new(unreachable))));
+            failing.SelectedMessage = messageSearch.Messages[0];
+            Assert.True(messageSearch.Messages[0].IsLoading);
+            await DesktopAppTests.Until(() => !messageSearch.Messages[0].IsLoading, "the failed body load to end");
+        }
         messageSearch.GoToStoragesViewCommand.Execute(null);
 
         await storage.DeleteStorageCommand.ExecuteAsync(null);

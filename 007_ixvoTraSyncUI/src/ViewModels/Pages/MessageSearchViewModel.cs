@@ -91,7 +91,8 @@ internal partial class MessageSearchViewModel : PageViewModel
                       }));
 
         // Selecting another message drops the pending load for the previous one. A failed load is
-        // caught inside its own inner observable, so later selections still load.
+        // caught inside its own inner observable, so later selections still load, and its item
+        // stops loading.
         MessageBodySubject.SwitchSelect(vm =>
                                  {
                                      return Observable.FromAsync(()=>
@@ -104,6 +105,7 @@ internal partial class MessageSearchViewModel : PageViewModel
                                                       .Catch<MessageDto, Exception>(ex =>
                                                                                     {
                                                                                         logger.Error(ex);
+                                                                                        Dispatcher.UIThread.Post(() => vm.IsLoading = false);
                                                                                         return Observable.Empty<MessageDto>();
                                                                                     });
                                  })
