@@ -110,12 +110,10 @@ public class EgnyteStorageProvider : IEgnyteStorageProvider
             var egnyteItemId = EgnyteItemId.FromBase64(storageDescriptor.ItemId);
             ArgumentException.ThrowIfNullOrEmpty(egnyteItemId?.Path);
 
-            // Each segment is escaped on its own so the separators between them are kept; Path.Combine
-            // uses the OS separator, so backslashes are turned into forward slashes.
-            var path = Path.Combine(egnyteItemId.Path
+            // Each segment is escaped on its own so the separators between them are kept.
+            var path = string.Join("/", egnyteItemId.Path
                 .Split('/', StringSplitOptions.RemoveEmptyEntries)
-                .Select(Uri.EscapeDataString)
-                .ToArray()).Replace('\\', '/');
+                .Select(Uri.EscapeDataString));
 
             // The whole file is held in memory and the returned stream is left at its end after
             // the copy; the caller owns and disposes it.
